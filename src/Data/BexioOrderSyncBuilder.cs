@@ -1,0 +1,27 @@
+using FluentMigrator.Builders.Create.Table;
+using Nop.Data.Mapping.Builders;
+using MelveVo.Plugin.Misc.BexioAccounting.Domain;
+
+namespace MelveVo.Plugin.Misc.BexioAccounting.Data;
+
+/// <summary>
+/// Represents an entity builder for BexioOrderSync
+/// </summary>
+public class BexioOrderSyncBuilder : NopEntityBuilder<BexioOrderSync>
+{
+    /// <summary>
+    /// Apply entity configuration
+    /// </summary>
+    /// <param name="table">Create table expression builder</param>
+    public override void MapEntity(CreateTableExpressionBuilder table)
+    {
+        table
+            .WithColumn(nameof(BexioOrderSync.OrderGuid)).AsString(50).Nullable()
+            .WithColumn(nameof(BexioOrderSync.OrderStatus)).AsString(10).Nullable()
+            .WithColumn(nameof(BexioOrderSync.BexioInvoiceNumber)).AsString(100).Nullable()
+            .WithColumn(nameof(BexioOrderSync.BexioInvoiceUrl)).AsString(100).Nullable()
+            .WithColumn(nameof(BexioOrderSync.ErrorMessage)).AsString(500).Nullable()
+            .WithColumn(nameof(BexioOrderSync.InvoiceTotal)).AsDecimal(18, 4)
+            .WithColumn(nameof(BexioOrderSync.InvoiceSubTotal)).AsDecimal(18, 4);
+    }
+}

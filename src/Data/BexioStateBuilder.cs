@@ -1,0 +1,15 @@
+using FluentMigrator.Builders.Create.Table;
+using Nop.Data.Mapping.Builders;
+using MelveVo.Plugin.Misc.BexioAccounting.Domain;
+
+namespace MelveVo.Plugin.Misc.BexioAccounting.Data;
+
+public class BexioStateBuilder : NopEntityBuilder<BexioState>
+{
+    public override void MapEntity(CreateTableExpressionBuilder table)
+    {
+        table
+            .WithColumn(nameof(BexioState.Key)).AsString(200).NotNullable()
+            .WithColumn(nameof(BexioState.Value)).AsString(int.MaxValue).Nullable();
+    }
+}

@@ -1,0 +1,100 @@
+using MelveVo.Plugin.Misc.BexioAccounting.Services;
+using Nop.Services.Events;
+using Nop.Services.Localization;
+using Nop.Services.Security;
+using Nop.Web.Framework.Events;
+using Nop.Web.Framework.Menu;
+
+namespace MelveVo.Plugin.Misc.BexioAccounting.Infrastructure;
+
+public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
+{
+    private readonly ILocalizationService _localizationService;
+    private readonly IPermissionService _permissionService;
+
+    public AdminMenuCreatedEventConsumer(
+        ILocalizationService localizationService,
+        IPermissionService permissionService)
+    {
+        _localizationService = localizationService;
+        _permissionService = permissionService;
+    }
+
+    public async Task HandleEventAsync(AdminMenuCreatedEvent eventMessage)
+    {
+        if (eventMessage.RootMenuItem is null)
+            return;
+
+        if (!await _permissionService.AuthorizeAsync(BexioAccountingPermissionProvider.ManageBexioAccounting))
+            return;
+
+        var extensionsNode = eventMessage.RootMenuItem;
+
+        // Create parent "Extensions" node if it doesn't exist
+        var companyNode = extensionsNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Extensions");
+        if (companyNode is null)
+        {
+            companyNode = new AdminMenuItem
+            {
+                Visible = true,
+                SystemName = "Extensions",
+                Title = "Extensions",
+                IconClass = "far fa-dot-circle",
+            };
+
+            extensionsNode.ChildNodes.Add(companyNode);
+        }
+
+        // Create plugin-specific menu node
+        var pluginMenuItem = new AdminMenuItem
+        {
+            Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Menu.Root"),
+            Visible = true,
+            SystemName = "MelveVo.BexioAccounting",
+            IconClass = "fa-regular fa-record-vinyl"
+        };
+
+        companyNode.ChildNodes.Add(pluginMenuItem);
+
+        companyNode.ChildNodes = companyNode.ChildNodes.OrderBy(p => p.Title).ToList();
+
+        // Orders page
+        pluginMenuItem.ChildNodes.Add(new AdminMenuItem
+        {
+            Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Orders"),
+            Url = "/Admin/BexioAccounting/Orders",
+            Visible = true,
+            SystemName = "MelveVo.BexioAccounting.Orders",
+            IconClass = "fa-dot-circle"
+        });
+
+        // Configuration page
+        pluginMenuItem.ChildNodes.Add(new AdminMenuItem
+        {
+            Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Menu.Configuration"),
+            Url = "/Admin/BexioAccounting/Configuration",
+            Visible = true,
+            SystemName = "MelveVo.BexioAccounting.Configuration",
+            IconClass = "fa-dot-circle"
+        });
+
+        // Logs page
+        pluginMenuItem.ChildNodes.Add(new AdminMenuItem
+        {
+            Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Logs"),
+            Url = "/Admin/BexioAccounting/Logs",
+            Visible = true,
+            SystemName = "MelveVo.BexioAccounting.Logs",
+            IconClass = "fa-dot-circle"
+        });
+
+        pluginMenuItem.ChildNodes.Add(new AdminMenuItem
+        {
+            Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Menu.Tools"),
+            Url = "/Admin/BexioAccounting/Tools",
+            Visible = true,
+            SystemName = "MelveVo.BexioAccounting.Tools",
+            IconClass = "fa-dot-circle"
+        });
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Misc.BexioAccounting.Domain;
+using Nop.Services.Configuration;
+
+namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
+
+/// <summary>
+/// Represents the service used to handle Bexio accounting functionality
+/// </summary>
+public partial class BexioAccountingService : IBexioAccountingService
+{
+    #region Tokens and access
+
+    /// <summary>
+    /// Resets the access token and the connection details
+    /// </summary>
+    /// <param name="storeScope">Store scope to which this setting applies</param>
+    /// <returns>
+    /// The asynchronous task whose result contains the error (if any)
+    /// </returns>
+    public async Task<(bool Result, string Error)> UpdateAccessTokenAsync(int storeScope)
+    {
+        var bexioSettings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
+
+        var currentStoreId = await GetCredentialStoreAsync(bexioSettings, storeScope);
+
+        var companyId = await GetSettingStoreAsync(bexioSettings, settings => settings.CompanyId, storeScope);
+
+        if (storeScope > 0 && currentStoreId == 0 && companyId == 0)
+            return (false, "No credentials found");
+
+        string error = null;
+
+        //whether the credentials settings specify specific stores or not
+        var showForAllStores = storeScope == 0 || currentStoreId == storeScope;
+
+        //revoke the refresh token
+        if (showForAllStores && bexioSettings.ConnectionMode == ConnectionMode.OAuth && await HasRefreshTokenAsync(storeScope))
+        {
+            try
+            {
+                var bexioHttpClient = _bexioHttpClient;
+
+                var clientId = bexioSettings.ClientId;
+                var clientSecret = bexioSettings.ClientSecret;
+                var refreshToken = BexioHttpClient.GetCurrentRefreshToken(
+                    await CreateConnectionAsync(bexioSettings, storeScope));
+
+                var errorString = await bexioHttpClient.RevokeRefreshTokenAsync(clientId, clientSecret, refreshToken);
+                bexioHttpClient = null;
+                clientId = null;
+                clientSecret = null;
+
+                if (!string.IsNullOrEmpty(errorString))
+                    error = errorString;
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+            }
+        }
+
+        //clear the access token and the stored values
+        if (storeScope == 0)
+        {
+            bexioSettings.AccessToken = string.Empty;
+            bexioSettings.TokenSavedOnUtc = null;
+            bexioSettings.TokenExpiresOnUtc = null;
+            await _settingService.SaveSettingAsync(bexioSettings, settings => settings.AccessToken, storeScope, false);
+            await _settingService.SaveSettingAsync(bexioSettings, settings => settings.TokenSavedOnUtc, storeScope, false);
+            await _settingService.SaveSettingAsync(bexioSettings, settings => settings.TokenExpiresOnUtc, storeScope, false);
+
+            await _storeValueService.SetValueAsync(BexioAccountingDefaults.RefreshTokenKey, string.Empty, 0);
+            await SaveProfileAsync(0, null, null, true);
+        }
+        else
+        {
+            if (showForAllStores)
+            {
+                await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.AccessToken, storeScope);
+                await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.TokenSavedOnUtc, storeScope);
+                await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.TokenExpiresOnUtc, storeScope);
+
+                await _storeValueService.DeleteValueAsync(BexioAccountingDefaults.RefreshTokenKey, storeScope);
+            }
+
+            await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.CompanyId, storeScope);
+            await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.CompanyName, storeScope);
+            await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.CompanyVatNumber, storeScope);
+            await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.UserId, storeScope);
+            await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.UserName, storeScope);
+        }
+
+        await _settingService.ClearCacheAsync();
+        BexioHttpClient.ClearAccessTokens();
+        await ClearCacheAsync();
+
+        await _logEntryService.LogAsync(bexioSettings, storeScope, BexioLogType.Connection, string.IsNullOrEmpty(error) ? BexioLogLevel.Information : BexioLogLevel.Error,
+            $"{(storeScope == 0 ? "Update configuration settings" : "Update store configuration settings")}{(string.IsNullOrEmpty(error) ? string.Empty : $", error: {error}")}");
+
+        return (true, error);
+    }
+
+    #endregion
+}

@@ -1,0 +1,33 @@
+using MelveVo.Plugin.Misc.BexioAccounting.Api;
+using MelveVo.Plugin.Misc.BexioAccounting.Domain;
+
+namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
+
+/// <summary>
+/// Implementation of Bexio accounting service
+/// </summary>
+public partial class BexioAccountingService : IBexioAccountingService
+{
+    public async Task<(BexioContact? Contact, string? Error)> GetContactByIdAsync(
+        BexioAccountingSettings settings,
+        int contactId,
+        int storeId)
+    {
+        if (contactId <= 0) return (null, getString("63394"));
+        if (!await IsConnectedAsync(settings, storeId)) return (null, getString("62690"));
+        var http = _bexioHttpClient;
+        var conn = await CreateConnectionAsync(settings, storeId);
+        var resp = await http.GetContactAsync(conn, contactId);
+        return resp.IsSuccess && resp.Data?.Id > 0
+            ? (resp.Data, null)
+            : (null, resp.IsNotFound
+                ? $"{getString("57682")}{contactId}{getString("62730")}"
+                : resp.Error ?? getString("61475"));
+    }
+    private async Task<int> GetRefreshTokenStoreAsync(
+        BexioAccountingSettings settings,
+        int storeId)
+        => settings.ConnectionMode == ConnectionMode.OAuth
+            ? await GetRefreshTokenStoreAsync(storeId)
+            : await GetSettingStoreAsync(settings, x => x.AccessToken!, storeId);
+}
