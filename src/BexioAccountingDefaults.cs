@@ -20,11 +20,25 @@ public static class BexioAccountingDefaults
 
     public const string ApiHost = "api.bexio.com";
 
-    public const string AuthorizeUrl = "https://auth.bexio.com/realms/bexio/protocol/openid-connect/auth";
+    public static string ApiUrl => Environment.GetEnvironmentVariable("BEXIO_API_URL") ?? "https://api.bexio.com";
 
-    public const string TokenUrl = "https://auth.bexio.com/realms/bexio/protocol/openid-connect/token";
+    public static string AuthUrl => Environment.GetEnvironmentVariable("BEXIO_AUTH_URL") ?? "https://auth.bexio.com";
 
-    public const string RevokeUrl = "https://auth.bexio.com/realms/bexio/protocol/openid-connect/revoke";
+    public static string AuthorizeUrl => AuthUrl + "/realms/bexio/protocol/openid-connect/auth";
+
+    public static string TokenUrl => AuthUrl + "/realms/bexio/protocol/openid-connect/token";
+
+    public static string RevokeUrl => AuthUrl + "/realms/bexio/protocol/openid-connect/revoke";
+
+    public const string DateFormat = "yyyy-MM-dd";
+
+    public const string AmountFormat = "0.######";
+
+    public const string RateLimitLimitHeader = "ratelimit-limit";
+
+    public const string RateLimitRemainingHeader = "ratelimit-remaining";
+
+    public const string RateLimitResetHeader = "ratelimit-reset";
 
     public const string Scope =
         "openid profile email company_profile offline_access " +
@@ -186,6 +200,14 @@ public static class BexioAccountingDefaults
 
     public const string OAuthStateAttribute = "ZENDATRABexioAccountingPage.OAuthState";
 
+    public const string ManualSyncEnabledAttribute = "ZENDATRABexioAccountingPage.ManualSyncEnabled";
+
+    /// <summary>Placeholders the Bexio send message must hold</summary>
+    public static class DocumentPlaceholders
+    {
+        public const string NopTableUrl = NetworkLinkPlaceholder;
+    }
+
     public const string AdminPageAttributePrefix = "ZENDATRABexioAccountingPage";
 
     #endregion
@@ -193,6 +215,74 @@ public static class BexioAccountingDefaults
     public const string PaymentAccountSettingPrefix = "BexioAccountingSettings.PaymentAccount.";
 
     public const string RefreshTokenStateName = "BexioAccountingSettings.RefreshToken";
+
+    public const string RefreshTokenKey = RefreshTokenStateName;
+
+    public const string PdfCachePath = DocumentsFolder;
+
+    public const int InvoiceStatusDraft = StatusDraft;
+
+    /// <summary>An issued invoice is open (pending)</summary>
+    public const int InvoiceStatusOpen = StatusPending;
+
+    public const string PaymentMethodSettingPrefix = PaymentAccountSettingPrefix;
+
+    public const string PaymentAccountMapPrefix = PaymentAccountSettingPrefix;
+
+    public const string PaymentAccountValuePrefix = BankAccountPrefix;
+
+    public const string PaymentAccountPluginPrefix = BankAccountPrefix;
+
+    public const string PaymentMethodIdentifierPrefix = PaymentServicePrefix;
+
+    public const string PaymentAccountAccessModulePrefix = PaymentServicePrefix;
+
+    public const string PaymentMethodPromptResourcePrefix = "Plugins.MelveVo.BexioAccounting.PaymentService.";
+
+    public const string PaymentFailurePrefix = "Payment: ";
+
+    public const string PaymentLogMessagePrefix = "Payment for order ";
+
+    public static class Settings
+    {
+        public const string PaymentMethodSettingPrefix = PaymentAccountSettingPrefix;
+
+        public const string PaymentMethodFormPrefix = "PaymentAccount_";
+    }
+
+    public static class SystemNames
+    {
+        public const string InvoiceReady = InvoiceEmailTemplateName;
+    }
+
+    /// <summary>Message tokens of the invoice notification</summary>
+    public static class Tokens
+    {
+        public const string InvoiceNumber = "Bexio.InvoiceNumber";
+
+        public const string InvoiceTotal = "Bexio.InvoiceTotal";
+
+        public const string NetworkLink = "Bexio.NetworkLink";
+    }
+
+    public static class Localize
+    {
+        public const string GetRecordNotFound = "The refund record was not found.";
+
+        public const string GetAlreadyUploaded = "The refund has already been created in Bexio.";
+
+        public const string GetPluginNotConfigured = "The Bexio plugin is disabled or not configured.";
+
+        public const string GetUploadInProgress = "Another Bexio upload for this store is still running - try again shortly.";
+
+        public const string GetRefundNotSent = "The refund could not be sent to Bexio.";
+
+        public const string GetNoContact = " No Bexio contact or reference is known for the earlier unconfirmed upload, so it cannot be matched.";
+
+        public const string OrderUploadFailed = "Writing the invoice for order '";
+
+        public const string OrderUploadFailedDue = "' in Bexio was not confirmed; confirm that nothing was created there and only then try uploading again. ";
+    }
 
     public const int MaxStateNameLength = 200;
 

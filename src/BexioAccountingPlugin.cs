@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
         /// <summary>Gets a configuration page URL</summary>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}{"Admin/BexioAccounting/Configuration"}";
+            return $"{_webHelper.GetStoreLocation()}{"Admin/BexioAccountingSettings/Configure"}";
         }
 
         /// <summary>
@@ -217,13 +217,13 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
             }
 
             //schedule task
-            if (await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.BexioAccounting.Services.BexioAccountingProcessTask") == null)
+            if (await _scheduleTaskService.GetTaskByTypeAsync(BexioAccountingDefaults.TaskType) == null)
             {
                 await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
                 {
                     Name = "Bexio Accounting export",
                     Seconds = 600,
-                    Type = "MelveVo.Plugin.Misc.BexioAccounting.Services.BexioAccountingProcessTask",
+                    Type = BexioAccountingDefaults.TaskType,
                     Enabled = true,
                     StopOnError = false
                 });
@@ -234,9 +234,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
 
         public override async Task UninstallAsync()
         {
-            await InstallLocaleResources.UnInstallAsync("PluginNetSoft.BexioAccounting");
+            await InstallLocaleResources.UnInstallAsync("Admin.MelveVo.Plugin.Misc.BexioAccounting.");
 
-            var task = await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.BexioAccounting.Services.BexioAccountingProcessTask");
+            var task = await _scheduleTaskService.GetTaskByTypeAsync(BexioAccountingDefaults.TaskType);
             if (task != null)
                 await _scheduleTaskService.DeleteTaskAsync(task);
 
@@ -255,10 +255,10 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
             var settings = (await _settingService.GetAllSettingsAsync()).Where(setting => setting.Name.StartsWith("BexioAccountingSettings.", StringComparison.InvariantCultureIgnoreCase) || setting.Name.Equals("OrderSettings.TaxDisplayType", StringComparison.InvariantCultureIgnoreCase)).ToList();
             if (settings.Any())
                 await _settingService.DeleteSettingsAsync(settings);
-            await _genericAttributeRepository.DeleteAsync(genericAttribute => genericAttribute.Key.StartsWith("BexioAccounting."));
+            await _genericAttributeRepository.DeleteAsync(genericAttribute => genericAttribute.Key.StartsWith(BexioAccountingDefaults.AdminPageAttributePrefix));
 
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
-            var logsDirectoryPath = fileProvider.MapPath("~/Plugins/MelveVo.Plugin.Payments.BexioAccounting/Logs");
+            var logsDirectoryPath = fileProvider.MapPath("~/Plugins/MelveVo.BexioAccounting/Logs");
             if (fileProvider.DirectoryExists(logsDirectoryPath))
                 fileProvider.DeleteDirectory(logsDirectoryPath);
 

@@ -54,6 +54,8 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
         public ContactMode ContactMode { get; set; }
         public int SingleContactId { get; set; }                  // for Default/SingleContact
         public bool UseCompanyAsContact { get; set; }                      // Create and use the contact person within the linked customer's company (company name and contact name are taken from the customer's address)
+        public string ContactKey { get; set; }                     // contact lookup key; null = email
+        public bool? AllowContactCreation { get; set; }            // null = the connection's default
 
         // Items
         public ItemSyncMode ItemSyncMode { get; set; }

@@ -55,7 +55,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
         foreach (var store in stores)
         {
             var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(store.Id);
-            if (!settings.Enabled || settings.ConnectionMode != BexioConnectionMode.OAuth ||
+            if (!settings.Enabled || settings.ConnectionMode != ConnectionMode.OAuth ||
                 string.IsNullOrWhiteSpace(settings.AccessToken))
                 continue;
 

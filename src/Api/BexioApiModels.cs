@@ -273,3 +273,336 @@ public class BexioAccount
     [JsonIgnore]
     public string ListText => string.IsNullOrWhiteSpace(AccountNo) ? Name ?? Id.ToString() : $"{AccountNo} - {Name}";
 }
+
+public class BexioTax
+{
+    [JsonProperty("id")]
+    public int Id { get; set; }
+
+    [JsonProperty("code")]
+    public string? Code { get; set; }
+
+    [JsonProperty("name")]
+    public string? Name { get; set; }
+
+    [JsonProperty("type")]
+    public string? Type { get; set; }
+
+    [JsonProperty("value")]
+    public decimal? Value { get; set; }
+
+    [JsonProperty("is_active")]
+    public bool? IsActive { get; set; }
+
+    [JsonProperty("default")]
+    public bool? Default { get; set; }
+
+    [JsonIgnore]
+    public string ListText => $"{(string.IsNullOrWhiteSpace(Code) ? Name ?? Id.ToString() : $"{Code} - {Name}")} ({Value?.ToString("0.##", CultureInfo.InvariantCulture)} %)";
+}
+
+public class BexioCurrency
+{
+    [JsonProperty("id")]
+    public int Id { get; set; }
+
+    [JsonProperty("name")]
+    public string? Name { get; set; }
+
+    [JsonProperty("round_factor")]
+    public decimal? RoundFactor { get; set; }
+}
+
+public class BexioBankAccount
+{
+    [JsonProperty("id")]
+    public int Id { get; set; }
+
+    [JsonProperty("name")]
+    public string? Name { get; set; }
+
+    [JsonIgnore]
+    public string ListText => Name ?? Id.ToString();
+}
+
+public class BexioContact
+{
+    [JsonProperty("id")]
+    public int? Id { get; set; }
+
+    [JsonProperty("nr")]
+    public string? Nr { get; set; }
+
+    [JsonProperty("contact_type_id")]
+    public int ContactTypeId { get; set; }
+
+    [JsonProperty("name_1")]
+    public string? Name1 { get; set; }
+
+    [JsonProperty("name_2")]
+    public string? Name2 { get; set; }
+
+    [JsonProperty("street_name")]
+    public string? StreetName { get; set; }
+
+    [JsonProperty("house_number")]
+    public string? HouseNumber { get; set; }
+
+    [JsonProperty("address_addition")]
+    public string? AddressAddition { get; set; }
+
+    [JsonProperty("postcode")]
+    public string? Postcode { get; set; }
+
+    [JsonProperty("city")]
+    public string? City { get; set; }
+
+    [JsonProperty("country_id")]
+    public int? CountryId { get; set; }
+
+    [JsonProperty("mail")]
+    public string? Mail { get; set; }
+
+    [JsonProperty("phone_fixed")]
+    public string? PhoneFixed { get; set; }
+
+    [JsonProperty("language_id")]
+    public int? LanguageId { get; set; }
+
+    [JsonProperty("remarks")]
+    public string? Remarks { get; set; }
+
+    [JsonProperty("user_id")]
+    public int? UserId { get; set; }
+
+    [JsonProperty("owner_id")]
+    public int? OwnerId { get; set; }
+}
+
+public class BexioArticle
+{
+    [JsonProperty("id")]
+    public int? Id { get; set; }
+
+    [JsonProperty("user_id")]
+    public int? UserId { get; set; }
+
+    [JsonProperty("article_type_id")]
+    public int ArticleTypeId { get; set; }
+
+    [JsonProperty("intern_code")]
+    public string? InternCode { get; set; }
+
+    [JsonProperty("intern_name")]
+    public string? InternName { get; set; }
+
+    [JsonProperty("intern_description")]
+    public string? InternDescription { get; set; }
+
+    [JsonProperty("sale_price")]
+    public decimal? SalePrice { get; set; }
+
+    [JsonProperty("currency_id")]
+    public int? CurrencyId { get; set; }
+
+    [JsonProperty("tax_income_id")]
+    public int? TaxIncomeId { get; set; }
+
+    [JsonProperty("unit_id")]
+    public int? UnitId { get; set; }
+
+    [JsonProperty("is_stock")]
+    public bool? IsStock { get; set; }
+}
+
+public class BexioPosition
+{
+    [JsonProperty("type")]
+    public string? Type { get; set; }
+
+    [JsonProperty("amount")]
+    public decimal? Amount { get; set; }
+
+    [JsonProperty("unit_id")]
+    public int? UnitId { get; set; }
+
+    [JsonProperty("account_id")]
+    public int? AccountId { get; set; }
+
+    [JsonProperty("tax_id")]
+    public int? TaxId { get; set; }
+
+    [JsonProperty("text")]
+    public string? Text { get; set; }
+
+    [JsonProperty("unit_price")]
+    public decimal? UnitPrice { get; set; }
+
+    [JsonProperty("discount_in_percent")]
+    public decimal? DiscountInPercent { get; set; }
+
+    [JsonProperty("article_id")]
+    public int? ArticleId { get; set; }
+
+    [JsonProperty("is_percentual")]
+    public bool? IsPercentual { get; set; }
+
+    [JsonProperty("value")]
+    public decimal? Value { get; set; }
+
+    [JsonIgnore]
+    public string? SKU { get; set; }
+}
+
+public class BexioInvoice
+{
+    [JsonProperty("id")]
+    public int? Id { get; set; }
+
+    [JsonProperty("document_nr")]
+    public string? DocumentNr { get; set; }
+
+    [JsonProperty("title")]
+    public string? Title { get; set; }
+
+    [JsonProperty("contact_id")]
+    public int? ContactId { get; set; }
+
+    [JsonProperty("user_id")]
+    public int? UserId { get; set; }
+
+    [JsonProperty("language_id")]
+    public int? LanguageId { get; set; }
+
+    [JsonProperty("bank_account_id")]
+    public int? BankAccountId { get; set; }
+
+    [JsonProperty("currency_id")]
+    public int? CurrencyId { get; set; }
+
+    [JsonProperty("payment_type_id")]
+    public int? PaymentTypeId { get; set; }
+
+    [JsonProperty("header")]
+    public string? Header { get; set; }
+
+    [JsonProperty("footer")]
+    public string? Footer { get; set; }
+
+    [JsonProperty("mwst_type")]
+    public int? MwstType { get; set; }
+
+    [JsonProperty("mwst_is_net")]
+    public bool? MwstIsNet { get; set; }
+
+    [JsonProperty("show_position_taxes")]
+    public bool? ShowPositionTaxes { get; set; }
+
+    [JsonProperty("is_valid_from")]
+    public string? IsValidFrom { get; set; }
+
+    [JsonProperty("is_valid_to")]
+    public string? IsValidTo { get; set; }
+
+    [JsonProperty("reference")]
+    public string? Reference { get; set; }
+
+    [JsonProperty("api_reference")]
+    public string? ApiReference { get; set; }
+
+    [JsonProperty("kb_item_status_id")]
+    public int? StatusId { get; set; }
+
+    [JsonProperty("total")]
+    public decimal? Total { get; set; }
+
+    [JsonProperty("total_taxes")]
+    public decimal? TotalTaxes { get; set; }
+
+    [JsonProperty("total_received_payments")]
+    public decimal? TotalReceivedPayments { get; set; }
+
+    [JsonProperty("total_remaining_payments")]
+    public decimal? TotalRemainingPayments { get; set; }
+
+    [JsonProperty("total_rounding_difference")]
+    public decimal? TotalRoundingCorrection { get; set; }
+
+    [JsonProperty("network_link")]
+    public string? NetworkLink { get; set; }
+
+    [JsonProperty("updated_at")]
+    public string? UpdatedAt { get; set; }
+
+    [JsonProperty("positions")]
+    public List<BexioPosition>? Positions { get; set; }
+}
+
+public class BexioPayment
+{
+    [JsonProperty("id")]
+    public int? Id { get; set; }
+
+    [JsonProperty("date")]
+    public string? Date { get; set; }
+
+    [JsonProperty("value")]
+    public decimal? Value { get; set; }
+
+    [JsonProperty("bank_account_id")]
+    public int? BankAccountId { get; set; }
+
+    [JsonProperty("payment_service_id")]
+    public int? PaymentServiceId { get; set; }
+
+    [JsonProperty("is_client_account_redemption")]
+    public bool? IsClientAccountRedemption { get; set; }
+
+    [JsonProperty("kb_credit_voucher_id")]
+    public int? CreditVoucherId { get; set; }
+}
+
+public class BexioPdf
+{
+    [JsonProperty("name")]
+    public string? Name { get; set; }
+
+    [JsonProperty("mime")]
+    public string? Mime { get; set; }
+
+    [JsonProperty("content")]
+    public string? Content { get; set; }
+}
+
+public class BexioSendRequest
+{
+    [JsonProperty("recipient_email")]
+    public string? RecipientEmail { get; set; }
+
+    [JsonProperty("subject")]
+    public string? Subject { get; set; }
+
+    [JsonProperty("message")]
+    public string? Message { get; set; }
+
+    [JsonProperty("mark_as_open")]
+    public bool MarkAsOpen { get; set; }
+
+    [JsonProperty("attach_pdf")]
+    public bool AttachPdf { get; set; }
+}
+
+public class BexioInvoiceAnalysis
+{
+    [JsonProperty("items")]
+    public List<BexioInvoiceAnalysisItem> Items { get; set; } = new();
+
+    [JsonProperty("total")]
+    public decimal Total { get; set; }
+}
+
+public class BexioInvoiceAnalysisItem
+{
+    [JsonProperty("tax")]
+    public BexioTax? Tax { get; set; }
+}

@@ -100,7 +100,7 @@ public class BexioAccountingViewComponent : NopViewComponent
                 return Content(string.Empty);
             }
 
-            return View("~/Plugins/WelbeNix.NopCommerce.Misc.BexioAccounting/Views/OrderDetailsButtons.cshtml", order.Id);
+            return View("~/Plugins/MelveVo.BexioAccounting/Views/OrderDetailsButtons.cshtml", order.Id);
         }
         catch (Exception exception)
         {
@@ -131,7 +131,7 @@ public class BexioAccountingViewComponent : NopViewComponent
             if (!await _permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_VIEW))
                 return Content(string.Empty);
 
-            return View("~/Plugins/WelbeNix.NopCommerce.Misc.BexioAccounting/Views/OrderListButtons.cshtml");
+            return View("~/Plugins/MelveVo.BexioAccounting/Views/OrderListButtons.cshtml");
         }
 
         if (widgetZone.Equals(AdminWidgetZones.OrderDetailsButtons))
@@ -178,9 +178,9 @@ public class BexioAccountingViewComponent : NopViewComponent
             foreach (var refund in refunds)
                 model.Refunds.Add(await _modelFactory.PrepareRefundModelAsync(refund, canEdit && isEnabled));
 
-            ViewBag.ManualSyncEnabled = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), BexioAccountingDefaults.ManualSyncEnabledAttribute);
+            ViewBag.ManualSyncEnabled = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), BexioAccountingDefaults.ManualSyncEnabledAttribute, defaultValue: true);
 
-            return View("~/Plugins/WelbeNix.NopCommerce.Misc.BexioAccounting/Views/OrderDetailsBlock.cshtml", model);
+            return View("~/Plugins/MelveVo.BexioAccounting/Views/OrderDetailsBlock.cshtml", model);
         }
         catch (Exception exception)
         {

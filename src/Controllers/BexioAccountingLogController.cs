@@ -42,7 +42,7 @@ public class BexioAccountingLogController : BaseAdminController
 
     private static string GetViewPath(string fileName)
     {
-        return "~/Plugins/Bexio_BCommerce/Views/" + fileName + ".cshtml";
+        return "~/Plugins/MelveVo.BexioAccounting/Views/" + fileName + ".cshtml";
     }
 
     private async Task PrepareLogSearchModelAsync(BexioLogSearchModel searchModel)
@@ -76,7 +76,7 @@ public class BexioAccountingLogController : BaseAdminController
         };
 
         await PrepareLogSearchModelAsync(model);
-        return View(GetViewPath("BexioLog/List"), model);
+        return View(GetViewPath("BexioAccountingLog/List"), model);
     }
 
     [HttpPost]
@@ -162,7 +162,7 @@ public class BexioAccountingLogController : BaseAdminController
             CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(logItem.CreatedOnUtc, DateTimeKind.Utc),
         };
 
-        return View(GetViewPath("BexioLog/Edit"), model);
+        return View(GetViewPath("BexioAccountingLog/Edit"), model);
     }
 
     [HttpPost]

@@ -72,7 +72,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
 
     private static string ViewPath(string view)
     {
-        return "~/Plugins/MelveVo.BexioAccounting/Areas/Admin/Views/BexioAccountingOrderSync/" + view;
+        return "~/Plugins/MelveVo.BexioAccounting/Views/BexioAccountingOrderSync/" + view;
     }
 
     /// <summary>
@@ -312,7 +312,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
         }
 
         _notificationService.ErrorNotification(error);
-        return RedirectToAction(nameof(ExportOrder), "Order", new { id = orderId });
+        return RedirectToAction("Edit", "Order", new { id = orderId });
     }
 
     /// <summary>
@@ -330,7 +330,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
         var (document, fileName, error) = await _bexioAccountingService.GetCreditInvoicePdfAsync(refundId);
         if (document != null)
         {
-            return File(document, "text/csv", fileName);
+            return File(document, "application/pdf", fileName);
         }
 
         _notificationService.ErrorNotification(error);
@@ -338,7 +338,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
 
         return refund == null
             ? RedirectToAction(nameof(List), "Order")
-            : RedirectToAction(nameof(ExportOrder), "Order", new { id = refund.OrderId });
+            : RedirectToAction("Edit", "Order", new { id = refund.OrderId });
     }
 
     /// <summary>

@@ -28,12 +28,12 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     {
         try
         {
-            var runResult = await csw.ExportOrdersAsync(null, true);
+            var runResult = await _bexioAccountingService.ExportOrdersAsync(null, true);
             var message = runResult.IsBusy && runResult.Processed == 0 
-                ? await cta.GetResourceAsync("Plugins.Misc.BexioAccounting.Task.Busy")
-                : string.Format(await cta.GetResourceAsync("Plugins.Misc.BexioAccounting.Task.Completed"), runResult.Processed, runResult.Succeeded, runResult.Failed, runResult.Skipped, runResult.PaymentsCreated, runResult.DocumentsSent, runResult.RefundsCreated, runResult.OrdersMarkedPaid);
+                ? await _localizationService.GetResourceAsync("Plugins.Misc.BexioAccounting.Task.Busy")
+                : string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.BexioAccounting.Task.Completed"), runResult.Processed, runResult.Succeeded, runResult.Failed, runResult.Skipped, runResult.PaymentsCreated, runResult.DocumentsSent, runResult.RefundsCreated, runResult.OrdersMarkedPaid);
             if (runResult.IsBusy && runResult.Processed != 0)
-                message += " " + await cta.GetResourceAsync("Plugins.Misc.BexioAccounting.Task.Busy");
+                message += " " + await _localizationService.GetResourceAsync("Plugins.Misc.BexioAccounting.Task.Busy");
             if (runResult.Errors.Any())
                 message += " " + string.Join(" ", runResult.Errors);
 
@@ -56,14 +56,14 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         {
             await InstallLocaleResources.InstallAsync();
 
-            ctd.SuccessNotification(await cta.GetResourceAsync("Plugins.Misc.BexioAccounting.Resources.Restored"));
+            _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Plugins.Misc.BexioAccounting.Resources.Restored"));
         }
         catch (Exception exception)
         {
-            await ctd.ErrorNotificationAsync(exception);
+            await _notificationService.ErrorNotificationAsync(exception);
         }
 
-        return RedirectToConfigure();
+        return Done();
     }
 
     /// <summary>
@@ -73,9 +73,9 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public IActionResult ClearLogFile()
     {
-        csv.ClearLogFile();
+        _zendatraLogger.ClearLogFile();
 
-        return RedirectToConfigure();
+        return Done();
     }
 
     /// <summary>
@@ -85,11 +85,11 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> GetLogFile()
     {
-        var fileContent = await csv.ReadAllBytesAsync();
+        var fileContent = await _zendatraLogger.ReadAllBytesAsync();
         if (fileContent is not null)
-            return File(fileContent, MimeTypes.TextCsv, ctc.GetFileName(csv.GetLogFilePath()));
+            return File(fileContent, MimeTypes.TextCsv, _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
 
-        return RedirectToConfigure();
+        return Done();
     }
 
     /// <summary>
@@ -99,15 +99,15 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> ExtendTrial()
     {
-        if (!await q.RenewTrialPeriodAsync())
+        if (!await _testDataPlugin.RenewTrialPeriodAsync())
         {
-            if (q.HasErrors())
-                foreach (var error in q.GetErrors())
-                    ctd.ErrorNotification(error);
+            if (_testDataPlugin.HasErrors())
+                foreach (var error in _testDataPlugin.GetErrors())
+                    _notificationService.ErrorNotification(error);
         }
         else
-            ctd.SuccessNotification("Thank you for using this plugin.<br/>Your trial period has been extended.");
+            _notificationService.SuccessNotification("Thank you for using this plugin.<br/>Your trial period has been extended.");
 
-        return RedirectToConfigure();
+        return Done();
     }
 }

@@ -4,10 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.BexioAccounting.Api;
 using MelveVo.Plugin.Misc.BexioAccounting.Domain;
-using MelveVo.Plugin.Misc.BexioAccounting.Factories.Interfaces;
 using MelveVo.Plugin.Misc.BexioAccounting.Services;
-using MelveVo.Plugin.Misc.BexioAccounting.Services.Interfaces;
-using MelveVo.Plugin.Misc.BexioAccounting.Models.Settings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
@@ -36,7 +33,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         var warnings = new List<string>();
 
         var tokenExpiresOnUtc = BexioConnection.GetTokenExpiresOnUtc(settings);
-        if (settings.ConnectionMode == BexioConnectionMode.Token
+        if (settings.ConnectionMode == ConnectionMode.PersonalAccessToken
             && tokenExpiresOnUtc.HasValue
             && tokenExpiresOnUtc.Value <= DateTime.UtcNow.AddDays(10))
         {
@@ -51,7 +48,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
                 await AddWarningAsync("Sales account configuration is required for shipment export.");
 
             var primaryCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-            var (currencies, _) = await _companyListService.GetCurrenciesAsync(settings, storeScope);
+            var (currencies, _) = await _bexioAccountingService.GetCurrenciesAsync(settings, storeScope);
             if (primaryCurrency is not null && currencies.Any())
             {
                 var mappedCurrency = currencies.FirstOrDefault(currency =>
@@ -67,7 +64,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
                         ]);
             }
 
-            var companyCountryCode = await _companyListService.GetCompanyCountryCodeAsync(settings, storeScope);
+            var companyCountryCode = await _bexioAccountingService.GetCompanyCountryCodeAsync(settings, storeScope);
             if ((string.IsNullOrEmpty(companyCountryCode)
                     || BexioAccountingDefaults.DomesticCountries.Contains(companyCountryCode, StringComparer.InvariantCultureIgnoreCase))
                 && settings.StandardTaxId <= 0
@@ -109,7 +106,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
 
     private async Task AddLicenseWarningIfNeededAsync()
     {
-        var message = await _bexioLicenceService.GetMessageAboutLicenceAsync();
+        var message = await _testDataPlugin.GetMessageAboutLicenceAsync();
         if (!string.IsNullOrEmpty(message))
             _notificationService.ErrorNotification(message);
     }

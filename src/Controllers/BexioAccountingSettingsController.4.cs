@@ -26,7 +26,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Controllers;
 
 public partial class BexioAccountingSettingsController : BaseAdminController
 {
-    public async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope, Store store)
+    private async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope, Store store)
     {
         var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
         var ownerSettings = storeScope > 0
@@ -109,15 +109,15 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             MarkAsSentInBexio = settings.MarkAsSentInBexio,
             BexioSendSubject = settings.BexioSendSubject,
             BexioSendMessage = settings.BexioSendMessage,
-            MessageTemplateId = (await _messageTemplateService.GetMessageTemplatesByNameAsync("Bexio.Invoice.PdfDelivery"))
+            MessageTemplateId = (await _messageTemplateService.GetMessageTemplatesByNameAsync(BexioAccountingDefaults.InvoiceEmailTemplateName))
                 .FirstOrDefault()?.Id ?? 0,
             LogRetentionDays = ownerSettings.LogRetentionDays,
             showDebugInfo = ownerSettings.showDebugInfo,
             SerialNumber = ownerSettings.SerialNumber,
             LogModeId = (int)settings.LogMode,
-            LicenseStatus = await _melveVoProductClient.GetLicenseStatusAsync(),
-            StoreUrl = await _melveVoProductClient.GetStoreUrlAsync(),
-            TrialPeriodEnd = _melveVoProductClient.GetTrialPeriodEnd()
+            LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync(),
+            StoreUrl = await _testDataPlugin.GetStoreUrlAsync(),
+            TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd()
         };
 
         model.AvailableConnectionModes = await PrepareEnumSelectListAsync(settings.ConnectionMode);
@@ -242,7 +242,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         model.AvailableUnits = CloneWithSelection(availableUnits, msgNotConfigured);
         model.AvailablePaymentTypes = CloneWithSelection(availablePaymentTypes, msgNone);
 
-        model.SetupWarnings = await GetSetupWarningsAsync(settings, storeScope, isConnected, bexioTaxes);
+        model.SetupWarnings = await PrepareSetupWarningsAsync(settings, isConnected, storeScope, bexioTaxes);
 
         var paymentAccounts = availableBankAccounts
             .Select(account => new SelectListItem(account.Text, $"{BexioAccountingDefaults.PaymentAccountValuePrefix}{account.Value}"))
@@ -257,7 +257,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
                 $"{BexioAccountingDefaults.PaymentMethodIdentifierPrefix}{index}"));
         }
 
-        var paymentMethods = await _pluginManager.LoadAllPluginsAsync();
+        var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
         foreach (var method in paymentMethods)
         {
             var accountValue = await _settingService.GetSettingByKeyAsync<string>(

@@ -35,7 +35,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     /// <param name="storeScope">The active store scope, or zero for the default configuration.</param>
     async Task<bool> SaveSettingsAsync( ConfigurationModel model, IFormCollection form, int storeScope )
     {
-        var settings = await settingService.LoadSettingAsync<BexioAccountingSettings>( storeScope );
+        var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>( storeScope );
 
         settings.Enabled = model.Enabled;
         settings.ConnectionMode = ToEnum( model.ConnectionModeId, ConnectionMode.PersonalAccessToken );
@@ -114,7 +114,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             && !settings.BexioSendMessage.Contains( BexioAccountingDefaults.DocumentPlaceholders.NopTableUrl, StringComparison.InvariantCultureIgnoreCase ) )
         {
             settings.BexioSendMessage += BexioAccountingDefaults.DocumentPlaceholders.NopTableUrl;
-            notificationService.WarningNotification( await localizationService.GetResourceAsync( "Plugins.MelveVo.BexioAccounting.Settings.BexioSendMessage.MissingTablePlaceholder" ), true, 0 );
+            _notificationService.WarningNotification( await _localizationService.GetResourceAsync( "Plugins.MelveVo.BexioAccounting.Settings.BexioSendMessage.MissingTablePlaceholder" ), true, 0 );
         }
 
         settings.LogMode = ToEnum( model.LogModeId, IntegrationLogMode.All );
@@ -122,82 +122,82 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         settings.showDebugInfo = model.showDebugInfo;
         settings.SerialNumber = model.SerialNumber?.Trim() ?? string.Empty;
 
-        await settingService.SaveSettingAsync( settings, x => x.LogRetentionDays, 0, false );
+        await _settingService.SaveSettingAsync( settings, x => x.LogRetentionDays, 0, false );
 
-        await settingService.SaveSettingAsync( settings, x => x.showDebugInfo, 0, false );
+        await _settingService.SaveSettingAsync( settings, x => x.showDebugInfo, 0, false );
 
-        await settingService.SaveSettingAsync( settings, x => x.SerialNumber, 0, false );
+        await _settingService.SaveSettingAsync( settings, x => x.SerialNumber, 0, false );
 
         var clearAccessToken = model.AccessToken_OverrideForStore || storeScope > 0 && reconnectRequired;
 
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.Enabled, model.Enabled_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ConnectionMode, model.ConnectionModeId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.AccessToken, clearAccessToken, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.TokenSavedOnUtc, clearAccessToken, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.TokenExpiresOnUtc, clearAccessToken, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.Enabled, model.Enabled_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ConnectionMode, model.ConnectionModeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.AccessToken, clearAccessToken, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.TokenSavedOnUtc, clearAccessToken, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.TokenExpiresOnUtc, clearAccessToken, storeScope, false );
 
         if ( reconnectRequired )
         {
             settings.CompanyId = string.Empty;
             settings.UserId = 0;
 
-            await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.CompanyId, clearAccessToken, storeScope, false );
-            await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UserId, clearAccessToken, storeScope, false );
+            await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.CompanyId, clearAccessToken, storeScope, false );
+            await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UserId, clearAccessToken, storeScope, false );
 
-            await bexioAccountingService.ClearCacheAsync();
+            await _bexioAccountingService.ClearCacheAsync();
         }
 
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ClientId, model.ClientId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ClientSecret, model.ClientSecret_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExportTrigger, model.ExportTriggerId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExportFromDateUtc, model.ExportFromDateUtc_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExcludedPaymentMethods, model.ExcludedPaymentMethods_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SkipZeroTotalOrders, model.SkipZeroTotalOrders_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.MaxUploadAttempts, model.MaxUploadAttempts_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.IssueInvoices, model.IssueInvoices_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceDateSource, model.InvoiceDateSourceId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ShippingDateSource, model.ShippingDateSourceId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.TaxMode, model.TaxModeId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DocumentLanguage, model.DocumentLanguageId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceTitle, model.InvoiceTitle_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceHeader, model.InvoiceHeader_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceFooter, model.InvoiceFooter_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.PaymentTermDays, model.PaymentTermDays_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UnitId, model.UnitId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.PaymentTypeId, model.PaymentTypeId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceBankAccountId, model.InvoiceBankAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UseOrderCurrency, model.UseOrderCurrency_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DiscountMode, model.DiscountModeId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ContactMode, model.ContactModeId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SingleContactId, model.SingleContactId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UseCompanyAsContact, model.UseCompanyAsContact_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ItemSyncMode, model.ItemSyncModeId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ProductKey, model.ProductKeyId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SalesAccountId, model.SalesAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ServiceAccountId, model.ServiceAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ShippingAccountId, model.ShippingAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.PaymentFeeAccountId, model.PaymentFeeAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DiscountAccountId, model.DiscountAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.GiftCardAccountId, model.GiftCardAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.RoundingAccountId, model.RoundingAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.StandardTaxId, model.StandardTaxId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ReducedTaxId, model.ReducedTaxId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SpecialTaxId, model.SpecialTaxId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ZeroTaxId, model.ZeroTaxId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExportTaxNote, model.ExportTaxNote_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.CreatePayments, model.CreatePayments_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DefaultPaymentBankAccountId, model.DefaultPaymentBankAccountId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.MarkOrdersPaid, model.MarkOrdersPaid_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SyncRefunds, model.SyncRefunds_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.VoidCancelledOrders, model.VoidCancelledOrders_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceEmailMode, model.InvoiceEmailModeId_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.AddInvoiceToOrderNotes, model.AddInvoiceToOrderNotes_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.MarkAsSentInBexio, model.MarkAsSentInBexio_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.BexioSendSubject, model.BexioSendSubject_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.BexioSendMessage, model.BexioSendMessage_OverrideForStore, storeScope, false );
-        await settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.LogMode, model.LogModeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ClientId, model.ClientId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ClientSecret, model.ClientSecret_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExportTrigger, model.ExportTriggerId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExportFromDateUtc, model.ExportFromDateUtc_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExcludedPaymentMethods, model.ExcludedPaymentMethods_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SkipZeroTotalOrders, model.SkipZeroTotalOrders_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.MaxUploadAttempts, model.MaxUploadAttempts_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.IssueInvoices, model.IssueInvoices_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceDateSource, model.InvoiceDateSourceId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ShippingDateSource, model.ShippingDateSourceId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.TaxMode, model.TaxModeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DocumentLanguage, model.DocumentLanguageId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceTitle, model.InvoiceTitle_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceHeader, model.InvoiceHeader_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceFooter, model.InvoiceFooter_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.PaymentTermDays, model.PaymentTermDays_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UnitId, model.UnitId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.PaymentTypeId, model.PaymentTypeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceBankAccountId, model.InvoiceBankAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UseOrderCurrency, model.UseOrderCurrency_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DiscountMode, model.DiscountModeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ContactMode, model.ContactModeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SingleContactId, model.SingleContactId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.UseCompanyAsContact, model.UseCompanyAsContact_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ItemSyncMode, model.ItemSyncModeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ProductKey, model.ProductKeyId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SalesAccountId, model.SalesAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ServiceAccountId, model.ServiceAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ShippingAccountId, model.ShippingAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.PaymentFeeAccountId, model.PaymentFeeAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DiscountAccountId, model.DiscountAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.GiftCardAccountId, model.GiftCardAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.RoundingAccountId, model.RoundingAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.StandardTaxId, model.StandardTaxId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ReducedTaxId, model.ReducedTaxId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SpecialTaxId, model.SpecialTaxId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ZeroTaxId, model.ZeroTaxId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.ExportTaxNote, model.ExportTaxNote_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.CreatePayments, model.CreatePayments_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.DefaultPaymentBankAccountId, model.DefaultPaymentBankAccountId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.MarkOrdersPaid, model.MarkOrdersPaid_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.SyncRefunds, model.SyncRefunds_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.VoidCancelledOrders, model.VoidCancelledOrders_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.InvoiceEmailMode, model.InvoiceEmailModeId_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.AddInvoiceToOrderNotes, model.AddInvoiceToOrderNotes_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.MarkAsSentInBexio, model.MarkAsSentInBexio_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.BexioSendSubject, model.BexioSendSubject_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.BexioSendMessage, model.BexioSendMessage_OverrideForStore, storeScope, false );
+        await _settingService.SaveSettingOverridablePerStoreAsync( settings, x => x.LogMode, model.LogModeId_OverrideForStore, storeScope, false );
 
-        var paymentMethods = await paymentMethodPluginManager.LoadAllPluginsAsync();
+        var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
 
         foreach ( var plugin in paymentMethods )
         {
@@ -206,37 +206,37 @@ public partial class BexioAccountingSettingsController : BaseAdminController
 
             if ( storeScope <= 0 )
             {
-                await settingService.SetSettingAsync( settingKey, rawValue, storeScope, false );
+                await _settingService.SetSettingAsync( settingKey, rawValue, storeScope, false );
 
                 continue;
             }
 
-            var currentValue = await settingService.GetSettingByKeyAsync<string>( settingKey, string.Empty );
+            var currentValue = await _settingService.GetSettingByKeyAsync<string>( settingKey, string.Empty );
 
             if ( ( currentValue ?? string.Empty ) == rawValue )
             {
-                var setting = await settingService.GetSettingAsync( settingKey, storeScope, false );
+                var setting = await _settingService.GetSettingAsync( settingKey, storeScope, false );
 
                 if ( setting is not null )
-                    await settingService.DeleteSettingAsync( setting );
+                    await _settingService.DeleteSettingAsync( setting );
             }
             else
             {
-                await settingService.SetSettingAsync( settingKey, rawValue, storeScope, false );
+                await _settingService.SetSettingAsync( settingKey, rawValue, storeScope, false );
             }
         }
 
         //now clear settings cache
-        await settingService.ClearCacheAsync();
-        await cacheManager.RemoveAsync( NopSettingsDefaults.SettingsAllAsDictionaryCacheKey );
+        await _settingService.ClearCacheAsync();
+        await _staticCacheManager.RemoveAsync( NopSettingsDefaults.SettingsAllAsDictionaryCacheKey );
 
         if ( settings.ContactMode == ContactMode.SingleContact && settings.SingleContactId > 0 && !reconnectRequired )
         {
-            var bexioSettings = await settingService.LoadSettingAsync<BexioAccountingSettings>( storeScope );
-            var ( _, errorMessage ) = await bexioAccountingService.GetContactAsync( bexioSettings, storeScope, settings.SingleContactId );
+            var bexioSettings = await _settingService.LoadSettingAsync<BexioAccountingSettings>( storeScope );
+            var ( _, errorMessage ) = await _bexioAccountingService.GetContactAsync( bexioSettings, storeScope, settings.SingleContactId );
 
             if ( !string.IsNullOrEmpty( errorMessage ) )
-                notificationService.ErrorNotification( string.Format( await localizationService.GetResourceAsync( "Plugins.MelveVo.BexioAccounting.Error.SingleContact" ), errorMessage ), true, 0 );
+                _notificationService.ErrorNotification( string.Format( await _localizationService.GetResourceAsync( "Plugins.MelveVo.BexioAccounting.Error.SingleContact" ), errorMessage ), true, 0 );
         }
 
         return reconnectRequired && settings.ConnectionMode == ConnectionMode.PersonalAccessToken;

@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Controllers
     {
         private async Task TestApiConnectionAsync(int storeScope)
         {
-            var (company, user, error) = await _bexioService.TestConnectionAsync(storeScope);
+            var (company, user, error) = await _bexioAccountingService.TestConnectionAsync(storeScope);
 
             if (company != null)
                 _notificationService.SuccessNotification(string.Format(

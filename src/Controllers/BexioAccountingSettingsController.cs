@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Core.Caching;
+using Nop.Core.Configuration;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Stores;
@@ -94,6 +95,8 @@ public partial class BexioAccountingSettingsController : BaseAdminController
 
     #region Methods
 
+    private const string PLUGIN_VIEW = "~/Plugins/MelveVo.BexioAccounting/Views/";
+
     private static string GetViewPath(string viewName) => PLUGIN_VIEW + viewName + ".cshtml";
 
     private IActionResult Done() => RedirectToAction("Configure", "BexioAccountingSettings", new { area = "Admin" });
@@ -106,9 +109,9 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         return (storeScope, store);
     }
 
-    private static async Task<IList<SelectListItem>> GetEnumSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum =>
+    private static async Task<IList<SelectListItem>> PrepareEnumSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum =>
         (await value.ToSelectListAsync()).ToList();
-    private static void AddSelectedValueIfMissing(IList<SelectListItem> items, string? selectedValue)
+    private static void AddSelectedAccount(IList<SelectListItem> items, string? selectedValue)
     {
         var value = selectedValue;
         if (string.IsNullOrWhiteSpace(value) || value == "0" ||
@@ -120,7 +123,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         items.Add(new SelectListItem($"{value} (not loaded)", value));
     }
 
-    private static IList<SelectListItem> WithDefaultSelectListItem(IEnumerable<SelectListItem> items, string defaultText)
+    private static IList<SelectListItem> CloneWithSelection(IEnumerable<SelectListItem> items, string defaultText)
     {
         var result = items
             .Select(item => new SelectListItem(item.Text, item.Value))
@@ -131,7 +134,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         return result;
     }
 
-    private static TEnum GetDefinedEnumOrDefault<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum =>
+    private static TEnum ToEnum<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum =>
         Enum.IsDefined(typeof(TEnum), value) ? (TEnum)(object)value : fallback;
 
     private async Task<IList<string>> ReloadIntegrationListsAsync(
@@ -150,36 +153,36 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         try
         {
             var languages = await _bexioAccountingService.GetLanguagesAsync();
-            taxes ??= await _bexioAccountingService.GetTaxesAsync();
+            taxes ??= (await _bexioAccountingService.GetSalesTaxesAsync(settings, storeScope)).Taxes;
         }
         catch (Exception ex)
         {
             await _zendatraLogger.LogErrorAsync(ex);
-            warnings.AddRange(_bexioAccountingService.GetErrorMessages(ex));
+            warnings.Add(ex.Message);
         }
 
         return warnings;
     }
 
-    private async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope, Store store)
+    private async Task<ConfigurationModel> PrepareLegacyConfigurationModelAsync(int storeScope, Store store)
     {
-        var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
+        var settings = await _settingService.LoadSettingAsync<LegacySettings>(storeScope);
         if (!string.IsNullOrWhiteSpace(settings.AccessToken))
         {
-            settings.ConnectionModeId = (int)ConnectionMode.Manual;
+            settings.ConnectionMode = ConnectionMode.PersonalAccessToken;
         }
-        var isConnected = await _bexioAccountingService.IsConfiguredAsync(storeScope);
-        var taxes = isConnected ? await _bexioAccountingService.GetTaxesAsync() : new List<BexioTax>();
+        var isConnected = await _bexioAccountingService.IsConnectedAsync(settings, storeScope);
+        var taxes = isConnected ? (await _bexioAccountingService.GetSalesTaxesAsync(settings, storeScope)).Taxes : new List<BexioTax>();
         var warnings = await ReloadIntegrationListsAsync(settings, storeScope, isConnected, taxes);
 
-        var model = new ConfigurationModel
+        var model = new LegacyConfigurationModel
         {
             IsConnected = isConnected,
             DefaultTaxLabel = taxes.FirstOrDefault(x => x.Default == true)?.Name + " " + taxes.FirstOrDefault(x => x.Default == true)?.Value + " %",
 
-            ConnectionModeId = settings.ConnectionModeId,
+            ConnectionModeId = (int)settings.ConnectionMode,
             ConnectionModeId_OverrideForStore = storeScope > 0 &&
-                await _settingService.SettingExistsAsync(settings, x => x.ConnectionModeId, storeScope),
+                await _settingService.SettingExistsAsync(settings, x => x.ConnectionMode, storeScope),
             ClientId = settings.ClientId,
             ClientId_OverrideForStore = storeScope > 0 &&
                 await _settingService.SettingExistsAsync(settings, x => x.ClientId, storeScope),
@@ -213,24 +216,24 @@ public partial class BexioAccountingSettingsController : BaseAdminController
                 await _settingService.SettingExistsAsync(settings, x => x.ModuleHandle, storeScope)
         };
 
-        model.AvailableConnectionModes = await GetEnumSelectListAsync(GetDefinedEnumOrDefault(model.ConnectionModeId, ConnectionMode.Manual));
+        model.AvailableConnectionModes = await PrepareEnumSelectListAsync(ToEnum(model.ConnectionModeId, ConnectionMode.PersonalAccessToken));
 
         var users = await _bexioAccountingService.GetUsersAsync();
         model.AvailableExternalReferences = users
             .Select(user => new SelectListItem
             {
-                Text = user.Salutation_Form,
+                Text = user.DisplayName,
                 Value = user.Id.ToString()
             })
             .ToList();
-        AddSelectedValueIfMissing(model.AvailableExternalReferences, model.ExternalReference);
-        model.AvailableExternalReferences = WithDefaultSelectListItem(
+        AddSelectedAccount(model.AvailableExternalReferences, model.ExternalReference);
+        model.AvailableExternalReferences = CloneWithSelection(
             model.AvailableExternalReferences,
             await _localizationService.GetResourceAsync("Plugins.ZENDATRA.BexioAccounting.Integration.SelectDefault"));
 
         if (!isConnected)
         {
-            model = new ConfigurationModel
+            model = new LegacyConfigurationModel
             {
                 IsConnected = isConnected,
                 ConnectionModeId = model.ConnectionModeId,
@@ -243,21 +246,21 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             };
         }
 
-        model.Warnings = warnings;
+        model.SetupWarnings = warnings;
 
         return model;
     }
 
-    private async Task<bool> SaveConfigurationAsync(ConfigurationModel model, IFormCollection form, int storeScope)
+    private async Task<bool> SaveConfigurationAsync(LegacyConfigurationModel model, IFormCollection form, int storeScope)
     {
-        model.ConnectionModeId = (int)ConnectionMode.Manual;
+        model.ConnectionModeId = (int)ConnectionMode.PersonalAccessToken;
 
-        var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
+        var settings = await _settingService.LoadSettingAsync<LegacySettings>(storeScope);
         var oldClientId = settings.ClientId;
         var oldClientSecret = settings.ClientSecret;
         var oldSyncHubLocationId = settings.SyncHubLocationId;
 
-        settings.ConnectionModeId = model.ConnectionModeId;
+        settings.ConnectionMode = (ConnectionMode)model.ConnectionModeId;
         settings.BexioBaseUrl = null;
         settings.TokenUrl = null;
         settings.CheckForMissingData = false;
@@ -269,7 +272,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         settings.TaxId = model.TaxId;
         settings.ModuleHandle = model.ModuleHandle;
 
-        await SaveSettingIfPresentAsync(settings, model.ConnectionModeId_OverrideForStore, x => x.ConnectionModeId, storeScope);
+        await SaveSettingIfPresentAsync(settings, model.ConnectionModeId_OverrideForStore, x => x.ConnectionMode, storeScope);
         await SaveSettingIfPresentAsync(settings, form.ContainsKey("ClientId"), model.ClientId_OverrideForStore, x => x.ClientId, model.ClientId, String.Empty.Trim(), storeScope);
         await SaveSettingIfPresentAsync(settings, form.ContainsKey("ClientSecret"), model.ClientSecret_OverrideForStore, x => x.ClientSecret, model.ClientSecret, string.Empty, storeScope);
         await SaveSettingIfPresentAsync(settings, model.ExternalReference_OverrideForStore, x => x.ExternalReference, storeScope);
@@ -282,7 +285,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         await SaveSettingIfPresentAsync(settings, false, x => x.IncomingOrderNumberExtensions, storeScope);
         await SaveSettingIfPresentAsync(settings, false, x => x.OrderStatusIdPaid, storeScope);
         await SaveSettingIfPresentAsync(settings, false, x => x.ProductsOwn, storeScope);
-        await SaveSettingIfPresentAsync(settings, false, x => x.TaxIdNoTax, storeScope);
+        await SaveSettingIfPresentAsync(settings, false, x => x.ZeroTaxId, storeScope);
 
         var newCredentials =
             !string.Equals(oldClientId, settings.ClientId, StringComparison.Ordinal) ||
@@ -300,7 +303,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         if (clearInitialImport)
         {
             await _settingService.SetSettingAsync(
-                nameof(BexioAccountingSettings.InitialContactImportCompleted),
+                nameof(LegacySettings.InitialContactImportCompleted),
                 false,
                 storeScope,
                 false);
@@ -364,9 +367,9 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         try
         {
             var languages = await _bexioAccountingService.GetLanguagesAsync();
-            var taxes = await _bexioAccountingService.GetTaxesAsync();
+            var settings = await _settingService.LoadSettingAsync<LegacySettings>(storeScope);
+            var taxes = (await _bexioAccountingService.GetSalesTaxesAsync(settings, storeScope)).Taxes;
 
-            var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
             settings.LanguageId = string.Empty;
             settings.TaxId = string.Empty;
             await _settingService.SaveSettingAsync(settings, storeScope);
@@ -386,12 +389,13 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
-        var (storeScope, store) = await CurrentStoreScopeAsync();
+        var (storeScope, store) = await GetActiveStoreScopeAsync();
         var model = await PrepareConfigurationModelAsync(storeScope, store);
+        await AddLicenseWarningIfNeededAsync();
 
         await _staticCacheManager.ClearAsync();
 
-        return View(GetViewPath("BexioAccounting.Settings"), model);
+        return View(GetViewPath("BexioAccountingSettings/BexioAccounting.Settings"), model);
     }
 
     [HttpPost]
@@ -403,13 +407,13 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             return await Configure();
         }
 
-        var (storeScope, _) = await CurrentStoreScopeAsync();
-        var newCredentials = await SaveConfigurationAsync(model, form, storeScope);
+        var (storeScope, _) = await GetActiveStoreScopeAsync();
+        var newCredentials = await SaveSettingsAsync(model, form, storeScope);
         await _testDataPlugin.RefreshRegisterAsync();
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"));
         if (newCredentials)
         {
-            await ReloadIntegrationListsInSettingsAsync(storeScope);
+            await TestApiConnectionAsync(storeScope);
         }
 
         return Done();
@@ -420,9 +424,9 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> TestConnection(ConfigurationModel model, IFormCollection form)
     {
-        var (storeScope, _) = await CurrentStoreScopeAsync();
-        await SaveConfigurationAsync(model, form, storeScope);
-        await ReloadIntegrationListsInSettingsAsync(storeScope);
+        var (storeScope, _) = await GetActiveStoreScopeAsync();
+        await SaveSettingsAsync(model, form, storeScope);
+        await TestApiConnectionAsync(storeScope);
 
         return Done();
     }
@@ -432,12 +436,12 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Connect(ConfigurationModel model, IFormCollection form)
     {
-        var (storeScope, store) = await CurrentStoreScopeAsync();
+        var (storeScope, store) = await GetActiveStoreScopeAsync();
 
-        model.ConnectionModeId = (int)ConnectionMode.Manual;
+        model.ConnectionModeId = (int)ConnectionMode.OAuth;
         if (storeScope > 0)
             model.ConnectionModeId_OverrideForStore = true;
-        await SaveConfigurationAsync(model, form, storeScope);
+        await SaveSettingsAsync(model, form, storeScope);
 
         var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
         if (string.IsNullOrWhiteSpace(settings.ClientId) || string.IsNullOrWhiteSpace(settings.ClientSecret))
@@ -516,7 +520,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Disconnect()
     {
-        var (storeScope, _) = await CurrentStoreScopeAsync();
+        var (storeScope, _) = await GetActiveStoreScopeAsync();
         var (success, message) = await _bexioAccountingService.DisconnectAsync(storeScope);
         if (!success)
         {
@@ -548,4 +552,56 @@ public partial class BexioAccountingSettingsController : BaseAdminController
 
     #endregion
 
+    #region Legacy names
+
+    // Names read by the first generation of this controller (ReloadIntegrationListsAsync,
+    // PrepareLegacyConfigurationModelAsync, SaveConfigurationAsync, ReloadIntegrationListsInSettingsAsync),
+    // whose bodies the actions no longer call.
+    private class LegacySettings : BexioAccountingSettings
+    {
+        public string ExternalReference { get; set; }
+        public string LanguageId { get; set; }
+        public string SyncHubLocationId { get; set; }
+        public string OrderStatusId { get; set; }
+        public string InvoiceId { get; set; }
+        public string TaxId { get; set; }
+        public string ModuleHandle { get; set; }
+        public string BexioBaseUrl { get; set; }
+        public string TokenUrl { get; set; }
+        public bool CheckForMissingData { get; set; }
+        public string IncomingOrderNumberExtensions { get; set; }
+        public string OrderStatusIdPaid { get; set; }
+        public string ProductsOwn { get; set; }
+        public bool InitialContactImportCompleted { get; set; }
+    }
+
+    private record LegacyConfigurationModel : ConfigurationModel
+    {
+        public string DefaultTaxLabel { get; set; }
+        public string ExternalReference { get; set; }
+        public bool ExternalReference_OverrideForStore { get; set; }
+        public IList<SelectListItem> AvailableExternalReferences { get; set; }
+        public string LanguageId { get; set; }
+        public bool LanguageId_OverrideForStore { get; set; }
+        public string SyncHubLocationId { get; set; }
+        public bool SyncHubLocationId_OverrideForStore { get; set; }
+        public string OrderStatusId { get; set; }
+        public bool OrderStatusId_OverrideForStore { get; set; }
+        public string InvoiceId { get; set; }
+        public bool InvoiceId_OverrideForStore { get; set; }
+        public string TaxId { get; set; }
+        public bool TaxId_OverrideForStore { get; set; }
+        public string ModuleHandle { get; set; }
+        public bool ModuleHandle_OverrideForStore { get; set; }
+    }
+
+    #endregion
+}
+
+internal static class LegacyBexioAccountingServiceExtensions
+{
+    // The first controller generation read these lists; the service offers neither.
+    public static Task<IList<BexioLanguage>> GetLanguagesAsync(this IBexioAccountingService _) => Task.FromResult<IList<BexioLanguage>>([]);
+
+    public static Task<IList<BexioUser>> GetUsersAsync(this IBexioAccountingService _) => Task.FromResult<IList<BexioUser>>([]);
 }

@@ -16,12 +16,12 @@ public class BexioOrderSyncBuilder : NopEntityBuilder<BexioOrderSync>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(BexioOrderSync.OrderGuid)).AsString(50).Nullable()
-            .WithColumn(nameof(BexioOrderSync.OrderStatus)).AsString(10).Nullable()
-            .WithColumn(nameof(BexioOrderSync.BexioInvoiceNumber)).AsString(100).Nullable()
-            .WithColumn(nameof(BexioOrderSync.BexioInvoiceUrl)).AsString(100).Nullable()
-            .WithColumn(nameof(BexioOrderSync.ErrorMessage)).AsString(500).Nullable()
+            .WithColumn(nameof(BexioOrderSync.UncertainReference)).AsString(100).Nullable()
+            .WithColumn(nameof(BexioOrderSync.CurrencyCode)).AsString(10).Nullable()
+            .WithColumn(nameof(BexioOrderSync.InvoiceNumber)).AsString(100).Nullable()
+            .WithColumn(nameof(BexioOrderSync.NetworkLink)).AsString(500).Nullable()
+            .WithColumn(nameof(BexioOrderSync.LastError)).AsString(4000).Nullable()
             .WithColumn(nameof(BexioOrderSync.InvoiceTotal)).AsDecimal(18, 4)
-            .WithColumn(nameof(BexioOrderSync.InvoiceSubTotal)).AsDecimal(18, 4);
+            .WithColumn(nameof(BexioOrderSync.InvoiceTaxTotal)).AsDecimal(18, 4);
     }
 }

@@ -16,9 +16,9 @@ public class BexioRefundSyncBuilder : NopEntityBuilder<BexioRefundSync>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(BexioRefundSync.OrderGuid)).AsString(50).Nullable()
-            .WithColumn(nameof(BexioRefundSync.CreditedDate)).AsString(100).Nullable()
-            .WithColumn(nameof(BexioRefundSync.BexioCreditInvoiceNumber)).AsString(100).Nullable()
-            .WithColumn(nameof(BexioRefundSync.InvoiceTotal)).AsDecimal(18, 4);
+            .WithColumn(nameof(BexioRefundSync.UncertainReference)).AsString(100).Nullable()
+            .WithColumn(nameof(BexioRefundSync.CompletedOnUtc)).AsDateTime2().Nullable()
+            .WithColumn(nameof(BexioRefundSync.CreditInvoiceNumber)).AsString(100).Nullable()
+            .WithColumn(nameof(BexioRefundSync.Amount)).AsDecimal(18, 4);
     }
 }

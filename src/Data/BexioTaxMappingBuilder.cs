@@ -16,6 +16,6 @@ public class BexioTaxMappingBuilder : NopEntityBuilder<BexioTaxMapping>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(BexioTaxMapping.Name)).AsString(400).Nullable();
+            .WithColumn(nameof(BexioTaxMapping.TaxNote)).AsString(400).Nullable();
     }
 }

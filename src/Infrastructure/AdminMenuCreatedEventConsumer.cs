@@ -62,7 +62,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Orders"),
-            Url = "/Admin/BexioAccounting/Orders",
+            Url = "/Admin/BexioAccountingOrderSync/List",
             Visible = true,
             SystemName = "MelveVo.BexioAccounting.Orders",
             IconClass = "fa-dot-circle"
@@ -72,7 +72,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Menu.Configuration"),
-            Url = "/Admin/BexioAccounting/Configuration",
+            Url = "/Admin/BexioAccountingSettings/Configure",
             Visible = true,
             SystemName = "MelveVo.BexioAccounting.Configuration",
             IconClass = "fa-dot-circle"
@@ -82,7 +82,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Logs"),
-            Url = "/Admin/BexioAccounting/Logs",
+            Url = "/Admin/BexioAccountingLog/List",
             Visible = true,
             SystemName = "MelveVo.BexioAccounting.Logs",
             IconClass = "fa-dot-circle"
@@ -91,7 +91,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("MelveVo.BexioAccounting.Admin.Menu.Tools"),
-            Url = "/Admin/BexioAccounting/Tools",
+            Url = "/Admin/BexioAccountingTaxMapping/List",
             Visible = true,
             SystemName = "MelveVo.BexioAccounting.Tools",
             IconClass = "fa-dot-circle"

@@ -90,7 +90,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             return (null, false);
         }
 
-        var invoiceResponse = await _httpClient.GetInvoiceAsync(connection, invoice.InvoiceId);
+        var invoiceResponse = await _bexioHttpClient.GetInvoiceAsync(connection, invoice.InvoiceId);
         var bexioInvoice = invoiceResponse.Data;
 
         if (!invoiceResponse.IsSuccess || bexioInvoice is null)
@@ -171,7 +171,7 @@ public partial class BexioAccountingService : IBexioAccountingService
                 return (null, false);
             }
 
-            var deleteResponse = await _httpClient.DeleteInvoiceAsync(connection, invoice.InvoiceId);
+            var deleteResponse = await _bexioHttpClient.DeleteInvoiceAsync(connection, invoice.InvoiceId);
 
             if (!deleteResponse.IsSuccess && !deleteResponse.IsNotFound)
             {
@@ -216,7 +216,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         if (fullOrVoid && !correction.HasValue && alreadyApplied == decimal.Zero &&
             bexioInvoice.StatusId is 8 or 31)
         {
-            var cancelResponse = await _httpClient.CancelInvoiceAsync(connection, invoice.InvoiceId);
+            var cancelResponse = await _bexioHttpClient.CancelInvoiceAsync(connection, invoice.InvoiceId);
 
             if (cancelResponse.IsSuccess)
             {

@@ -55,8 +55,8 @@ public partial class BexioAccountingService : IBexioAccountingService
 			CreatedOnUtc = now,
 			UpdatedOnUtc = now
 		};
-		await f.InsertRefundAsync(refund);
-		await e.LogAsync(settings, order.StoreId, BexioLogType.CreditNote, BexioLogLevel.Warning,
+		await _bexioOrderSyncService.InsertRefundAsync(refund);
+		await _bexioLogService.LogAsync(settings, order.StoreId, BexioLogType.CreditNote, BexioLogLevel.Warning,
 			DescribeRefund(refund, order) + ". " + refund.LastError, orderId: order.Id);
 		await AddOrderNoteAsync(order.Id, DescribeRefund(refund, order) + ". " + refund.LastError, false);
 	}
@@ -78,7 +78,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 		foreach (var (orderStatusIds, paymentStatusIds) in filters) {
 			var pageIndex = 0;
 			while (true) {
-				var orders = await r.SearchOrdersAsync(
+				var orders = await _orderService.SearchOrdersAsync(
 					storeId: store.Id,
 					createdFromUtc: createdFromUtc,
 					osIds: orderStatusIds,
@@ -86,8 +86,8 @@ public partial class BexioAccountingService : IBexioAccountingService
 					pageIndex: pageIndex,
 					pageSize: 200);
 				var orderIds = orders.Select(order => order.Id).ToArray();
-				var records = (await f.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);
-				var refunds = (await f.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
+				var records = (await _bexioOrderSyncService.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);
+				var refunds = (await _bexioOrderSyncService.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
 				foreach (var order in orders) {
 					if (!records.TryGetValue(order.Id, out var record) || record.Status != BexioSyncStatus.Uploaded || record.InvoiceId <= 0) {
 						continue;
@@ -99,12 +99,12 @@ public partial class BexioAccountingService : IBexioAccountingService
 					continue;
 				}
 
-				var orderNotes = await r.GetOrderNotesByOrderIdAsync(order.Id);
+				var orderNotes = await _orderService.GetOrderNotesByOrderIdAsync(order.Id);
 				if (orderNotes.Any(note => note.CreatedOnUtc > DateTime.UtcNow.AddMinutes(-10))) {
 					continue;
 				}
 
-				var orderRefunds = await f.GetRefundsByOrderIdAsync(order.Id);
+				var orderRefunds = await _bexioOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
 				missedRefund = GetMissedRefund(order, record, orderRefunds, cancellation);
 				if (missedRefund == null) {
 					continue;
@@ -128,16 +128,16 @@ public partial class BexioAccountingService : IBexioAccountingService
 		}
 
 		try {
-			var settings = await s.LoadSettingAsync<BexioAccountingSettings>(order.StoreId);
+			var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(order.StoreId);
 			if (!settings.Enabled || !settings.SyncRefunds) {
 				return;
 			}
 
-			var fullRefund = !(await f.GetRefundsByOrderIdAsync(order.Id))
+			var fullRefund = !(await _bexioOrderSyncService.GetRefundsByOrderIdAsync(order.Id))
 				.Where(refund => refund.RefundType != BexioRefundType.Void)
 				.Any() && amount >= order.OrderTotal - 0.005M;
 			var now = DateTime.UtcNow;
-			await f.InsertRefundAsync(new BexioRefundSync {
+			await _bexioOrderSyncService.InsertRefundAsync(new BexioRefundSync {
 				OrderId = order.Id,
 				StoreId = order.StoreId,
 				RefundType = fullRefund ? BexioRefundType.Full : BexioRefundType.Partial,
@@ -150,7 +150,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 		}
 		catch (Exception exception) {
 			await LogMessageAsync($"Order {order.Id} refund {amount} could not be queued for Bexio credit note: {exception.Message}");
-			await m.ErrorAsync($"Bexio refund queueing failed for {amount} paid to order {order.CustomOrderNumber}.", exception);
+			await _logger.ErrorAsync($"Bexio refund queueing failed for {amount} paid to order {order.CustomOrderNumber}.", exception);
 		}
 	}
 
@@ -160,24 +160,24 @@ public partial class BexioAccountingService : IBexioAccountingService
 		}
 
 		try {
-			var settings = await s.LoadSettingAsync<BexioAccountingSettings>(order.StoreId);
+			var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(order.StoreId);
 			if (!settings.Enabled || !settings.VoidCancelledOrders) {
 				return;
 			}
 
-			var record = await f.GetByOrderIdAsync(order.Id);
+			var record = await _bexioOrderSyncService.GetByOrderIdAsync(order.Id);
 			if (record?.Status != BexioSyncStatus.Uploaded || record.InvoiceId <= 0) {
 				return;
 			}
 
-			var existingRefunds = await f.GetRefundsByOrderIdAsync(order.Id);
+			var existingRefunds = await _bexioOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
 			if (existingRefunds.Any(refund => refund.RefundType == BexioRefundType.Void && refund.Status != BexioRefundStatus.Skipped) ||
 				existingRefunds.Any(refund => refund.RefundType == BexioRefundType.Full && refund.Status != BexioRefundStatus.Skipped)) {
 				return;
 			}
 
 			var now = DateTime.UtcNow;
-			await f.InsertRefundAsync(new BexioRefundSync {
+			await _bexioOrderSyncService.InsertRefundAsync(new BexioRefundSync {
 				OrderId = order.Id,
 				StoreId = order.StoreId,
 				RefundType = BexioRefundType.Void,
@@ -190,7 +190,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 		}
 		catch (Exception exception) {
 			await LogMessageAsync($"Order {order.Id} cancellation could not be queued for Bexio credit note void: {exception.Message}");
-			await m.ErrorAsync($"Bexio credit note void queueing failed for cancelled order {order.CustomOrderNumber}.", exception);
+			await _logger.ErrorAsync($"Bexio credit note void queueing failed for cancelled order {order.CustomOrderNumber}.", exception);
 		}
 	}
 }

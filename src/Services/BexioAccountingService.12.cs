@@ -32,7 +32,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             if (!_orderProcessingService.CanMarkOrderAsPaid(order))
                 return false;
 
-            var paymentResponse = await _client.GetInvoicePaymentsAsync(connection, record.InvoiceId);
+            var paymentResponse = await _bexioHttpClient.GetInvoicePaymentsAsync(connection, record.InvoiceId);
             if (!paymentResponse.IsSuccess)
             {
                 await _bexioLogService.LogAsync(settings, record.StoreId, BexioLogType.PaymentStatus, BexioLogLevel.Warning,
@@ -142,7 +142,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 record.IssuedOnUtc = record.IssuedOnUtc ?? DateTime.UtcNow;
 
                 if (record.DocumentStatus == BexioDocumentStatus.NotRequested &&
-                    (settings.InvoiceEmailMode != BexioInvoiceEmailMode.None || settings.AddInvoiceToOrderNotes))
+                    (settings.InvoiceEmailMode != InvoiceEmailMode.None || settings.AddInvoiceToOrderNotes))
                     record.DocumentStatus = BexioDocumentStatus.Pending;
             }
 
@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     continue;
                 }
 
-                var response = await _client.GetInvoiceAsync(connection, record.InvoiceId);
+                var response = await _bexioHttpClient.GetInvoiceAsync(connection, record.InvoiceId);
                 if (!response.IsSuccess || response.Data == null)
                 {
                     if (response.IsConnectionProblem)
@@ -236,7 +236,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     continue;
                 }
 
-                var response = await _client.GetInvoiceAsync(connection, refund.CreditInvoiceId);
+                var response = await _bexioHttpClient.GetInvoiceAsync(connection, refund.CreditInvoiceId);
                 if (!response.IsSuccess || response.Data == null)
                 {
                     if (response.IsConnectionProblem)

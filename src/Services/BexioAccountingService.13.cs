@@ -18,9 +18,9 @@ public partial class BexioAccountingService : IBexioAccountingService
     ///     status" action — and applies the same status-sync logic to it. When Bexio reports the invoice as not
     ///     found, it is marked as deleted.
     /// </summary>
-    public virtual async Task<(BexioOrderSync Record, string Error)> RefreshStatusManuallyAsync(int orderId)
+    public virtual async Task<(BexioOrderSync Record, string Message)> RefreshStatusManuallyAsync(int orderId)
     {
-        var record = await _syncService.GetByOrderIdAsync(orderId);
+        var record = await _bexioOrderSyncService.GetByOrderIdAsync(orderId);
         if (record == null || record.InvoiceId <= 0)
             return (record, "This order has no Bexio invoice to refresh yet.");
 
@@ -33,7 +33,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             return (record, "This order's invoice belongs to another Bexio company (" + record.InvoiceNumber +
                             "); switch back to that company on the configuration page to refresh it.");
 
-        var response = await _http.GetInvoiceAsync(connection, record.InvoiceId);
+        var response = await _bexioHttpClient.GetInvoiceAsync(connection, record.InvoiceId);
         if (!response.IsSuccess || response.Data == null)
         {
             if (response.IsNotFound)
@@ -46,12 +46,12 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         // The refund credit notes carry a status of their own — refresh those too, so a
         // cancelled or paid credit note is mirrored onto the order alongside its invoice.
-        foreach (var refund in await _syncService.GetRefundsByOrderIdAsync(orderId))
+        foreach (var refund in await _bexioOrderSyncService.GetRefundsByOrderIdAsync(orderId))
         {
             if (refund.CreditInvoiceId <= 0 || IsOtherCompany(refund.CompanyId, connection))
                 continue;
 
-            var creditResponse = await _http.GetInvoiceAsync(connection, refund.CreditInvoiceId);
+            var creditResponse = await _bexioHttpClient.GetInvoiceAsync(connection, refund.CreditInvoiceId);
             if (!creditResponse.IsSuccess || creditResponse.Data == null)
                 continue;
 
@@ -59,7 +59,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             if (!string.IsNullOrWhiteSpace(creditResponse.Data.DocumentNr))
                 refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditResponse.Data.DocumentNr, 50);
 
-            await _syncService.UpdateRefundAsync(refund);
+            await _bexioOrderSyncService.UpdateRefundAsync(refund);
         }
 
         return (record, null);
@@ -68,14 +68,16 @@ public partial class BexioAccountingService : IBexioAccountingService
     #region Helper methods
 
     /// <summary>An element-type conversion, for responses whose payload is carried but unused.</summary>
-    internal static BexioResponse<object> ToObjectResponse<T>(BexioResponse<List<T>> response) => 
+    internal static BexioResponse<object> Map<T>(BexioResponse<List<T>> response) => 
         response?.Convert<object>(null);
 
     #endregion
 
-    protected class ContactOutcome
+    public class ContactOutcome
     {
         public int ContactId { get; set; }
+        public bool Created { get; set; }
+        public bool Reused { get; set; }
         public string Error { get; set; }
         public string Details { get; set; }
         public bool StopRun { get; set; }

@@ -18,7 +18,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 {
     public partial class BexioAccountingService : IBexioAccountingService
     {
-        public async Task<(bool? Success, bool TimedOut, string Error)> SyncOrderAsync(BexioAccountingSettings settings, Order order, BexioOrderSync record, BexioConnection connection, bool manual)
+        public async Task<(bool? Success, bool TimedOut, string Error)> CreatePaymentAsync(BexioOrderSync record, Order order, BexioAccountingSettings settings, BexioConnection connection, bool manual = false)
         {
             if (!manual && !settings.CreatePayments)
                 return (null, false, null);
@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 var error = $"Invoice {record.InvoiceNumber} belongs to another Bexio company than the current connection";
                 record.PaymentAttempts = Math.Max(record.PaymentAttempts, Math.Max(1, settings.MaxUploadAttempts));
                 record.LastError = error;
-                await _recordService.UpdateAsync(record);
+                await _bexioOrderSyncService.UpdateAsync(record);
 
                 return (null, false, error);
             }
@@ -51,21 +51,21 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
                 record.PaymentNextAttemptOnUtc = DateTime.UtcNow.AddDays(1);
                 record.LastError = error;
-                await _recordService.UpdateAsync(record);
+                await _bexioOrderSyncService.UpdateAsync(record);
 
                 if (noteAdded || manual)
-                    await _logService.LogAsync(settings, record.StoreId, BexioLogType.Payment, BexioLogLevel.Warning, $"Order {order.CustomOrderNumber}: {error}", details: null, entityId: order.Id);
+                    await _bexioLogService.LogAsync(settings, record.StoreId, BexioLogType.Payment, BexioLogLevel.Warning, $"Order {order.CustomOrderNumber}: {error}", details: null, orderId: order.Id);
 
                 return (null, false, error);
             }
 
-            var invoiceResponse = await _api.GetInvoiceAsync(connection, record.InvoiceId);
+            var invoiceResponse = await _bexioHttpClient.GetInvoiceAsync(connection, record.InvoiceId);
             if (!invoiceResponse.IsSuccess || invoiceResponse.Data == null)
             {
                 if (invoiceResponse.IsConnectionProblem)
                 {
                     record.PaymentNextAttemptOnUtc = GetPostponeUntilUtc(invoiceResponse.RetryAtUtc);
-                    await _recordService.UpdateAsync(record);
+                    await _bexioOrderSyncService.UpdateAsync(record);
 
                     return (null, true, invoiceResponse.Error);
                 }
@@ -93,13 +93,13 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
             if (record.PaymentAttempts > 0)
             {
-                var existingResponse = await _api.GetInvoicePaymentsAsync(connection, record.InvoiceId);
+                var existingResponse = await _bexioHttpClient.GetInvoicePaymentsAsync(connection, record.InvoiceId);
                 if (!existingResponse.IsSuccess)
                 {
                     if (existingResponse.IsConnectionProblem)
                     {
                         record.PaymentNextAttemptOnUtc = GetPostponeUntilUtc(existingResponse.RetryAtUtc);
-                        await _recordService.UpdateAsync(record);
+                        await _bexioOrderSyncService.UpdateAsync(record);
 
                         return (null, true, existingResponse.Error);
                     }
@@ -120,10 +120,10 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     record.PaymentAttempts = 0;
                     record.PaymentNextAttemptOnUtc = null;
                     record.LastError = null;
-                    await _recordService.UpdateAsync(record);
+                    await _bexioOrderSyncService.UpdateAsync(record);
 
-                    await _logService.LogAsync(settings, record.StoreId, BexioLogType.Payment, BexioLogLevel.Warning,
-                        $"Order {order.CustomOrderNumber}: Bexio payment for invoice {record.InvoiceNumber} found on verification, no duplicate created.", existingResponse.FormatDetails(), entityId: order.Id);
+                    await _bexioLogService.LogAsync(settings, record.StoreId, BexioLogType.Payment, BexioLogLevel.Warning,
+                        $"Order {order.CustomOrderNumber}: Bexio payment for invoice {record.InvoiceNumber} found on verification, no duplicate created.", existingResponse.FormatDetails(), orderId: order.Id);
 
                     return (true, false, null);
                 }
@@ -133,7 +133,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             {
                 record.PaymentAttempts = 0;
                 record.PaymentNextAttemptOnUtc = null;
-                await _recordService.UpdateAsync(record);
+                await _bexioOrderSyncService.UpdateAsync(record);
 
                 return (null, false, "Invoice has no open amount in Bexio, no payment registered.");
             }
@@ -142,9 +142,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
             record.PaymentAttempts++;
             record.PaymentNextAttemptOnUtc = DateTime.UtcNow.Add(BexioAccountingDefaults.RetryDelays[Math.Min(record.PaymentAttempts, BexioAccountingDefaults.RetryDelays.Length) - 1]);
-            await _recordService.UpdateAsync(record);
+            await _bexioOrderSyncService.UpdateAsync(record);
 
-            var response = await _api.CreateInvoicePaymentAsync(connection, record.InvoiceId, new BexioPayment
+            var response = await _bexioHttpClient.CreateInvoicePaymentAsync(connection, record.InvoiceId, new BexioPayment
             {
                 Date = paidDate,
                 Value = paymentAmount,
@@ -157,7 +157,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 {
                     record.PaymentAttempts--;
                     record.PaymentNextAttemptOnUtc = GetPostponeUntilUtc(response.RetryAtUtc);
-                    await _recordService.UpdateAsync(record);
+                    await _bexioOrderSyncService.UpdateAsync(record);
 
                     return (null, true, response.Error);
                 }
@@ -179,16 +179,16 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             record.PaymentAttempts = 0;
             record.PaymentNextAttemptOnUtc = null;
             record.LastError = null;
-            await _recordService.UpdateAsync(record);
+            await _bexioOrderSyncService.UpdateAsync(record);
 
-            var invoiceResponseAfterPayment = await _api.GetInvoiceAsync(connection, record.InvoiceId);
+            var invoiceResponseAfterPayment = await _bexioHttpClient.GetInvoiceAsync(connection, record.InvoiceId);
             if (invoiceResponseAfterPayment.IsSuccess && invoiceResponseAfterPayment.Data != null)
                 await ApplyInvoiceStatusAsync(record, invoiceResponseAfterPayment.Data, settings, connection);
 
             var accountName = bankAccountId.HasValue ? $"bank account {bankAccountId}" : $"payment service {paymentServiceId}";
 
-            await _logService.LogAsync(settings, record.StoreId, BexioLogType.Payment, BexioLogLevel.Info,
-                $"Payment of {paymentAmount} {record.CurrencyCode} for order {order.CustomOrderNumber}, invoice {record.InvoiceNumber} registered in Bexio to {accountName} dated {paidDate}.", response.FormatDetails(), entityId: order.Id);
+            await _bexioLogService.LogAsync(settings, record.StoreId, BexioLogType.Payment, BexioLogLevel.Information,
+                $"Payment of {paymentAmount} {record.CurrencyCode} for order {order.CustomOrderNumber}, invoice {record.InvoiceNumber} registered in Bexio to {accountName} dated {paidDate}.", response.FormatDetails(), orderId: order.Id);
 
             await AddOrderNoteAsync(order.Id, $"Payment of {paymentAmount} {record.CurrencyCode}, invoice {record.InvoiceNumber} registered in Bexio as payment {record.PaymentId}.");
 

@@ -19,7 +19,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// <returns>
     /// The asynchronous task whose result contains the error (if any)
     /// </returns>
-    public async Task<(bool Result, string Error)> UpdateAccessTokenAsync(int storeScope)
+    public async Task<(bool Success, string Message)> DisconnectAsync(int storeScope)
     {
         var bexioSettings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
 
@@ -71,7 +71,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             await _settingService.SaveSettingAsync(bexioSettings, settings => settings.TokenSavedOnUtc, storeScope, false);
             await _settingService.SaveSettingAsync(bexioSettings, settings => settings.TokenExpiresOnUtc, storeScope, false);
 
-            await _storeValueService.SetValueAsync(BexioAccountingDefaults.RefreshTokenKey, string.Empty, 0);
+            await _bexioStateService.SetValueAsync(BexioAccountingDefaults.RefreshTokenKey, string.Empty, 0);
             await SaveProfileAsync(0, null, null, true);
         }
         else
@@ -82,7 +82,7 @@ public partial class BexioAccountingService : IBexioAccountingService
                 await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.TokenSavedOnUtc, storeScope);
                 await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.TokenExpiresOnUtc, storeScope);
 
-                await _storeValueService.DeleteValueAsync(BexioAccountingDefaults.RefreshTokenKey, storeScope);
+                await _bexioStateService.DeleteValueAsync(BexioAccountingDefaults.RefreshTokenKey, storeScope);
             }
 
             await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.CompanyId, storeScope);
@@ -96,7 +96,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         BexioHttpClient.ClearAccessTokens();
         await ClearCacheAsync();
 
-        await _logEntryService.LogAsync(bexioSettings, storeScope, BexioLogType.Connection, string.IsNullOrEmpty(error) ? BexioLogLevel.Information : BexioLogLevel.Error,
+        await _bexioLogService.LogAsync(bexioSettings, storeScope, BexioLogType.Connection, string.IsNullOrEmpty(error) ? BexioLogLevel.Information : BexioLogLevel.Error,
             $"{(storeScope == 0 ? "Update configuration settings" : "Update store configuration settings")}{(string.IsNullOrEmpty(error) ? string.Empty : $", error: {error}")}");
 
         return (true, error);

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
     /// </summary>
     public partial class BexioAccountingService : IBexioAccountingService
     {
-        public async Task<(BexioOrderSync Row, BexioUploadResult Result)> UploadOrderAsync(int orderId)
+        public async Task<(BexioOrderSync Record, BexioUploadResult Result)> ExportOrderManuallyAsync(int orderId)
         {
             var order = await _orderService.GetOrderByIdAsync(orderId);
             if (order == null || order.Deleted)
@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 if (order == null || order.Deleted)
                     return (null, ErrorResult($"Order #{orderId} not found."));
 
-                var record = await _queueService.GetOrCreateAsync(order, BexioSyncStatus.Pending, UploadSource.Manual);
+                var record = await _bexioOrderSyncService.GetOrCreateAsync(order, BexioSyncStatus.Pending, UploadSource.Manual);
                 if (record.Status == BexioSyncStatus.Uploaded && record.InvoiceId > 0)
                     return (record, GetExistingResult(record));
                 if (record.Status == BexioSyncStatus.Voided && record.InvoiceId > 0)

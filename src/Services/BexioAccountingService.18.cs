@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public partial class BexioAccountingService : IBexioAccountingService
 {
-    public async Task<BexioUploadResult> TryUploadOrderAsync(BexioOrderSync record, Nop.Core.Domain.Orders.Order order = null,
+    public async Task<BexioUploadResult> ExportRecordAsync(BexioOrderSync record, Nop.Core.Domain.Orders.Order order = null,
         BexioAccountingSettings settings = null, UploadSource source = UploadSource.FromPaymentFlow,
         Nop.Core.Domain.Stores.Store store = null, BexioConnection connection = null)
     {
@@ -25,7 +25,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             record.Status = BexioSyncStatus.Uploaded;
             record.LastError = null;
             record.NextAttemptOnUtc = null;
-            await _recordService.UpdateAsync(record);
+            await _bexioOrderSyncService.UpdateAsync(record);
 
             return GetExistingResult(record);
         }
@@ -60,14 +60,14 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         var plan = await _invoiceBuilder.BuildAsync(order, settings, store, companyLists);
         if (skipReason is not null)
-            return await SkipUncertainRecordAsync(record, order, settings, connection,
-                string.IsNullOrEmpty(plan.Error) ? plan : null, skipReason);
+            return await ProcessInvoiceAsync(record, settings, order, skipReason, connection,
+                string.IsNullOrEmpty(plan.Error) ? plan : null);
 
         if (!string.IsNullOrEmpty(plan.Error))
             return await FailUploadAsync(record, order, settings, plan.Error, null, plan.FailedStep, plan.Retryable, plan.Sku);
 
         //the contact shapes the invoice, so it is fixed before anything is created
-        var contact = await ResolveContactAsync(order, settings, connection, companyLists, plan);
+        var contact = await ResolveContactIdAsync(order, settings, connection, companyLists, plan);
         if (contact.StopRun)
             return await PostponeAsync(record, order, settings, contact.Error, contact.RetryAtUtc);
 
@@ -82,7 +82,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         {
             var lookup = await FindInvoiceByReferenceAsync(connection, contact.ContactId, plan.ExpectedTotal,
                 record.UncertainReference, record.UncertainSinceUtc.Value, fromInvoiceIds =>
-                    _bexioApi.GetInvoiceIdsAsync(connection, FilterBuilder.ClosedInvoices(fromInvoiceIds)));
+                    _bexioHttpClient.GetInvoiceIdsAsync(connection, FilterBuilder.ClosedInvoices(fromInvoiceIds)));
             if (lookup.StopRun)
                 return await PostponeAsync(record, order, settings, lookup.Error, lookup.RetryAtUtc);
             if (!string.IsNullOrEmpty(lookup.Error))
@@ -90,20 +90,20 @@ public partial class BexioAccountingService : IBexioAccountingService
                     $"Writing the invoice for order '{order.CustomOrderNumber}' in Bexio was not confirmed; confirm that nothing was created there and only then try uploading again. {lookup.Error}",
                     lookup.Details, BexioLogType.OrderUpload, retryable: true);
             if (lookup.MatchId > 0)
-                return await LinkUploadedAsync(record, order, settings, connection, lookup.MatchId, plan);
+                return await LinkUploadedAsync(record, order, settings, connection, lookup.MatchId, plan, null, true);
         }
 
-        await ResolveArticlesAsync(plan, settings, connection, order);
+        await SyncItemsAsync(plan, connection, settings, order);
 
         //one reference is generated per attempt
         plan.Invoice.ApiReference = $"BEXIO-{order.StoreId}-{order.Id}-{DateTime.UtcNow.Ticks}";
         record.UncertainSinceUtc = DateTime.UtcNow;
         record.UncertainReference = CommonHelper.EnsureMaximumLength(plan.Invoice.ApiReference, 100);
-        await _recordService.UpdateAsync(record);
+        await _bexioOrderSyncService.UpdateAsync(record);
 
-        var createResponse = await _writeService.CreateInvoiceAsync(connection, plan.Invoice);
+        var createResponse = await _bexioHttpClient.CreateInvoiceAsync(connection, plan.Invoice);
         if (createResponse.IsSuccess && createResponse.Data?.Id > 0)
-            return await LinkUploadedAsync(record, order, settings, connection, createResponse.Data.Id.Value, plan, createResponse, persist: false);
+            return await LinkUploadedAsync(record, order, settings, connection, createResponse.Data.Id.Value, plan, createResponse, alreadyExisted: false);
 
         var createUncertain = createResponse.IsUncertain || createResponse.IsSuccess;
         if (!createUncertain)
@@ -116,7 +116,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             return await PostponeAsync(record, order, settings, createResponse.Error, createResponse.RetryAtUtc);
 
         if (!string.IsNullOrEmpty(contact.CacheKey))
-            await _cacheKeyService.RemoveAsync(BexioCacheKeys.ContactIdCacheKey, connection.CompanyId, contact.CacheKey);
+            await _staticCacheManager.RemoveAsync(BexioCacheKeys.ContactIdCacheKey, connection.CompanyId, contact.CacheKey);
 
         var reason = createResponse.IsSuccess ? "Bexio returned no invoice id after create." : createResponse.Error ?? "Bexio did not process the invoice create call.";
         if (createUncertain)

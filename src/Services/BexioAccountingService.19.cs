@@ -8,10 +8,10 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 /// </summary>
 public partial class BexioAccountingService : IBexioAccountingService
 {
-    public async Task<(BexioContact? Contact, string? Error)> GetContactByIdAsync(
+    public async Task<(BexioContact? Contact, string? Message)> GetContactAsync(
         BexioAccountingSettings settings,
-        int contactId,
-        int storeId)
+        int storeId,
+        int contactId)
     {
         if (contactId <= 0) return (null, getString("63394"));
         if (!await IsConnectedAsync(settings, storeId)) return (null, getString("62690"));
@@ -24,7 +24,7 @@ public partial class BexioAccountingService : IBexioAccountingService
                 ? $"{getString("57682")}{contactId}{getString("62730")}"
                 : resp.Error ?? getString("61475"));
     }
-    private async Task<int> GetRefreshTokenStoreAsync(
+    private async Task<int> GetCredentialStoreAsync(
         BexioAccountingSettings settings,
         int storeId)
         => settings.ConnectionMode == ConnectionMode.OAuth

@@ -16,29 +16,29 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 {
     public partial class BexioAccountingService : IBexioAccountingService
     {
-        public virtual async Task<(bool Success, string ErrorMessage)> CompleteAuthorizationAsync(int storeScope, Store store, string code)
+        public virtual async Task<(bool Success, string Message)> CompleteAuthorizationAsync(int storeScope, Store store, string code)
         {
             BexioAccountingSettings settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
-            (BexioTokenResponse token, string error) = await _client.ExchangeCodeAsync(settings.ClientId, settings.ClientSecret, code, GetRedirectUri(store));
+            (BexioTokenResponse token, string error) = await _bexioHttpClient.ExchangeCodeAsync(settings.ClientId, settings.ClientSecret, code, GetRedirectUri(store));
             if (token == null)
             {
-                await _logService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, $"Bexio OAuth failed: {error}");
+                await _bexioLogService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, $"Bexio OAuth failed: {error}");
                 return (false, error);
             }
 
             BexioHttpClient.ClearAccessTokens();
             await ClearCacheAsync();
             settings.ConnectionMode = ConnectionMode.OAuth;
-            await _stateService.SetValueAsync(BexioStateKeys.RefreshToken, token.RefreshToken.Trim(), storeScope);
+            await _bexioStateService.SetValueAsync(BexioStateKeys.RefreshToken, token.RefreshToken.Trim(), storeScope);
             BexioConnection connection = await CreateConnectionAsync(settings, storeScope);
             BexioHttpClient.RememberAccessToken(connection, token);
-            BexioResponse<BexioUser> userResponse = await _client.GetCurrentUserAsync(connection);
-            BexioResponse<List<BexioCompanyProfile>> profilesResponse = await _client.GetCompanyProfilesAsync(connection);
+            BexioResponse<BexioUser> userResponse = await _bexioHttpClient.GetCurrentUserAsync(connection);
+            BexioResponse<List<BexioCompanyProfile>> profilesResponse = await _bexioHttpClient.GetCompanyProfilesAsync(connection);
             BexioCompanyProfile company = profilesResponse.Data?.FirstOrDefault(item => item != null && item.Id > 0);
             if (!userResponse.IsSuccess || userResponse.Data == null || !profilesResponse.IsSuccess || company == null)
             {
                 string details = !userResponse.IsSuccess ? userResponse.Error : !profilesResponse.IsSuccess ? profilesResponse.Error : "The OAuth token did not return a bexio company.";
-                await _logService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, "Bexio OAuth profile data failed: " + details, string.Join(Environment.NewLine + Environment.NewLine, [userResponse.FormatDetails(), profilesResponse.FormatDetails()]));
+                await _bexioLogService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, "Bexio OAuth profile data failed: " + details, string.Join(Environment.NewLine + Environment.NewLine, [userResponse.FormatDetails(), profilesResponse.FormatDetails()]));
                 return (false, details);
             }
 
@@ -46,31 +46,31 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             await ClearCacheAsync();
             await SuggestZeroTaxAsync(storeScope);
             string description = $"{company.Name} · {(string.IsNullOrWhiteSpace(company.MwstNr) ? "no VAT number" : company.MwstNr)} · {userResponse.Data.DisplayName}";
-            await _logService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Success, "Connected to bexio through OAuth 2.0: " + description + ". Scopes: " + token.Scope);
+            await _bexioLogService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Success, "Connected to bexio through OAuth 2.0: " + description + ". Scopes: " + token.Scope);
             return (true, description);
         }
 
-        public virtual async Task<(BexioCompanyProfile Company, BexioUser User, string ErrorMessage)> TestConnectionAsync(int storeScope)
+        public virtual async Task<(BexioCompanyProfile Profile, BexioUser User, string Message)> TestConnectionAsync(int storeScope)
         {
             BexioAccountingSettings settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
             if (!await HasCredentialsAsync(settings, storeScope))
                 return (null, null, settings.ConnectionMode == ConnectionMode.OAuth ? "Connect bexio before testing the connection." : "Enter the bexio token or connect through OAuth before testing the connection.");
 
             BexioConnection connection = await CreateConnectionAsync(settings, storeScope);
-            BexioResponse<BexioUser> userResponse = await _client.GetCurrentUserAsync(connection);
+            BexioResponse<BexioUser> userResponse = await _bexioHttpClient.GetCurrentUserAsync(connection);
             if (!userResponse.IsSuccess || userResponse.Data == null || userResponse.Data.Id <= 0)
             {
                 string error = userResponse.IsSuccess ? "The bexio user response did not contain a valid user." : userResponse.Error;
-                await _logService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, "Bexio connection test failed: " + error, userResponse.FormatDetails());
+                await _bexioLogService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, "Bexio connection test failed: " + error, userResponse.FormatDetails());
                 return (null, null, error);
             }
 
-            BexioResponse<List<BexioCompanyProfile>> profileResponse = await _client.GetCompanyProfilesAsync(connection);
+            BexioResponse<List<BexioCompanyProfile>> profileResponse = await _bexioHttpClient.GetCompanyProfilesAsync(connection);
             BexioCompanyProfile company = profileResponse.Data?.FirstOrDefault(item => item != null && item.Id > 0);
             if (!profileResponse.IsSuccess || company == null)
             {
                 string error = profileResponse.IsSuccess ? "The bexio company profile response did not contain a valid company." : profileResponse.Error;
-                await _logService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, "Bexio connection test failed: " + error, profileResponse.FormatDetails());
+                await _bexioLogService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Error, "Bexio connection test failed: " + error, profileResponse.FormatDetails());
                 return (null, null, error);
             }
 
@@ -79,18 +79,18 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
             await SaveProfileAsync(storeScope, company, userResponse.Data, false);
             await SuggestZeroTaxAsync(storeScope);
-            await _logService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Success, $"Connected to {company.Name} · {(string.IsNullOrWhiteSpace(company.MwstNr) ? "no VAT number" : company.MwstNr)} · {userResponse.Data.DisplayName} through {settings.ConnectionMode}.", string.Join(Environment.NewLine + Environment.NewLine, [userResponse.FormatDetails(), profileResponse.FormatDetails()]));
+            await _bexioLogService.LogAsync(settings, storeScope, BexioLogType.Connection, BexioLogLevel.Success, $"Connected to {company.Name} · {(string.IsNullOrWhiteSpace(company.MwstNr) ? "no VAT number" : company.MwstNr)} · {userResponse.Data.DisplayName} through {settings.ConnectionMode}.", string.Join(Environment.NewLine + Environment.NewLine, [userResponse.FormatDetails(), profileResponse.FormatDetails()]));
             return (company, userResponse.Data, null);
         }
 
-        public virtual async Task<(IList<BexioTax> Taxes, string ErrorMessage)> GetSalesTaxesAsync(BexioAccountingSettings settings, int storeId, DateTime? date = null)
+        public virtual async Task<(IList<BexioTax> Taxes, string Message)> GetSalesTaxesAsync(BexioAccountingSettings settings, int storeId, DateTime? date = null)
         {
             DateTime queryDate = date ?? BexioHttpClient.GetSwissToday();
             (IList<BexioTax> taxes, string error, _) = await GetCachedListAsync(
                 settings,
                 storeId,
                 BexioCacheKeys.TaxesCacheKey,
-                connection => _client.GetSalesTaxesAsync(connection, queryDate),
+                connection => _bexioHttpClient.GetSalesTaxesAsync(connection, queryDate),
                 BexioHttpClient.FormatDate(queryDate));
             return (taxes.Where(tax => string.IsNullOrWhiteSpace(tax.Type) || string.Equals(tax.Type, "sales", StringComparison.InvariantCultureIgnoreCase)).ToList(), error);
         }
@@ -101,43 +101,43 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 settings,
                 storeId,
                 BexioCacheKeys.CompanyProfileCacheKey,
-                connection => _client.GetCompanyProfilesAsync(connection));
+                connection => _bexioHttpClient.GetCompanyProfilesAsync(connection));
 
             int? countryId = profiles.FirstOrDefault()?.CountryId;
             if (!string.IsNullOrEmpty(profileError) || !countryId.HasValue)
                 return null;
 
-            (IList<BexioCountry> countries, _) = await GetCountriesAsync(settings, storeId);
+            (IList<BexioCountry> countries, _, _) = await GetCountriesAsync(settings, storeId);
             return countries.FirstOrDefault(country => country.Id == countryId.Value)?.Iso2?.Trim();
         }
 
-        public virtual async Task<(IList<BexioAccount> Accounts, string ErrorMessage)> GetAccountsAsync(BexioAccountingSettings settings, int storeId)
+        public virtual async Task<(IList<BexioAccount> Accounts, string Message)> GetAccountsAsync(BexioAccountingSettings settings, int storeId)
         {
             (IList<BexioAccount> accounts, string error, _) = await GetCachedListAsync(
                 settings,
                 storeId,
                 BexioCacheKeys.AccountsCacheKey,
-                connection => _client.GetAccountsAsync(connection));
+                connection => _bexioHttpClient.GetAccountsAsync(connection));
             return (accounts, error);
         }
 
-        public virtual async Task<(IList<BexioBankAccount> BankAccounts, string ErrorMessage)> GetBankAccountsAsync(BexioAccountingSettings settings, int storeId)
+        public virtual async Task<(IList<BexioBankAccount> BankAccounts, string Message)> GetBankAccountsAsync(BexioAccountingSettings settings, int storeId)
         {
             (IList<BexioBankAccount> bankAccounts, string error, _) = await GetCachedListAsync(
                 settings,
                 storeId,
                 BexioCacheKeys.BankAccountsCacheKey,
-                connection => _client.GetBankAccountsAsync(connection));
+                connection => _bexioHttpClient.GetBankAccountsAsync(connection));
             return (bankAccounts, error);
         }
 
-        public virtual async Task<(IList<BexioCurrency> Currencies, string ErrorMessage)> GetCurrenciesAsync(BexioAccountingSettings settings, int storeId)
+        public virtual async Task<(IList<BexioCurrency> Currencies, string Message)> GetCurrenciesAsync(BexioAccountingSettings settings, int storeId)
         {
             (IList<BexioCurrency> currencies, string error, _) = await GetCachedListAsync(
                 settings,
                 storeId,
                 BexioCacheKeys.CurrenciesCacheKey,
-                connection => _client.GetCurrenciesAsync(connection));
+                connection => _bexioHttpClient.GetCurrenciesAsync(connection));
             return (currencies, error);
         }
     }

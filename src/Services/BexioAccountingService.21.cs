@@ -31,7 +31,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// <inheritdoc />
     public async Task SyncItemsAsync(BexioInvoiceDraft draft, BexioConnection connection, BexioAccountingSettings settings, Order order)
     {
-        if (settings.ItemSyncMode == ItemSyncMode.Off || !draft.ArticleCandidates.Any())
+        if (settings.ItemSyncMode == ItemSyncMode.None || !draft.ArticleCandidates.Any())
             return;
 
         foreach (var group in draft.ArticleCandidates.GroupBy(candidate => candidate.ArticleNumber, StringComparer.InvariantCultureIgnoreCase))
@@ -42,7 +42,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
             if (articleId <= 0)
             {
-                var found = await _apiClient.FindArticlesAsync(connection, group.Key);
+                var found = await _bexioHttpClient.FindArticlesAsync(connection, group.Key);
                 if (!found.IsSuccess)
                 {
                     draft.Warnings.Add($"Item sync for '{group.Key}' failed: {found.Error}");
@@ -56,7 +56,7 @@ public partial class BexioAccountingService : IBexioAccountingService
                     articleId = existing.Id!.Value;
                 else if (settings.ItemSyncMode == ItemSyncMode.MatchAndCreate)
                 {
-                    var created = await _apiClient.CreateArticleAsync(connection, new BexioArticle
+                    var created = await _bexioHttpClient.CreateArticleAsync(connection, new BexioArticle
                     {
                         UserId = settings.UserId > 0 ? settings.UserId : null,
                         ArticleTypeId = candidate.ArticleTypeId,
@@ -73,14 +73,14 @@ public partial class BexioAccountingService : IBexioAccountingService
                     if (!created.IsSuccess || created.Data is not { Id: > 0 })
                     {
                         draft.Warnings.Add($"Item creation for '{group.Key}' failed: {created.Error}");
-                        await _logService.LogAsync(settings, order.StoreId, BexioLogType.Item, BexioLogLevel.Error,
+                        await _bexioLogService.LogAsync(settings, order.StoreId, BexioLogType.Item, BexioLogLevel.Error,
                             $"Failed to create bexio article {group.Key} for order {order.CustomOrderNumber}: {created.Error}",
                             created.FormatDetails(), order.Id, group.Key);
                         continue;
                     }
 
                     articleId = created.Data.Id!.Value;
-                    await _logService.LogAsync(settings, order.StoreId, BexioLogType.Item, BexioLogLevel.Success,
+                    await _bexioLogService.LogAsync(settings, order.StoreId, BexioLogType.Item, BexioLogLevel.Success,
                         $"Created bexio article {group.Key} for order {order.CustomOrderNumber}.",
                         created.FormatDetails(), order.Id, group.Key);
                 }

@@ -8,21 +8,21 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public partial class BexioAccountingService : IBexioAccountingService
 {
-    public async Task ApplyConnectionIdentityAsync(int storeScope, MelveVo.Plugin.Misc.BexioAccounting.Api.BexioCompanyProfile company, MelveVo.Plugin.Misc.BexioAccounting.Api.BexioUser user, bool ownConnection)
+    public async Task SaveProfileAsync(int storeScope, MelveVo.Plugin.Misc.BexioAccounting.Api.BexioCompanyProfile company, MelveVo.Plugin.Misc.BexioAccounting.Api.BexioUser user, bool ownConnection)
     {
-        var settings = await settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
+        var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
         var connectionStoreId = ownConnection ? storeScope : await GetCredentialStoreAsync(settings, storeScope);
         settings.CompanyId = company?.Id.ToString() ?? string.Empty;
         settings.CompanyName = company?.Name ?? string.Empty;
         settings.CompanyVatNumber = company?.MwstNr ?? string.Empty;
         settings.UserId = user?.Id ?? 0;
         settings.UserName = user?.DisplayName ?? string.Empty;
-        await settingService.SaveSettingAsync(settings, x => x.CompanyId, connectionStoreId, false);
-        await settingService.SaveSettingAsync(settings, x => x.CompanyName, connectionStoreId, false);
-        await settingService.SaveSettingAsync(settings, x => x.CompanyVatNumber, connectionStoreId, false);
-        await settingService.SaveSettingAsync(settings, x => x.UserId, connectionStoreId, false);
-        await settingService.SaveSettingAsync(settings, x => x.UserName, connectionStoreId, false);
-        await settingService.ClearCacheAsync();
+        await _settingService.SaveSettingAsync(settings, x => x.CompanyId, connectionStoreId, false);
+        await _settingService.SaveSettingAsync(settings, x => x.CompanyName, connectionStoreId, false);
+        await _settingService.SaveSettingAsync(settings, x => x.CompanyVatNumber, connectionStoreId, false);
+        await _settingService.SaveSettingAsync(settings, x => x.UserId, connectionStoreId, false);
+        await _settingService.SaveSettingAsync(settings, x => x.UserName, connectionStoreId, false);
+        await _settingService.ClearCacheAsync();
     }
 
     public async Task<ContactOutcome> ResolveContactIdAsync(Order order, BexioAccountingSettings settings, BexioConnection connection, BexioCompanyLists lists, BexioInvoiceDraft draft)
@@ -39,7 +39,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             return contactOutcome;
         }
 
-        var (prepared, email) = await contactResolver.PrepareContactAsync(order, settings, lists, draft.Language);
+        var (prepared, email) = await _invoiceBuilder.PrepareContactAsync(order, settings, lists, draft.Language);
 
         var contactType = prepared.ContactTypeId == 1 ? "Person" : "Company";
         CacheKey contactIdCacheKey = null;
@@ -47,16 +47,16 @@ public partial class BexioAccountingService : IBexioAccountingService
         if (!string.IsNullOrWhiteSpace(email))
         {
             contactOutcome.CacheKey = string.Concat(contactType, ":", email.ToLowerInvariant());
-            contactIdCacheKey = staticCacheManager.PrepareKeyForDefaultCache(BexioCacheKeys.ContactIdCacheKey, connection.CompanyId, contactOutcome.CacheKey);
+            contactIdCacheKey = _staticCacheManager.PrepareKeyForDefaultCache(BexioCacheKeys.ContactIdCacheKey, connection.CompanyId, contactOutcome.CacheKey);
 
-            var cachedContactId = await staticCacheManager.GetAsync(contactIdCacheKey, 0);
+            var cachedContactId = await _staticCacheManager.GetAsync(contactIdCacheKey, 0);
             if (cachedContactId > 0)
             {
                 contactOutcome.ContactId = cachedContactId;
                 return contactOutcome;
             }
 
-            var searchResult = await apiClient.FindContactsByEmailAsync(connection, email);
+            var searchResult = await _bexioHttpClient.FindContactsByEmailAsync(connection, email);
             if (!searchResult.IsSuccess)
             {
                 contactOutcome.Error = searchResult.Error;
@@ -67,7 +67,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             }
 
             var existing = searchResult.Data?
-                .Where(contact => string.Equals((contact.Email ?? string.Empty).Trim(), email, StringComparison.OrdinalIgnoreCase))
+                .Where(contact => string.Equals((contact.Mail ?? string.Empty).Trim(), email, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(contact => contact.ContactTypeId == 1 ? 0 : 1)
                 .ThenBy(contact => contact.Id)
                 .FirstOrDefault();
@@ -75,12 +75,12 @@ public partial class BexioAccountingService : IBexioAccountingService
             if (existing is not null)
             {
                 contactOutcome.ContactId = existing.Id.Value;
-                await staticCacheManager.SetAsync(contactIdCacheKey, contactOutcome.ContactId);
+                await _staticCacheManager.SetAsync(contactIdCacheKey, contactOutcome.ContactId);
                 return contactOutcome;
             }
         }
 
-        var createResult = await apiClient.CreateContactAsync(connection, prepared);
+        var createResult = await _bexioHttpClient.CreateContactAsync(connection, prepared);
         if (!createResult.IsSuccess || !(createResult.Data?.Id > 0))
         {
             contactOutcome.Error = createResult.Error ?? "Contact create returned no ID.";
@@ -92,9 +92,9 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         contactOutcome.ContactId = createResult.Data.Id.Value;
         if (contactIdCacheKey is not null)
-            await staticCacheManager.SetAsync(contactIdCacheKey, contactOutcome.ContactId);
+            await _staticCacheManager.SetAsync(contactIdCacheKey, contactOutcome.ContactId);
         var contactLabel = string.Join(" ", new[] { prepared.Name1, prepared.Name2 }.Where(part => !string.IsNullOrWhiteSpace(part)));
-        await logService.LogAsync(settings, order.StoreId, BexioLogType.ContactCreate, BexioLogLevel.Info, $"Created contact '{contactLabel}' with nr '{createResult.Data.Nr}' for order {order.CustomOrderNumber}", createResult.FormatDetails(), order.Id);
+        await _bexioLogService.LogAsync(settings, order.StoreId, BexioLogType.ContactCreate, BexioLogLevel.Information, $"Created contact '{contactLabel}' with nr '{createResult.Data.Nr}' for order {order.CustomOrderNumber}", createResult.FormatDetails(), order.Id);
         return contactOutcome;
     }
 }

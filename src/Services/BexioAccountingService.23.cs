@@ -23,9 +23,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         /// </summary>
         /// <param name="storeScope">Store scope of the settings.</param>
         /// <returns>A task that completes when the detection finishes.</returns>
-        public async Task ConnectUpdateAsync(int storeScope)
+        public async Task SuggestZeroTaxAsync(int storeScope)
         {
-            var set = await s.LoadSettingAsync<BexioAccountingSettings>(storeScope);
+            var set = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
 
             if (set.ZeroTaxId <= 0 && await IsConnectedAsync(set, storeScope))
             {
@@ -37,10 +37,10 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     var id = await GetSettingStoreAsync(set, s => s.CompanyId, storeScope);
 
                     set.ZeroTaxId = t.Id;
-                    await s.SaveSettingAsync<BexioAccountingSettings, int>(set, s => s.ZeroTaxId, id, false);
-                    await s.ClearCacheAsync();
+                    await _settingService.SaveSettingAsync<BexioAccountingSettings, int>(set, s => s.ZeroTaxId, id, false);
+                    await _settingService.ClearCacheAsync();
 
-                    await e.LogAsync(set, storeScope, BexioLogType.Sync, BexioLogLevel.Info, $"Detected {t.ListText} sales tax with ID: {t.Id}.");
+                    await _bexioLogService.LogAsync(set, storeScope, BexioLogType.Sync, BexioLogLevel.Information, $"Detected {t.ListText} sales tax with ID: {t.Id}.");
                 }
             }
         }

@@ -22,7 +22,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     public virtual async Task<(IList<BexioIdName>, string)> GetUnitsAsync(BexioAccountingSettings settings, int storeId)
     {
         var (options, error, _) = await GetCachedListAsync(settings, storeId, BexioCacheKeys.UnitsCacheKey,
-            connection => w.GetUnitsAsync(connection));
+            connection => _bexioHttpClient.GetUnitsAsync(connection));
         return (options, error);
     }
 
@@ -35,7 +35,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     public virtual async Task<(IList<BexioIdName>, string)> GetPaymentTypesAsync(BexioAccountingSettings settings, int storeId)
     {
         var (options, error, _) = await GetCachedListAsync(settings, storeId, BexioCacheKeys.PaymentTypesCacheKey,
-            connection => w.GetPaymentTypesAsync(connection));
+            connection => _bexioHttpClient.GetPaymentTypesAsync(connection));
         return (options, error);
     }
 
@@ -44,7 +44,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// </summary>
     public virtual async Task ClearCacheAsync()
     {
-        await t.RemoveByPrefixAsync(BexioCacheKeys.Prefix);
+        await _staticCacheManager.RemoveByPrefixAsync(BexioCacheKeys.BexioPrefix);
     }
 
     /// <summary>
@@ -70,12 +70,12 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// <returns>Local PDF path</returns>
     protected virtual string GetPdfPath(BexioConnection connection, int documentId, string fileName)
     {
-        var rootPath = p.MapPath(BexioAccountingDefaults.PdfCachePath);
-        if (!p.DirectoryExists(rootPath))
-            p.CreateDirectory(rootPath);
+        var rootPath = _fileProvider.MapPath(BexioAccountingDefaults.PdfCachePath);
+        if (!_fileProvider.DirectoryExists(rootPath))
+            _fileProvider.CreateDirectory(rootPath);
 
         var companyFolder = string.Concat((connection.CompanyId ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
-        return p.Combine(rootPath, $"{companyFolder}_{documentId}_{fileName}");
+        return _fileProvider.Combine(rootPath, $"{companyFolder}_{documentId}_{fileName}");
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         if (order == null)
             return BexioDocumentTexts.LanguageEnglish;
 
-        return await x.GetDocumentLanguageAsync(order, settings);
+        return await _invoiceBuilder.GetDocumentLanguageAsync(order, settings);
     }
 
     /// <summary>
@@ -103,13 +103,13 @@ public partial class BexioAccountingService : IBexioAccountingService
     protected virtual async Task<(byte[], string, string, string, bool, DateTime?)> GetDocumentPdfAsync(BexioConnection connection, int documentId, string fileName, bool isDraft)
     {
         var path = GetPdfPath(connection, documentId, fileName);
-        if (!isDraft && p.FileExists(path))
+        if (!isDraft && _fileProvider.FileExists(path))
         {
-            var content = await p.ReadAllBytesAsync(path);
+            var content = await _fileProvider.ReadAllBytesAsync(path);
             return (content, path, fileName, null, false, null);
         }
 
-        var response = await w.GetInvoicePdfAsync(connection, documentId);
+        var response = await _bexioHttpClient.GetInvoicePdfAsync(connection, documentId);
         if (!response.IsSuccess || string.IsNullOrWhiteSpace(response.Data?.Content))
             return (null, null, fileName, response.Error ?? "The PDF content is empty.", response.IsConnectionProblem, response.RetryAtUtc);
 
@@ -123,7 +123,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             return (null, null, fileName, $"The PDF content could not be decoded. {exception.Message}", false, null);
         }
 
-        await p.WriteAllBytesAsync(path, bytes);
+        await _fileProvider.WriteAllBytesAsync(path, bytes);
         return (bytes, path, fileName, null, false, null);
     }
 
@@ -146,9 +146,9 @@ public partial class BexioAccountingService : IBexioAccountingService
         record.DocumentStatus = failed
             ? BexioDocumentStatus.Failed
             : BexioDocumentStatus.RetryRequired;
-        await f.UpdateAsync(record);
+        await _bexioOrderSyncService.UpdateAsync(record);
 
-        await e.LogAsync(settings, record.StoreId, BexioLogType.Error, BexioLogLevel.Debug,
+        await _bexioLogService.LogAsync(settings, record.StoreId, BexioLogType.DocumentSending, BexioLogLevel.Error,
             $"Bexio document failed for invoice {record.InvoiceNumber}, order {GetOrderNumber(order, record)}, attempt {record.Attempts} of {maxAttempts}. {error}",
             details, record.OrderId);
     }
@@ -160,10 +160,10 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// <returns>Email address</returns>
     protected virtual async Task<(string, string)> GetCustomerEmailAsync(Order order)
     {
-        var billingAddress = await d.GetAddressByIdAsync(order.BillingAddressId);
+        var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
         var email = billingAddress?.Email;
         if (string.IsNullOrWhiteSpace(email))
-            email = (await h.GetCustomerByIdAsync(order.CustomerId))?.Email;
+            email = (await _customerService.GetCustomerByIdAsync(order.CustomerId))?.Email;
 
         return (email?.Trim(), $"{billingAddress?.FirstName} {billingAddress?.LastName}".Trim());
     }
@@ -177,7 +177,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// <returns>Formatted text</returns>
     protected virtual async Task<string> FormatBexioSendTextAsync(string template, BexioOrderSync record, Order order)
     {
-        var store = await u.GetStoreByIdAsync(order.StoreId);
+        var store = await _storeService.GetStoreByIdAsync(order.StoreId);
         var customerEmail = (await GetCustomerEmailAsync(order)).Item2 ?? string.Empty;
 
         return (template ?? string.Empty)
@@ -213,7 +213,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         if (!message.Contains("{{Document.InvoiceNumber}}", StringComparison.InvariantCultureIgnoreCase))
             message += $"{Environment.NewLine}{Environment.NewLine}Invoice attached.";
 
-        var result = await w.SendInvoiceAsync(connection, record.InvoiceId, new BexioSendRequest
+        var result = await _bexioHttpClient.SendInvoiceAsync(connection, record.InvoiceId, new BexioSendRequest
         {
             RecipientEmail = email,
             Subject = CommonHelper.EnsureMaximumLength(subject, 255),

@@ -27,17 +27,17 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             BexioOrderSync record, NopOrder order, BexioAccountingSettings settings,
             BexioConnection connection, bool manual)
         {
-            order ??= await r.GetOrderByIdAsync(record.OrderId);
+            order ??= await _orderService.GetOrderByIdAsync(record.OrderId);
             if (order == null || order.Deleted)
             {
                 record.DocumentStatus = BexioDocumentStatus.Skipped;
-                await f.UpdateAsync(record);
+                await _bexioOrderSyncService.UpdateAsync(record);
                 return (false, false, "Order not found.");
             }
             if (IsOtherCompany(record.CompanyId, connection))
             {
                 record.DocumentStatus = BexioDocumentStatus.Skipped;
-                await f.UpdateAsync(record);
+                await _bexioOrderSyncService.UpdateAsync(record);
                 return (false, false, $"Document {record.InvoiceNumber} is at another company.");
             }
             var emailMode = manual && settings.InvoiceEmailMode == InvoiceEmailMode.None
@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             if (emailMode == InvoiceEmailMode.None && !addNote)
             {
                 record.DocumentStatus = BexioDocumentStatus.None;
-                await f.UpdateAsync(record);
+                await _bexioOrderSyncService.UpdateAsync(record);
                 return (false, false, null);
             }
             var messages = new List<string>();
@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     if (pdf.Retryable)
                     {
                         record.NextAttemptOnUtc = GetPostponeUntilUtc(pdf.RetryAtUtc);
-                        await f.UpdateAsync(record);
+                        await _bexioOrderSyncService.UpdateAsync(record);
                         return (false, true, pdf.Error);
                     }
                     await FailDocumentAsync(record, order, settings, $"Document PDF could not be retrieved: {pdf.Error}", null, true);
@@ -83,29 +83,29 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     Extension = BexioApiDefaults.PdfExtension,
                     IsNew = true
                 };
-                await i.InsertDownloadAsync(download);
+                await _downloadService.InsertDownloadAsync(download);
                 record.OrderNoteId = await AddOrderNoteAsync(order.Id,
                     BexioDocumentTexts.Format(language, BexioDocumentTexts.InvoiceNoteText, record.InvoiceNumber),
                     true, download.Id);
-                await f.UpdateAsync(record);
+                await _bexioOrderSyncService.UpdateAsync(record);
                 messages.Add("PDF attached to order notes");
             }
             var emailError = (string)null;
             var emailRetryable = false;
             if (emailMode == InvoiceEmailMode.NopMessageTemplate)
             {
-                (emailError, emailRetryable) = await QueueInvoiceEmailAsync(order, record, pdf.FilePath, pdf.FileName);
+                (emailError, emailRetryable) = await SendInvoiceReadyNotificationAsync(order, record, pdf.FilePath, pdf.FileName);
                 if (string.IsNullOrEmpty(emailError))
                 {
                     messages.Add("email queued");
                     if (settings.MarkAsSentInBexio && !record.MarkedSentInBexio)
                     {
-                        var markResult = await w.MarkInvoiceAsSentAsync(connection, record.InvoiceId);
+                        var markResult = await _bexioHttpClient.MarkInvoiceAsSentAsync(connection, record.InvoiceId);
                         details.Add(markResult.FormatDetails());
                         if (markResult.IsSuccess)
                             record.MarkedSentInBexio = true;
                         else
-                            await e.LogAsync(settings, record.StoreId, BexioLogType.DocumentSending, BexioLogLevel.Warning,
+                            await _bexioLogService.LogAsync(settings, record.StoreId, BexioLogType.DocumentSending, BexioLogLevel.Warning,
                                 $"Document {record.InvoiceNumber}, order #{order.CustomOrderNumber}, mark as sent failed: {markResult.Error}",
                                 markResult.FormatDetails(), order.Id);
                     }
@@ -118,7 +118,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 if (postpone)
                 {
                     record.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
-                    await f.UpdateAsync(record);
+                    await _bexioOrderSyncService.UpdateAsync(record);
                     return (messages.Any(), true, sendError);
                 }
                 emailError = sendError;
@@ -132,7 +132,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             if (messages.Any())
             {
                 record.DocumentSentOnUtc = DateTime.UtcNow;
-                await e.LogAsync(settings, record.StoreId, BexioLogType.DocumentSending, BexioLogLevel.Information,
+                await _bexioLogService.LogAsync(settings, record.StoreId, BexioLogType.DocumentSending, BexioLogLevel.Information,
                     $"Document {record.InvoiceNumber}, order #{order.CustomOrderNumber}, {string.Join(", ", messages)}.",
                     string.Join(Environment.NewLine + Environment.NewLine, details.Where(text => !string.IsNullOrEmpty(text))),
                     order.Id);
@@ -148,25 +148,25 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             record.DocumentStatus = BexioDocumentStatus.Sent;
             record.Attempts = 0;
             record.NextAttemptOnUtc = null;
-            await f.UpdateAsync(record);
+            await _bexioOrderSyncService.UpdateAsync(record);
             return (messages.Any(), false, null);
         }
 
         /// <summary>
         /// Gets the Bexio document PDF for an order
         /// </summary>
-        public virtual async Task<(byte[] Bytes, string FileName, string Error)> GetInvoicePdfAsync(int orderId)
+        public virtual async Task<(byte[] Stream, string FileName, string Message)> GetInvoicePdfAsync(int orderId)
         {
-            var record = await f.GetByOrderIdAsync(orderId);
+            var record = await _bexioOrderSyncService.GetByOrderIdAsync(orderId);
             if (record == null || record.InvoiceId <= 0 || record.InvoiceStatusId == (int)BexioInvoiceStatus.MarkedForDeletion)
                 return (null, null, "The order does not have a document.");
-            var settings = await s.LoadSettingAsync<BexioAccountingSettings>(record.StoreId);
+            var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(record.StoreId);
             if (!await IsConnectedAsync(settings, record.StoreId))
                 return (null, null, "Bexio is not connected.");
             var connection = await CreateConnectionAsync(settings, record.StoreId);
             if (IsOtherCompany(record.CompanyId, connection))
                 return (null, null, $"Document {record.InvoiceNumber} is at another company.");
-            var order = await r.GetOrderByIdAsync(orderId);
+            var order = await _orderService.GetOrderByIdAsync(orderId);
             var language = await GetOrderDocumentLanguageAsync(order, settings);
             var file = GetPdfFileName(BexioDocumentTexts.Get(language, BexioDocumentTexts.Invoice), record.InvoiceNumber, record.OrderId);
             var (bytes, _, fileName, error, _, _) = await GetDocumentPdfAsync(connection, record.InvoiceId, file,
@@ -177,18 +177,18 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         /// <summary>
         /// Gets the Bexio credit invoice PDF of a returned order
         /// </summary>
-        public virtual async Task<(byte[] Bytes, string FileName, string Error)> GetCreditInvoicePdfAsync(int refundId)
+        public virtual async Task<(byte[] Stream, string FileName, string Message)> GetCreditInvoicePdfAsync(int refundId)
         {
-            var refund = await f.GetRefundByIdAsync(refundId);
+            var refund = await _bexioOrderSyncService.GetRefundByIdAsync(refundId);
             if (refund == null || refund.CreditInvoiceId <= 0 || refund.CreditInvoiceStatusId == (int)BexioInvoiceStatus.MarkedForDeletion)
                 return (null, null, "The refund does not have a credit invoice.");
-            var settings = await s.LoadSettingAsync<BexioAccountingSettings>(refund.StoreId);
+            var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(refund.StoreId);
             if (!await IsConnectedAsync(settings, refund.StoreId))
                 return (null, null, "Bexio is not connected.");
             var connection = await CreateConnectionAsync(settings, refund.StoreId);
             if (IsOtherCompany(refund.CompanyId, connection))
                 return (null, null, $"Credit invoice {refund.CreditInvoiceNumber} is at another company.");
-            var order = await r.GetOrderByIdAsync(refund.OrderId);
+            var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
             var language = await GetOrderDocumentLanguageAsync(order, settings);
             var file = GetPdfFileName(BexioDocumentTexts.Get(language, BexioDocumentTexts.CreditNote), refund.CreditInvoiceNumber, refund.OrderId);
             var (bytes, _, fileName, error, _, _) = await GetDocumentPdfAsync(connection, refund.CreditInvoiceId, file,
@@ -201,13 +201,13 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         /// </summary>
         public virtual void DeleteOldDocumentFiles()
         {
-            var directoryPath = p.MapPath(BexioApiDefaults.DocumentFileFolder);
-            if (!p.DirectoryExists(directoryPath))
+            var directoryPath = _fileProvider.MapPath(BexioApiDefaults.DocumentFileFolder);
+            if (!_fileProvider.DirectoryExists(directoryPath))
                 return;
             var threshold = DateTime.UtcNow.AddDays(-30);
-            foreach (var filePath in p.GetFiles(directoryPath, "*.pdf", true))
-                if (p.GetLastWriteTimeUtc(filePath) < threshold)
-                    p.DeleteFile(filePath);
+            foreach (var filePath in _fileProvider.GetFiles(directoryPath, "*.pdf", true))
+                if (_fileProvider.GetLastWriteTimeUtc(filePath) < threshold)
+                    _fileProvider.DeleteFile(filePath);
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
 			async Task<ContactOutcome> CreateAsync()
 			{
-				var created = await w.CreateContactAsync(connection, draft.Contact);
+				var created = await _bexioHttpClient.CreateContactAsync(connection, draft.Contact);
 				if (!created.IsSuccess)
 				{
 					result.Error = global::c.a("", 57611) + created.Describe();
@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
 				result.ContactId = created.Data?.Id ?? 0;
 				result.Created = true;
-				c.LogInformation(ZENDATRALogTextNameResolver.ResolveName(result.ContactId, true)
+				await _logger.InformationAsync(ZENDATRALogTextNameResolver.ResolveName(result.ContactId, true)
 					+ global::c.a("", 62399) + order.CustomOrderNumber);
 				return result;
 			}
@@ -136,7 +136,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 				var mapping = await settings.ReadJsonAsync<BexioContactMapping>(order.CustomerId);
 				if (mapping?.ContactId > 0)
 				{
-					var existing = w.GetCached(lists.Contacts, contact => contact.Id.GetValueOrDefault(), mapping.ContactId);
+					var existing = _bexioHttpClient.GetCached(lists.Contacts, contact => contact.Id.GetValueOrDefault(), mapping.ContactId);
 					if (existing != null)
 					{
 						result.ContactId = existing.Id.GetValueOrDefault();
@@ -163,7 +163,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 				return outcome;
 			}
 
-			var address = await d.GetAddressByIdAsync(order.BillingAddressId);
+			var address = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
 			var reference = key switch
 			{
 				_ when key == global::c.a("", 59943) => address?.Company ?? order.BillingAddress?.Company,
@@ -180,9 +180,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
 			var existingContact = lists.Contacts.FirstOrDefault(contact => string.Equals((key switch
 			{
-				_ when key == global::c.a("", 62553) => contact.MailAddress,
+				_ when key == global::c.a("", 62553) => contact.Mail,
 				_ when key == global::c.a("", 59943) => contact.Name1,
-				_ => BexioInvoiceBuilder.JoinName(contact.FirstName, contact.LastName)
+				_ => BexioInvoiceBuilder.JoinName(contact.Name2, contact.Name1)
 			})?.Trim(), reference, StringComparison.OrdinalIgnoreCase));
 			if (existingContact is not null)
 			{
@@ -204,13 +204,13 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 		{
 			foreach (var position in draft.Positions)
 			{
-				if (position.Type != BexioPositionType.KbPositionCustom || position.ArticleId > 0 || string.IsNullOrWhiteSpace(position.Text))
+				if (position.Type != "KbPositionCustom" || position.ArticleId > 0 || string.IsNullOrWhiteSpace(position.Text))
 					continue;
 
-				var outcome = await w.EnsureArticleAsync(position.Text, position.SKU, connection);
+				var outcome = await _bexioHttpClient.EnsureArticleAsync(position.Text, position.SKU, connection);
 				if (!outcome.IsSuccess)
 				{
-					c.LogWarning(global::c.a("", 54436) + order.CustomOrderNumber + global::c.a("", 62860) + position.Text + global::c.a("", 62028) + outcome.Describe());
+					await _logger.WarningAsync(global::c.a("", 54436) + order.CustomOrderNumber + global::c.a("", 62860) + position.Text + global::c.a("", 62028) + outcome.Describe());
 					continue;
 				}
 
@@ -245,7 +245,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 					parameters.Insert(0, new KeyValuePair<string, string>(global::c.a("", 62068), global::c.a("", 62844)));
 				}
 
-				var response = await w.SendAsync<List<BexioInvoice>>(connection, HttpMethod.Post, global::c.a("", 61053), parameters, criteria, true);
+				var response = await _bexioHttpClient.SendAsync<List<BexioInvoice>>(connection, HttpMethod.Post, global::c.a("", 61053), parameters, criteria, true);
 				if (!response.IsSuccess && response.IsValidationError && newestFirst)
 				{
 					newestFirst = false;
@@ -298,7 +298,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
 			foreach (var invoiceId in foreignInvoiceIds)
 			{
-				var detail = await w.GetInvoiceAsync(connection, invoiceId);
+				var detail = await _bexioHttpClient.GetInvoiceAsync(connection, invoiceId);
 				if (!detail.IsSuccess)
 					return lookup.Fail<BexioInvoice>(detail);
 
@@ -318,9 +318,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 			if (!ids.Any())
 				return ids;
 
-			var syncRecords = await f.GetByInvoiceIdsAsync(ids.ToArray());
+			var syncRecords = await _bexioOrderSyncService.GetByInvoiceIdsAsync(ids.ToArray());
 			var owned = syncRecords.Where(record => record.OrderId != orderId).Select(record => record.InvoiceId).ToHashSet();
-			var refunds = await f.GetRefundsByCreditInvoiceIdsAsync(ids.ToArray());
+			var refunds = await _bexioOrderSyncService.GetRefundsByCreditInvoiceIdsAsync(ids.ToArray());
 			var credits = refunds.Select(refund => refund.CreditInvoiceId).ToHashSet();
 			return ids.Where(id => !owned.Contains(id) && !credits.Contains(id)).ToList();
 		}
@@ -347,7 +347,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
 				if (invoice.TotalRoundingCorrection.GetValueOrDefault() == 0 && roundFactor > 0)
 				{
-					var analysis = await w.GetInvoiceAnalysisAsync(connection, invoice.Id!.Value);
+					var analysis = await _bexioHttpClient.GetInvoiceAnalysisAsync(connection, invoice.Id!.Value);
 					if (analysis.IsSuccess && analysis.Data?.Items.Any(item => item.Tax?.Id == zeroTaxId) == true)
 					{
 						var unrounded = analysis.Data.Total;

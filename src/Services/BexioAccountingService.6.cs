@@ -72,9 +72,9 @@ public partial class BexioAccountingService : IBexioAccountingService
             if (invoice.StatusId == BexioAccountingDefaults.InvoiceStatusDraft)
             {
                 //correct any rounding difference first, then issue
-                var (corrected, roundingError, _) = await CorrectRoundingAsync(connection, invoice, draft.ExpectedTotal,
-                    draft.RoundFactor, draft.ZeroTaxId, draft.RoundingAccountId, draft.UnitId, draft.Language,
-                    draft.CurrencyCode, warnings, details);
+                var (corrected, roundingError, _) = await AppendCorrectionAsync(connection, draft.UnitId, draft.RoundingAccountId, invoice,
+                    draft.ExpectedTotal, draft.CurrencyCode, draft.Language, draft.RoundFactor, draft.ZeroTaxId,
+                    details, warnings);
 
                 //a partially accepted correction leaves a draft whose total no longer matches the order while the document number
                 //is already consumed, so a fresh invoice is uploaded on the next run instead of leaving the order stuck
@@ -137,7 +137,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             warnings.Add("The invoice could not be read back from Bexio: " + getInvoice.Error);
 
         record.PaymentStatus = ToPaymentStatus(record.InvoiceStatusId);
-        record.DocumentStatus = settings.InvoiceEmailMode != BexioInvoiceEmailMode.Off || settings.AddInvoiceToOrderNotes
+        record.DocumentStatus = settings.InvoiceEmailMode != InvoiceEmailMode.None || settings.AddInvoiceToOrderNotes
             ? BexioDocumentStatus.SnapshotStored
             : BexioDocumentStatus.NotRequired;
 
@@ -168,7 +168,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             ? $"Order {order.CustomOrderNumber} was already on Bexio as {number}; the reference has been linked back."
             : $"Order {order.CustomOrderNumber} was uploaded to Bexio as {number} ({DescribeInvoiceStatus(record.InvoiceStatusId)}), total {record.InvoiceTotal:0.00} {record.CurrencyCode}, {taxText}.";
 
-        await _bexioLogService.LogAsync(settings, order.StoreId, BexioLogType.OrderUpload, warnings.Any() || alreadyExisted ? BexioLogLevel.Warning : BexioLogLevel.Info,
+        await _bexioLogService.LogAsync(settings, order.StoreId, BexioLogType.OrderUpload, warnings.Any() || alreadyExisted ? BexioLogLevel.Warning : BexioLogLevel.Information,
             message + (warnings.Any() ? " Warnings: " + string.Join(" ", warnings) : string.Empty), string.Join(Environment.NewLine + Environment.NewLine, details), order.Id);
 
         await AddOrderNoteAsync(order.Id, $"The order was uploaded to Bexio as invoice {number} ({DescribeInvoiceStatus(record.InvoiceStatusId)}, id {record.InvoiceId}).");

@@ -8,7 +8,7 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Taxes;
+using Nop.Core.Domain.Tax;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public partial class BexioAccountingService : IBexioAccountingService
 {
-    public virtual async Task<(int queued, int alreadyQueuedOrUploaded)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
+    public virtual async Task<(int Queued, int NotFound)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
     {
         var ids = (orderIds ?? new List<int>()).Where(id => id > 0).Distinct().ToArray();
         if (!ids.Any())
@@ -117,7 +117,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         return (queued, ids.Length - queued);
     }
 
-    public virtual async Task<(int queued, int alreadyQueuedOrUploaded)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
+    public virtual async Task<(int Queued, int Completed)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
     {
         var queued = 0;
         var existing = 0;
@@ -136,8 +136,8 @@ public partial class BexioAccountingService : IBexioAccountingService
             }
 
             var result = await QueueQualifyingOrdersAsync(store, settings, createdFromUtc, createdToUtc, UploadSource.Bulk);
-            queued += result.queued;
-            existing += result.existing;
+            queued += result.Queued;
+            existing += result.Existing;
         }
 
         return (queued, existing);

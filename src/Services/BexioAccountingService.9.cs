@@ -99,14 +99,14 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             BexioConnection connection)
         {
             var details = new List<string>();
-            var lookup = await _httpClient.GetInvoiceAsync(connection, refund.CreditInvoiceId);
+            var lookup = await _bexioHttpClient.GetInvoiceAsync(connection, refund.CreditInvoiceId);
             details.Add(lookup.FormatDetails());
             if (lookup.IsSuccess && lookup.Data != null)
             {
                 var creditInvoice = lookup.Data;
                 if (creditInvoice.StatusId == 7)
                 {
-                    var issue = await _httpClient.IssueInvoiceAsync(connection, refund.CreditInvoiceId);
+                    var issue = await _bexioHttpClient.IssueInvoiceAsync(connection, refund.CreditInvoiceId);
                     details.Add(issue.FormatDetails());
                     if (issue.IsSuccess)
                     {

@@ -11,9 +11,9 @@ public partial class BexioAccountingService
     /// Sends one refund right away. The store's upload lock is waited for up to
     /// the manual-run timeout; a busy store is reported instead of sent.
     /// </summary>
-    public async Task<(BexioRefundSync Record, string Error)> SendRefundNowAsync(int refundId)
+    public async Task<(BexioRefundSync Record, string Message)> SendRefundManuallyAsync(int refundId)
     {
-        var record = await _syncRepository.GetRefundByIdAsync(refundId);
+        var record = await _bexioOrderSyncService.GetRefundByIdAsync(refundId);
         if (record == null)
             return (null, BexioAccountingDefaults.Localize.GetRecordNotFound);
 
@@ -34,7 +34,7 @@ public partial class BexioAccountingService
 
         try
         {
-            record = await _syncRepository.GetRefundByIdAsync(refundId);
+            record = await _bexioOrderSyncService.GetRefundByIdAsync(refundId);
             if (record == null)
                 return (null, BexioAccountingDefaults.Localize.GetRecordNotFound);
             if (record.Status == BexioRefundStatus.Created)
@@ -85,11 +85,17 @@ public partial class BexioAccountingService
         {
             return await LinkUploadedAsync(record, order, settings, connection, lookup.MatchId,
                 draft ?? new BexioInvoiceDraft { ExpectedTotal = Math.Round(order.OrderTotal, 2) },
-                logValidMatch: true);
+                null, true);
         }
 
         record.UncertainReference = null;
         record.UncertainSinceUtc = null;
         return await SkipRecordAsync(record, order, settings, blocker);
     }
+
+    /// <summary>
+    /// Keeps the candidate invoices that no other order or refund of this shop owns.
+    /// </summary>
+    private Task<IList<int>> FindInvoicesByCandidateIdsAsync(BexioOrderSync record, IEnumerable<int> invoiceIds) =>
+        ExcludeOwnedByOtherOrdersAsync(invoiceIds, record.OrderId);
 }

@@ -7,11 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.BexioAccounting.Api;
 using MelveVo.Plugin.Misc.BexioAccounting.Components;
-using MelveVo.Plugin.Misc.BexioAccounting.Configuration;
 using MelveVo.Plugin.Misc.BexioAccounting.Domain;
 using MelveVo.Plugin.Misc.BexioAccounting.Infrastructure.Cache;
-using MelveVo.Plugin.Misc.BexioAccounting.Infrastructure.Extensions;
-using MelveVo.Plugin.Misc.BexioAccounting.Services.Models;
 using MelveVo.Plugin.Misc.BexioAccounting.Logger;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -165,7 +162,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     }
 
     protected static SemaphoreSlim GetStoreLock(int storeId) =>
-        a.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
+        StoreSyncGates.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
 
     protected async Task<string> CheckLicenseAsync()
     {

@@ -29,9 +29,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         /// Checks the plugin configuration and the license, then takes the store lock, re-reads the
         /// sync entry and creates the payment. Returns the sync entry and an error message (null on success).
         /// </summary>
-        public virtual async Task<(BexioOrderSync Order, string LockError)> UploadOrderManualAsync(int orderId)
+        public virtual async Task<(BexioOrderSync Record, string Message)> CreatePaymentManuallyAsync(int orderId)
         {
-            var entry = await _syncRepo.GetByOrderIdAsync(orderId);
+            var entry = await _bexioOrderSyncService.GetByOrderIdAsync(orderId);
             if (entry == null || entry.Status != BexioSyncStatus.Uploaded || entry.InvoiceId <= 0)
                 return (entry, "Order must be Uploaded and have an InvoiceId before running the Manual flow.");
 
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
             try
             {
-                entry = await _syncRepo.GetByOrderIdAsync(orderId);
+                entry = await _bexioOrderSyncService.GetByOrderIdAsync(orderId);
                 if (entry == null || entry.Status != BexioSyncStatus.Uploaded || entry.InvoiceId <= 0)
                     return (entry, "Order must be Uploaded and have an InvoiceId before running the Manual flow.");
 

@@ -12,6 +12,7 @@ public class BexioCompanyLists
     public IList<BexioIdName> Units { get; set; } = new List<BexioIdName>();
     public IList<BexioLanguage> Languages { get; set; } = new List<BexioLanguage>();
     public IList<BexioCountry> Countries { get; set; } = new List<BexioCountry>();
+    public IList<BexioContact> Contacts { get; set; } = new List<BexioContact>();
     public string? CompanyCountryCode { get; set; }
 
     /// <summary>

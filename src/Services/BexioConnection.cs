@@ -24,6 +24,8 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         public string CompanyId { get; set; }
         public int UserId { get; set; }
         public Func<string, Task> SaveRefreshTokenAsync { get; set; }
+        public bool AllowContactCreation { get; set; } = true;
+        public static string OAuthScopes => BexioAccountingDefaults.Scope;
         public bool CanAuthorize => Mode == ConnectionMode.OAuth
             ? HasAppCredentials && !string.IsNullOrWhiteSpace(RefreshToken)
             : !string.IsNullOrWhiteSpace(AccessToken);

@@ -417,7 +417,7 @@ public class BexioHttpClient
                 //ein widerrufener Token ist nach Vergrößerung des Geltungsbereichs möglich; die App erneut anschließen lassen
                 result.Error = connection.Mode == ConnectionMode.OAuth
                     ? result.Error + " Der Token wurde möglicherweise nach einer Änderung des Geltungsbereichs widerrufen; schließen Sie die App im Konfigurationsbereich erneut an Bexio an."
-                    : $"{result.Error} Genehmigen Sie den in der App konfigurierten Bexio-Access-Token mit einem Bexio-API-Geltungsbereich von 60 und den für die Synchronisation benötigten weiteren Bereichen unter {BexioAccountingDefaults.TokensUrl}.";
+                    : $"{result.Error} Genehmigen Sie den in der App konfigurierten Bexio-Access-Token mit einem Bexio-API-Geltungsbereich von 60 und den für die Synchronisation benötigten weiteren Bereichen unter {BexioAccountingDefaults.PatPageUrl}.";
 
                 return false;
 
@@ -665,7 +665,7 @@ public class BexioHttpClient
             new("response_type", "code"),
             new("client_id", clientId?.Trim()),
             new("redirect_uri", redirectUri),
-            new("scope", BexioAccountingDefaults.ConfiguredScopes),
+            new("scope", BexioAccountingDefaults.Scope),
             new("state", state)
         };
 
@@ -769,7 +769,7 @@ public class BexioHttpClient
             return (null, "Es ist keine Verbindung zu Bexio angelegt.");
 
         //Personal Access Token wird unverändert verwendet
-        if (connection.Mode == ConnectionMode.Pat)
+        if (connection.Mode == ConnectionMode.PersonalAccessToken)
             return string.IsNullOrWhiteSpace(connection.AccessToken) ? (null, "Es ist kein Bexio-Zugriffstoken konfiguriert.") : (connection.AccessToken.Trim(), null);
 
         if (!connection.HasAppCredentials)
@@ -977,11 +977,11 @@ public class BexioHttpClient
 
             using var request = new HttpRequestMessage(method, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(BexioAccountingDefaults.JsonMimeType));
+            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(MimeTypes.ApplicationJson));
             request.Headers.AcceptLanguage.Add(new StringWithQualityHeaderValue("de-CH"));
 
             if (json != null)
-                request.Content = new StringContent(json, Encoding.UTF8, BexioAccountingDefaults.JsonMimeType);
+                request.Content = new StringContent(json, Encoding.UTF8, MimeTypes.ApplicationJson);
 
             using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             HttpResponseMessage response = null;
@@ -1339,6 +1339,39 @@ public class BexioHttpClient
         return SendAsync<BexioArticle>(connection, HttpMethod.Post, BexioEndpoints.Articles, null, article, logBody: true);
     }
 
+    /// <summary>
+    /// Liefert den Artikel mit der Artikelnummer oder legt ihn an
+    /// </summary>
+    /// <param name="text">Bezeichnung</param>
+    /// <param name="sku">Artikelnummer</param>
+    /// <param name="connection">Verbindung</param>
+    /// <returns>Ergebnis</returns>
+    public virtual async Task<BexioResponse<BexioArticle>> EnsureArticleAsync(string text, string sku, BexioConnection connection)
+    {
+        var found = await FindArticlesAsync(connection, sku);
+        if (!found.IsSuccess)
+            return found.Convert<BexioArticle>(null);
+
+        var existing = found.Data?.FirstOrDefault(article => string.Equals(article.InternCode, sku?.Trim(), StringComparison.InvariantCultureIgnoreCase));
+
+        return existing != null
+            ? found.Convert(existing)
+            : await CreateArticleAsync(connection, new BexioArticle { ArticleTypeId = BexioAccountingDefaults.ArticleTypeGoods, InternCode = sku?.Trim(), InternName = text });
+    }
+
+    /// <summary>
+    /// Liefert den Eintrag mit der Kennung aus einer bereits geladenen Liste
+    /// </summary>
+    /// <typeparam name="T">Datentyp der Einträge</typeparam>
+    /// <param name="items">Liste</param>
+    /// <param name="idSelector">Kennung eines Eintrags</param>
+    /// <param name="id">gesuchte Kennung</param>
+    /// <returns>Eintrag oder null</returns>
+    public virtual T GetCached<T>(IList<T> items, Func<T, int> idSelector, int id)
+    {
+        return items == null ? default : items.FirstOrDefault(item => idSelector(item) == id);
+    }
+
     #endregion
 
     #region Invoice
@@ -1375,7 +1408,37 @@ public class BexioHttpClient
     /// <returns>Ergebnis</returns>
     public virtual Task<BexioResponse<List<BexioInvoice>>> SearchInvoicesAsync(BexioConnection connection, IList<BexioSearchCriterion> criteria, int limit, int offset)
     {
-        return SearchAsync<BexioInvoice>(connection, BexioEndpoints.InvoiceSearch, criteria, limit, offset);
+        return SearchAsync<BexioInvoice>(connection, BexioEndpoints.Invoices, criteria, limit, offset);
+    }
+
+    /// <summary>
+    /// Liefert die Kennungen der Rechnungen zu den Suchkriterien
+    /// </summary>
+    /// <param name="connection">Verbindung</param>
+    /// <param name="criteria">Suchkriterien</param>
+    /// <returns>Kennungen (leer im Fehlerfall)</returns>
+    public virtual async Task<IList<int>> GetInvoiceIdsAsync(BexioConnection connection, IList<BexioSearchCriterion> criteria)
+    {
+        var result = await SearchInvoicesAsync(connection, criteria, BexioAccountingDefaults.ListPageSize, 0);
+
+        return result.Data?.Where(invoice => invoice.Id > 0).Select(invoice => invoice.Id.Value).ToList() ?? new List<int>();
+    }
+
+    /// <summary>
+    /// Liefert die Steuersätze der Positionen und den Gesamtbetrag einer Rechnung
+    /// </summary>
+    /// <param name="connection">Verbindung</param>
+    /// <param name="invoiceId">Rechnungskennung</param>
+    /// <returns>Ergebnis</returns>
+    public virtual async Task<BexioResponse<BexioInvoiceAnalysis>> GetInvoiceAnalysisAsync(BexioConnection connection, int invoiceId)
+    {
+        var invoice = await GetInvoiceAsync(connection, invoiceId);
+
+        return invoice.Convert(invoice.Data == null ? null : new BexioInvoiceAnalysis
+        {
+            Items = (invoice.Data.Positions ?? new List<BexioPosition>()).Select(position => new BexioInvoiceAnalysisItem { Tax = position.TaxId is int taxId ? new BexioTax { Id = taxId } : null }).ToList(),
+            Total = invoice.Data.Total.GetValueOrDefault()
+        });
     }
 
     /// <summary>
@@ -1449,7 +1512,7 @@ public class BexioHttpClient
     /// <returns>Ergebnis</returns>
     public virtual Task<BexioResponse<BexioActionResult>> SendInvoiceAsync(BexioConnection connection, int invoiceId, BexioSendRequest request)
     {
-        return SendAsync<BexioActionResult>(connection, HttpMethod.Post, $"{BexioEndpoints.Invoices}/{invoiceId.ToString(CultureInfo.InvariantCulture)}/{BexioEndpoints.MarkSent}", null, request, logBody: true);
+        return SendAsync<BexioActionResult>(connection, HttpMethod.Post, $"{BexioEndpoints.Invoices}/{invoiceId.ToString(CultureInfo.InvariantCulture)}/{BexioEndpoints.SendInvoice}", null, request, logBody: true);
     }
 
     #endregion

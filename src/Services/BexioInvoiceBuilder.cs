@@ -113,6 +113,11 @@ public class BexioInvoiceBuilder(
 		return string.Join("\n", result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
 	}
 
+	public static string JoinName(string first, string last)
+	{
+		return $"{first?.Trim()} {last?.Trim()}".Trim();
+	}
+
 	public static bool IsAmountPosition(BexioPosition position)
 	{
 		return string.Equals(position?.Type, "KbPositionCustom", StringComparison.InvariantCultureIgnoreCase)
@@ -830,6 +835,7 @@ public class BexioInvoiceBuilder(
 			Reference = Cut(orderNumber, 255),
 			Positions = beginningPositions
 		};
+		draft.Contact = (await PrepareContactAsync(order, settings, lists, language)).Contact;
 
 		return draft;
 	}

@@ -7,6 +7,10 @@ public class BexioInvoiceDraft
 {
     public MelveVo.Plugin.Misc.BexioAccounting.Api.BexioInvoice Invoice { get; set; }
     = null!;
+    /// <summary>The contact to create in Bexio for this order.</summary>
+    public MelveVo.Plugin.Misc.BexioAccounting.Api.BexioContact Contact { get; set; }
+    /// <summary>The invoice positions.</summary>
+    public IList<MelveVo.Plugin.Misc.BexioAccounting.Api.BexioPosition> Positions => Invoice?.Positions;
     public decimal CurrencyRate { get; set; } = decimal.One;
     public decimal ExpectedTotal { get; set; }
     public decimal RoundFactor { get; set; } = 0.05M;

@@ -59,6 +59,8 @@ public class BexioResponse<TResult>
         };
     }
 
+    public string Describe() => string.IsNullOrEmpty(Error) ? FormatDetails() : Error;
+
     public string FormatDetails()
     {
         var sb = new StringBuilder();

@@ -66,7 +66,7 @@ public class BexioTaxMappingService : IBexioTaxMappingService
         ArgumentNullException.ThrowIfNull(mapping);
 
         await _mappingRepository.InsertAsync(mapping, false);
-        await _staticCacheManager.RemoveByPrefixAsync(BexioCacheKeys.TaxMappingPrefixCacheKey);
+        await _staticCacheManager.RemoveByPrefixAsync(BexioCacheKeys.TaxMappingPrefix);
     }
 
     /// <returns>A task that represents the asynchronous operation</returns>
@@ -75,7 +75,7 @@ public class BexioTaxMappingService : IBexioTaxMappingService
         ArgumentNullException.ThrowIfNull(mapping);
 
         await _mappingRepository.UpdateAsync(mapping, false);
-        await _staticCacheManager.RemoveByPrefixAsync(BexioCacheKeys.TaxMappingPrefixCacheKey);
+        await _staticCacheManager.RemoveByPrefixAsync(BexioCacheKeys.TaxMappingPrefix);
     }
 
     /// <returns>A task that represents the asynchronous operation</returns>
@@ -84,7 +84,7 @@ public class BexioTaxMappingService : IBexioTaxMappingService
         ArgumentNullException.ThrowIfNull(mapping);
 
         await _mappingRepository.DeleteAsync(mapping, false);
-        await _staticCacheManager.RemoveByPrefixAsync(BexioCacheKeys.TaxMappingPrefixCacheKey);
+        await _staticCacheManager.RemoveByPrefixAsync(BexioCacheKeys.TaxMappingPrefix);
     }
 
     /// <returns>A task that contains the best matching tax mapping or null if none exists</returns>

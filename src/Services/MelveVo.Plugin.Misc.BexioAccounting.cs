@@ -5,9 +5,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 {
     public partial class BexioAccountingService : IBexioAccountingService
     {
-        public async Task<(BexioOrderSync?, string?)> SendOrderAsync(int orderId)
+        public async Task<(BexioOrderSync?, string?)> SendDocumentManuallyAsync(int orderId)
         {
-            var record = await _repository.GetByOrderIdAsync(orderId);
+            var record = await _bexioOrderSyncService.GetByOrderIdAsync(orderId);
             if (record == null || record.Status != BexioSyncStatus.Uploaded || record.InvoiceId <= 0)
                 return (record, "Nothing to resend — the order has not been uploaded to bexio yet.");
 
@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
             try
             {
-                record = await _repository.GetByOrderIdAsync(orderId);
+                record = await _bexioOrderSyncService.GetByOrderIdAsync(orderId);
                 if (record == null || record.Status != BexioSyncStatus.Uploaded || record.InvoiceId <= 0)
                     return (record, "Nothing to resend — the order has not been uploaded to bexio yet.");
 

@@ -94,11 +94,11 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table(OrderSyncTable).Index(OrderSyncInvoiceIdIndex).Exists())
             Create.Index(OrderSyncInvoiceIdIndex).OnTable(OrderSyncTable)
-                .OnColumn(nameof(BexioOrderSync.BexioInvoiceId)).Ascending().WithOptions().NonClustered();
+                .OnColumn(nameof(BexioOrderSync.InvoiceId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(OrderSyncTable).Index(OrderSyncInvoiceNumberIndex).Exists())
             Create.Index(OrderSyncInvoiceNumberIndex).OnTable(OrderSyncTable)
-                .OnColumn(nameof(BexioOrderSync.BexioInvoiceNumber)).Ascending().WithOptions().NonClustered();
+                .OnColumn(nameof(BexioOrderSync.InvoiceNumber)).Ascending().WithOptions().NonClustered();
 
         // BexioRefundSync Indizes
         if (!Schema.Table(RefundSyncTable).Index(RefundSyncOrderIdIndex).Exists())
@@ -112,7 +112,7 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table(RefundSyncTable).Index(RefundSyncCreditInvoiceIndex).Exists())
             Create.Index(RefundSyncCreditInvoiceIndex).OnTable(RefundSyncTable)
-                .OnColumn(nameof(BexioRefundSync.BexioCreditInvoiceId)).Ascending().WithOptions().NonClustered();
+                .OnColumn(nameof(BexioRefundSync.CreditInvoiceId)).Ascending().WithOptions().NonClustered();
 
         // BexioLog Indizes
         if (!Schema.Table(LogTable).Index(LogCreatedOnIndex).Exists())

@@ -5,38 +5,39 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Infrastructure.Cache;
 public static class BexioCacheKeys
 {
     public const string BexioPrefix = "MelveVo.BexioAccounting.Bexio.";
+    public const string Prefix = BexioPrefix;
 
     /// <summary>All Bexio taxes (global)</summary>
     public static CacheKey TaxesCacheKey => new(
-        $"{BexioPrefix}Taxes");
+        $"{BexioPrefix}Taxes.{{0}}.{{1}}");
 
     /// <summary>All Bexio currencies (global)</summary>
     public static CacheKey CurrenciesCacheKey => new(
-        $"{BexioPrefix}Currencies");
+        $"{BexioPrefix}Currencies.{{0}}");
 
     /// <summary>All Bexio bank accounts (global)</summary>
     public static CacheKey BankAccountsCacheKey => new(
-        $"{BexioPrefix}BankAccounts");
+        $"{BexioPrefix}BankAccounts.{{0}}");
 
     /// <summary>All Bexio ledger accounts (global)</summary>
     public static CacheKey AccountsCacheKey => new(
-        $"{BexioPrefix}Accounts");
+        $"{BexioPrefix}Accounts.{{0}}");
 
     /// <summary>All Bexio units (global)</summary>
     public static CacheKey UnitsCacheKey => new(
-        $"{BexioPrefix}Units");
+        $"{BexioPrefix}Units.{{0}}");
 
     /// <summary>All Bexio payment types (global)</summary>
     public static CacheKey PaymentTypesCacheKey => new(
-        $"{BexioPrefix}PaymentTypes");
+        $"{BexioPrefix}PaymentTypes.{{0}}");
 
     /// <summary>All Bexio languages (global)</summary>
     public static CacheKey LanguagesCacheKey => new(
-        $"{BexioPrefix}Languages");
+        $"{BexioPrefix}Languages.{{0}}");
 
     /// <summary>All Bexio countries (global)</summary>
     public static CacheKey CountriesCacheKey => new(
-        $"{BexioPrefix}Countries");
+        $"{BexioPrefix}Countries.{{0}}");
 
     /// <summary>Company profile by account number (global)</summary>
     public static CacheKey CompanyProfileCacheKey => new(
@@ -44,11 +45,11 @@ public static class BexioCacheKeys
 
     /// <summary>Bexio contact ID for a given customer GUID</summary>
     public static CacheKey ContactIdCacheKey => new(
-        $"{BexioPrefix}ContactId.{{0}}");
+        $"{BexioPrefix}ContactId.{{0}}.{{1}}");
 
     /// <summary>Bexio article ID for a given product GUID</summary>
     public static CacheKey ArticleIdCacheKey => new(
-        $"{BexioPrefix}ArticleId.{{0}}");
+        $"{BexioPrefix}ArticleId.{{0}}.{{1}}");
 
     /// <summary>All tax mapping entries</summary>
     public const string TaxMappingPrefix = "MelveVo.BexioAccounting.TaxMapping.";

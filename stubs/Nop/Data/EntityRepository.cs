@@ -1,0 +1,144 @@
+// Stand-in for nopCommerce: Nop.Data.EntityRepository<TEntity>, the repository over linq2db and SQLite.
+using System.Linq.Expressions;
+using System.Reflection;
+using LinqToDB;
+using Nop.Core;
+using Nop.Core.Caching;
+
+namespace Nop.Data;
+
+/// <summary>
+/// Entity repository. An entity with a bool Deleted property is soft-deleted (nopCommerce's ISoftDeletedEntity).
+/// Entity events are not published by the stand-in (publishEvent is accepted and ignored).
+/// </summary>
+public partial class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : BaseEntity
+{
+    private static readonly PropertyInfo _deletedProperty =
+        typeof(TEntity).GetProperty("Deleted") is { PropertyType: var type } property && type == typeof(bool) ? property : null;
+
+    private readonly NopDataProvider _dataProvider;
+    private readonly IStaticCacheManager _staticCacheManager;
+
+    public EntityRepository(NopDataProvider dataProvider, IStaticCacheManager staticCacheManager)
+    {
+        _dataProvider = dataProvider;
+        _staticCacheManager = staticCacheManager;
+    }
+
+    public virtual IQueryable<TEntity> Table => _dataProvider.GetTable<TEntity>();
+
+    protected virtual IQueryable<TEntity> AddDeletedFilter(IQueryable<TEntity> query, bool includeDeleted)
+    {
+        if (includeDeleted || _deletedProperty == null)
+            return query;
+
+        var entity = Expression.Parameter(typeof(TEntity));
+        return query.Where(Expression.Lambda<Func<TEntity, bool>>(Expression.Not(Expression.Property(entity, _deletedProperty)), entity));
+    }
+
+    public virtual async Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true, bool useShortTermCache = false)
+    {
+        if (!id.HasValue || id == 0)
+            return null;
+
+        async Task<TEntity> getEntityAsync() => await AddDeletedFilter(Table, includeDeleted).FirstOrDefaultAsync(entity => entity.Id == id.Value);
+
+        if (getCacheKey == null)
+            return await getEntityAsync();
+
+        var defaultKey = new CacheKey($"Nop.{typeof(TEntity).Name.ToLowerInvariant()}.byid.{{0}}", $"Nop.{typeof(TEntity).Name.ToLowerInvariant()}.");
+        var cacheKey = getCacheKey(_staticCacheManager) ?? (useShortTermCache
+            ? _staticCacheManager.PrepareKeyForShortTermCache(defaultKey, id)
+            : _staticCacheManager.PrepareKeyForDefaultCache(defaultKey, id));
+
+        return await _staticCacheManager.GetAsync(cacheKey, getEntityAsync);
+    }
+
+    public virtual async Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
+        Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true)
+    {
+        async Task<IList<TEntity>> getAllAsync()
+        {
+            var query = AddDeletedFilter(Table, includeDeleted);
+            return await (func != null ? func(query) : query).ToListAsync();
+        }
+
+        if (getCacheKey == null)
+            return await getAllAsync();
+
+        var cacheKey = getCacheKey(_staticCacheManager) ?? _staticCacheManager.PrepareKeyForDefaultCache(
+            new CacheKey($"Nop.{typeof(TEntity).Name.ToLowerInvariant()}.all.", $"Nop.{typeof(TEntity).Name.ToLowerInvariant()}."));
+
+        return await _staticCacheManager.GetAsync(cacheKey, getAllAsync);
+    }
+
+    public virtual async Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
+        int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false, bool includeDeleted = true)
+    {
+        var query = AddDeletedFilter(Table, includeDeleted);
+
+        return await (func != null ? func(query) : query).ToPagedListAsync(pageIndex, pageSize, getOnlyTotalCount);
+    }
+
+    public virtual async Task InsertAsync(TEntity entity, bool publishEvent = true)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+
+        await using var dataConnection = _dataProvider.CreateDataConnection();
+        entity.Id = await dataConnection.InsertWithInt32IdentityAsync(entity);
+    }
+
+    public virtual async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
+    {
+        ArgumentNullException.ThrowIfNull(entities);
+
+        foreach (var entity in entities)
+            await InsertAsync(entity, publishEvent);
+    }
+
+    public virtual async Task UpdateAsync(TEntity entity, bool publishEvent = true)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+
+        await using var dataConnection = _dataProvider.CreateDataConnection();
+        await dataConnection.UpdateAsync(entity);
+    }
+
+    public virtual async Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true)
+    {
+        ArgumentNullException.ThrowIfNull(entities);
+
+        foreach (var entity in entities)
+            await UpdateAsync(entity, publishEvent);
+    }
+
+    public virtual async Task DeleteAsync(TEntity entity, bool publishEvent = true)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+
+        if (_deletedProperty != null)
+        {
+            _deletedProperty.SetValue(entity, true);
+            await UpdateAsync(entity, publishEvent);
+            return;
+        }
+
+        await using var dataConnection = _dataProvider.CreateDataConnection();
+        await dataConnection.DeleteAsync(entity);
+    }
+
+    public virtual async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)
+    {
+        ArgumentNullException.ThrowIfNull(entities);
+
+        foreach (var entity in entities)
+            await DeleteAsync(entity, publishEvent);
+    }
+
+    public virtual async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)
+    {
+        ArgumentNullException.ThrowIfNull(predicate);
+
+        return await _dataProvider.GetTable<TEntity>().Where(predicate).DeleteAsync();
+    }
+}
