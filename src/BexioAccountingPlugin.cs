@@ -252,7 +252,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
 
             await _settingService.DeleteSettingAsync<BexioAccountingSettings>();
 
-            var settings = (await _settingService.GetAllSettingsAsync()).Where(setting => setting.Name.StartsWith("BexioAccountingSettings.", StringComparison.InvariantCultureIgnoreCase) || setting.Name.Equals("OrderSettings.TaxDisplayType", StringComparison.InvariantCultureIgnoreCase)).ToList();
+            var settings = (await _settingService.GetAllSettingsAsync()).Where(setting => setting.Name.StartsWith("BexioAccountingSettings.", StringComparison.InvariantCultureIgnoreCase)).ToList();
             if (settings.Any())
                 await _settingService.DeleteSettingsAsync(settings);
             await _genericAttributeRepository.DeleteAsync(genericAttribute => genericAttribute.Key.StartsWith(BexioAccountingDefaults.AdminPageAttributePrefix));

@@ -85,6 +85,13 @@ public sealed class ShopHost : Microsoft.AspNetCore.Mvc.Testing.WebApplicationFa
         Directory.CreateDirectory(Folder);
     }
 
+    /// <summary>A host on the content root and database of an earlier one (its second start)</summary>
+    public ShopHost(string folder)
+    {
+        _ = BexioServer.Url;
+        Folder = folder;
+    }
+
     public string Folder { get; }
 
     protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
