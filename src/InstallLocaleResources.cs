@@ -129,6 +129,10 @@ public static class InstallLocaleResources
         foreach (var (key, text) in new Dictionary<string, string>
         {
             [A + "Fields.ExportFromDateUtc"] = "Export from (UTC)",
+            [A + "Fields.ClientId"] = "Client ID",
+            [A + "Fields.RedirectUri"] = "Redirect URI",
+            [A + "Fields.SingleContactId"] = "Single contact ID",
+            [$"Enums.{typeof(ConnectionMode).FullName}.{nameof(ConnectionMode.OAuth)}"] = "OAuth",
             [A + "Log.Sku"] = "SKU",
             [A + "General.ChooseItem"] = "Choose",
             [A + "General.None"] = "None",

@@ -47,7 +47,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
         var abandoned = RegisterFailedAttempt(record, settings, error, retryable);
 
-        record.Status = abandoned ? BexioSyncStatus.Failed : BexioSyncStatus.RetryPending;
+        record.Status = abandoned ? BexioSyncStatus.Abandoned : BexioSyncStatus.RetryPending;
         await _bexioOrderSyncService.UpdateAsync(record);
 
         await _bexioLogService.LogAsync(settings, record.StoreId, logType, BexioLogLevel.Error,
@@ -193,7 +193,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// Exports one store's queued orders. Per-record failures are written to the record and the log;
     /// a failure which stops the run ends the store's run.
     /// </summary>
-    protected virtual async Task ExportOrdersPerStoreAsync(Store store, BexioRunResult runResult, bool waitForRun)
+    protected internal virtual async Task ExportOrdersPerStoreAsync(Store store, BexioRunResult runResult, bool waitForRun)
     {
         var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(store.Id);
         if (!await IsEnabledAndConfiguredAsync(settings, store.Id))

@@ -144,5 +144,11 @@ public static class NopStandIn
         await settingService.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = chf.Id });
         await settingService.SaveSettingAsync(new EmailAccountSettings { DefaultEmailAccountId = emailAccount.Id });
         await settingService.SaveSettingAsync(new TaxSettings { TaxBasedOn = TaxBasedOn.BillingAddress });
+        //the shop's own texts that plug-ins read
+        await serviceProvider.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        {
+            ["Admin.Common.All"] = "All", ["Admin.Common.Deleted"] = "Deleted",
+            ["Admin.Common.Select.DefaultItemText"] = "Select", ["Admin.Plugins.Saved"] = "The plugin has been saved."
+        });
     }
 }
