@@ -52,7 +52,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         if (invoice is not { InvoiceId: > 0, Status: BexioSyncStatus.Uploaded })
         {
-            if (invoice is { Status: BexioSyncStatus.Pending or BexioSyncStatus.Failed })
+            if (invoice is { Status: BexioSyncStatus.Pending or BexioSyncStatus.RetryPending })
             {
                 refund.LastError = "Die ursprüngliche Bexio-Rechnung wurde noch nicht synchronisiert. Die Erstattung wird später erneut geprüft.";
                 refund.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(10);

@@ -70,15 +70,13 @@ public class HostTests
         Assert.Single(await Get<IRepository<ScheduleTask>>(secondScope).GetAllAsync(query => query.Where(task => task.Type == BexioAccountingDefaults.TaskType)));
     }
 
-    [Fact]
-    public async Task Placing_an_order_queues_it_through_the_event_consumer_and_the_order_page_shows_the_widgets()
+    /// <summary>Connects the store with the given trigger, then places an order through the host's order form; returns the order page</summary>
+    private static async Task<string> ConnectAndPlaceOrderAsync(ShopHost host, HttpClient client, ExportTrigger trigger)
     {
-        using var host = new ShopHost();
-        var client = host.CreateClient();
         int countryId;
         using (var scope = host.CreateScope())
         {
-            await ChangeSettingsAsync(scope, s => { s.AccessToken = BexioServer.Token; s.SalesAccountId = 1; s.ExportTrigger = ExportTrigger.OrderPlaced; });
+            await ChangeSettingsAsync(scope, s => { s.AccessToken = BexioServer.Token; s.SalesAccountId = 1; s.ExportTrigger = trigger; s.SyncRefunds = s.VoidCancelledOrders = true; });
             Assert.Null((await Get<IBexioAccountingService>(scope).TestConnectionAsync(0)).Item3);
             countryId = (await Get<ICountryService>(scope).GetAllCountriesAsync()).First().Id;
         }
@@ -89,7 +87,15 @@ public class HostTests
             ["City"] = "Zürich", ["CountryId"] = countryId.ToString(), ["Items[0].Name"] = "Tea", ["Items[0].Sku"] = "TEA", ["Items[0].Quantity"] = "2",
             ["Items[0].UnitPriceInclTax"] = "10.81", ["Items[0].TaxRate"] = "8.1", ["ShippingInclTax"] = "0", ["PaymentMethodSystemName"] = "Payments.Manual"
         });
-        var page = await response.Content.ReadAsStringAsync();
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    [Fact]
+    public async Task Placing_an_order_queues_it_through_the_event_consumer_and_the_order_page_shows_the_widgets()
+    {
+        using var host = new ShopHost();
+        var client = host.CreateClient();
+        var page = await ConnectAndPlaceOrderAsync(host, client, ExportTrigger.OrderPlaced);
 
         using var check = host.CreateScope();
         var order = Assert.Single(await Get<IRepository<Order>>(check).GetAllAsync(query => query));
@@ -98,6 +104,34 @@ public class HostTests
         Assert.Contains("<legend>Bexio</legend>", page);
         Assert.Contains("/Admin/BexioAccountingOrderSync/ExportOrder", page);
         Assert.Contains("/Admin/BexioAccountingOrderSync/QueueSelected", await client.GetStringAsync("/Admin/Order/List"));
+    }
+
+    [Fact]
+    public async Task Order_page_buttons_queue_the_paid_order_a_partial_refund_and_the_void_of_a_cancelled_order()
+    {
+        using var host = new ShopHost();
+        var client = host.CreateClient();
+        await ConnectAndPlaceOrderAsync(host, client, ExportTrigger.OrderPaid);
+        using var scope = host.CreateScope();
+        var order = Assert.Single(await Get<IRepository<Order>>(scope).GetAllAsync(query => query));
+        var syncService = Get<IBexioOrderSyncService>(scope);
+        Assert.Null(await syncService.GetByOrderIdAsync(order.Id));
+
+        Task<HttpResponseMessage> pressAsync(string operation, string amount = "0") =>
+            ShopHost.PostFormAsync(client, $"/Admin/Order/Edit/{order.Id}", new Dictionary<string, string> { ["operation"] = operation, ["amount"] = amount });
+        await pressAsync("paid");
+        var row = await syncService.GetByOrderIdAsync(order.Id);
+        Assert.Equal((BexioSyncStatus.Pending, UploadSource.Event), (row.Status, row.LastSource));
+
+        //as the export leaves an uploaded invoice
+        row.Status = BexioSyncStatus.Uploaded;
+        row.InvoiceId = 1;
+        await syncService.UpdateAsync(row);
+        await pressAsync("refund", "5");
+        await pressAsync("cancel");
+
+        var refunds = (await syncService.GetRefundsByOrderIdAsync(order.Id)).OrderBy(refund => refund.Id).Select(refund => (refund.RefundType, refund.Status, refund.Amount));
+        Assert.Equal(new[] { (BexioRefundType.Partial, BexioRefundStatus.Pending, 5m), (BexioRefundType.Void, BexioRefundStatus.Pending, order.OrderTotal) }, refunds);
     }
 
     private class TaskRunnerOnce(IServiceProvider services) : TaskRunner(services, new ConfigurationBuilder().Build())
