@@ -23,7 +23,7 @@ public static class InstallLocaleResources
     {
         var resources = new Dictionary<string, string>();
 
-        // Labels of the settings and tax mapping forms: the label is the name in words, then its hint
+        // Labels of the settings form: the label is the name in words, then its hint
         foreach (var (name, hint) in new[]
         {
             ("Fields.Enabled", "Export the orders of this store to Bexio."),
@@ -83,29 +83,23 @@ public static class InstallLocaleResources
             ("Fields.LogRetentionDays", "Days to keep log entries."),
             ("Fields.showDebugInfo", "Write a debug log file."),
             ("Fields.SerialNumber", "Licence serial number."),
-            ("Fields.StoreUrl", "Store address the licence is bound to."),
-            ("TaxMapping.Fields.Store", "Store of the rule; none means all."),
-            ("TaxMapping.Fields.Country", "Billing country of the rule; none means all."),
-            ("TaxMapping.Fields.CustomerType", "Customer type of the rule."),
-            ("TaxMapping.Fields.TaxId", "Bexio tax to use."),
-            ("TaxMapping.Fields.AccountId", "Bexio account to use."),
-            ("TaxMapping.Fields.MwstType", "VAT type of the invoice."),
-            ("TaxMapping.Fields.TaxNote", "Note printed on the invoice."),
-            ("TaxMapping.Fields.DisplayOrder", "Rules are checked in this order.")
+            ("Fields.StoreUrl", "Store address the licence is bound to.")
         })
         {
             resources[A + name] = Words(name[(name.LastIndexOf('.') + 1)..]);
             resources[A + name + ".Hint"] = hint;
         }
 
-        // Labels of the grids and search forms: label and hint are the name in words
-        foreach (var name in ("Log.Store Log.LogType Log.LogLevel Log.OrderId Log.Sku Log.Message Log.Details Log.CreatedOn " +
+        // Labels of the grids, search forms and tax mapping form: the name in words
+        foreach (var name in ("TaxMapping.Fields.Store TaxMapping.Fields.Country TaxMapping.Fields.CustomerType TaxMapping.Fields.TaxId " +
+            "TaxMapping.Fields.AccountId TaxMapping.Fields.MwstType TaxMapping.Fields.TaxNote TaxMapping.Fields.DisplayOrder " +
+            "Log.Store Log.LogType Log.LogLevel Log.OrderId Log.Sku Log.Message Log.Details Log.CreatedOn " +
             "Log.Search.CreatedFrom Log.Search.CreatedTo Log.Search.Store Log.Search.LogType Log.Search.LogLevel Log.Search.OrderId Log.Search.SearchText " +
             "Sync.OrderId Sync.Store Sync.Status Sync.PaymentStatus Sync.DocumentStatus Sync.Invoice Sync.InvoiceNumber Sync.InvoiceStatus " +
             "Sync.InvoiceTotal Sync.Payment Sync.LastSource Sync.Attempts Sync.LastError Sync.NextAttemptOn Sync.UploadedOn Sync.PaidOn " +
             "Sync.MarkedPaidOn Sync.DocumentSentOn Sync.UpdatedOn Sync.Refunds Sync.PaymentLink " +
             "Sync.Search.Store Sync.Search.Status Sync.Search.PaymentStatus Sync.Search.OrderId Sync.Search.InvoiceText Sync.Missing.From Sync.Missing.To").Split(' '))
-            resources[A + name] = resources[A + name + ".Hint"] = Words(name[(name.LastIndexOf('.') + 1)..]);
+            resources[A + name] = Words(name[(name.LastIndexOf('.') + 1)..]);
 
         // Enum texts as ToSelectListAsync and GetLocalizedEnumAsync read them
         foreach (var type in typeof(ConnectionMode).Assembly.GetTypes().Where(type => type.IsEnum && type.Namespace == typeof(ConnectionMode).Namespace))
@@ -114,17 +108,6 @@ public static class InstallLocaleResources
 
         foreach (var (_, label) in BexioAccountingDefaults.PaymentServices)
             resources[BexioAccountingDefaults.PaymentMethodPromptResourcePrefix + label] = label;
-
-        // The setup warnings use their English text as key
-        foreach (var text in new[]
-        {
-            "Bexio token expires on {0} UTC.", "Sales account configuration is required for shipment export.",
-            "Primary currency {0} is not available in Bexio.",
-            "Primary currency {0} uses quotation rounding {1} while the nopCommerce currency does not use rounding 0.00.",
-            "Bexio company country does not have a sales tax rate {0}%.", "Invoice issuing is disabled. Only draft invoices will be created.",
-            "Single Bexio contact mode is enabled. All customer invoices and offers go to one Bexio contact."
-        })
-            resources[text] = text;
 
         foreach (var (key, text) in new Dictionary<string, string>
         {

@@ -600,8 +600,8 @@ public partial class BexioAccountingSettingsController : BaseAdminController
 
 internal static class LegacyBexioAccountingServiceExtensions
 {
-    // The first controller generation read these lists; the service offers neither.
-    public static Task<IList<BexioLanguage>> GetLanguagesAsync(this IBexioAccountingService _) => Task.FromResult<IList<BexioLanguage>>([]);
+    // The first controller generation read these lists; the service offers neither, so asking for them fails.
+    public static Task<IList<BexioLanguage>> GetLanguagesAsync(this IBexioAccountingService _) => throw new NotSupportedException();
 
-    public static Task<IList<BexioUser>> GetUsersAsync(this IBexioAccountingService _) => Task.FromResult<IList<BexioUser>>([]);
+    public static Task<IList<BexioUser>> GetUsersAsync(this IBexioAccountingService _) => throw new NotSupportedException();
 }

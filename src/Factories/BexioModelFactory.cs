@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.BexioAccounting.Models;
+using MelveVo.Plugin.Misc.BexioAccounting.Services;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
@@ -22,8 +23,8 @@ public class BexioModelFactory
     private async Task<DateTime?> ToUserTimeAsync(DateTime? utc) =>
         utc.HasValue ? await _dateTimeHelper.ConvertToUserTimeAsync(utc.Value, DateTimeKind.Utc) : null;
 
-    private async Task<string> InvoiceStatusAsync(int invoiceId, int statusId) =>
-        invoiceId > 0 ? await _localizationService.GetLocalizedEnumAsync((BexioInvoiceStatus)statusId) : null;
+    private static string DescribeStatus(int invoiceId, int statusId) =>
+        invoiceId > 0 ? BexioAccountingService.DescribeInvoiceStatus(statusId) : null;
 
     /// <summary>
     /// The sync row of one order; the caller sets the permission flags, the log count and the refund list.
@@ -49,7 +50,7 @@ public class BexioModelFactory
             InvoiceId = record.InvoiceId,
             InvoiceNumber = record.InvoiceNumber,
             InvoiceStatusId = record.InvoiceStatusId,
-            InvoiceStatus = await InvoiceStatusAsync(record.InvoiceId, record.InvoiceStatusId),
+            InvoiceStatus = DescribeStatus(record.InvoiceId, record.InvoiceStatusId),
             InvoiceTotal = record.InvoiceId > 0 ? $"{record.InvoiceTotal:0.00} {record.CurrencyCode}".Trim() : null,
             MwstType = record.InvoiceId > 0 ? await _localizationService.GetResourceAsync("Plugins.MelveVo.BexioAccounting.Fields.MwstType." +
                 (record.MwstTypeId switch { 0 => "None", 1 => "Nu", 2 => "Ui", _ => "Automatic" })) : null,
@@ -89,7 +90,7 @@ public class BexioModelFactory
             RefundMethod = await _localizationService.GetLocalizedEnumAsync(refund.RefundMethod),
             Amount = refund.Amount.ToString("0.00"),
             CreditInvoiceNumber = refund.CreditInvoiceNumber,
-            CreditInvoiceStatus = await InvoiceStatusAsync(refund.CreditInvoiceId, refund.CreditInvoiceStatusId),
+            CreditInvoiceStatus = DescribeStatus(refund.CreditInvoiceId, refund.CreditInvoiceStatusId),
             CreditInvoiceUrl = BexioAccountingDefaults.GetInvoiceUrl(refund.CreditInvoiceId),
             HasPdf = refund.CreditInvoiceId > 0 && refund.CreditInvoiceStatusId != (int)BexioInvoiceStatus.MarkedForDeletion,
             Attempts = refund.Attempts,

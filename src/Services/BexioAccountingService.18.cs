@@ -82,7 +82,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         {
             var lookup = await FindInvoiceByReferenceAsync(connection, contact.ContactId, plan.ExpectedTotal,
                 record.UncertainReference, record.UncertainSinceUtc.Value, fromInvoiceIds =>
-                    _bexioHttpClient.GetInvoiceIdsAsync(connection, FilterBuilder.ClosedInvoices(fromInvoiceIds)));
+                    ExcludeOwnedByOtherOrdersAsync(fromInvoiceIds, record.OrderId));
             if (lookup.StopRun)
                 return await PostponeAsync(record, order, settings, lookup.Error, lookup.RetryAtUtc);
             if (!string.IsNullOrEmpty(lookup.Error))

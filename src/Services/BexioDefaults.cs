@@ -30,13 +30,3 @@ public static class BexioPlugin
 {
     public static IReadOnlyDictionary<string, string> Resources { get; } = new Dictionary<string, string>();
 }
-
-/// <summary>
-/// Search criteria for the Bexio invoice search
-/// </summary>
-public static class FilterBuilder
-{
-    /// <summary>The invoices among the given ids</summary>
-    public static IList<Api.BexioSearchCriterion> ClosedInvoices(IEnumerable<int> invoiceIds) =>
-        new List<Api.BexioSearchCriterion> { new() { Field = "id", Value = invoiceIds.ToArray(), Criteria = "in" } };
-}

@@ -1412,19 +1412,6 @@ public class BexioHttpClient
     }
 
     /// <summary>
-    /// Liefert die Kennungen der Rechnungen zu den Suchkriterien
-    /// </summary>
-    /// <param name="connection">Verbindung</param>
-    /// <param name="criteria">Suchkriterien</param>
-    /// <returns>Kennungen (leer im Fehlerfall)</returns>
-    public virtual async Task<IList<int>> GetInvoiceIdsAsync(BexioConnection connection, IList<BexioSearchCriterion> criteria)
-    {
-        var result = await SearchInvoicesAsync(connection, criteria, BexioAccountingDefaults.ListPageSize, 0);
-
-        return result.Data?.Where(invoice => invoice.Id > 0).Select(invoice => invoice.Id.Value).ToList() ?? new List<int>();
-    }
-
-    /// <summary>
     /// Liefert die Steuersätze der Positionen und den Gesamtbetrag einer Rechnung
     /// </summary>
     /// <param name="connection">Verbindung</param>

@@ -835,7 +835,6 @@ public class BexioInvoiceBuilder(
 			Reference = Cut(orderNumber, 255),
 			Positions = beginningPositions
 		};
-		draft.Contact = (await PrepareContactAsync(order, settings, lists, language)).Contact;
 
 		return draft;
 	}

@@ -16,10 +16,10 @@ public class BexioStore
     readonly Dictionary<string, int> _ids = new();
     readonly Dictionary<string, (DateTime Start, int Count)> _calls = new();
 
+    const int AccessTokenSeconds = 3600, RateLimit = 1000;
+    static readonly string[] PersonalTokens = { "test-pat" };
+
     public JsonObject Company { get; }
-    public HashSet<string> PersonalTokens { get; }
-    public int AccessTokenSeconds { get; }
-    public int RateLimit { get; }
     public List<JsonObject> Contacts { get; } = new();
     public List<JsonObject> Articles { get; } = new();
     public List<JsonObject> Invoices { get; } = new();
@@ -29,14 +29,10 @@ public class BexioStore
     public Dictionary<string, (string ClientId, string Scope)> RefreshTokens { get; } = new();
     public Dictionary<string, (string ClientId, string RedirectUri, string Scope, DateTime Expires)> Codes { get; } = new();
 
-    public BexioStore(IConfiguration config)
+    public BexioStore()
     {
         var file = Path.Combine(Path.GetDirectoryName(typeof(BexioStore).Assembly.Location)!, "company.json");
         Company = JsonNode.Parse(File.ReadAllText(file), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip })!.AsObject();
-        PersonalTokens = (config["BexioApi:Tokens"] ?? Environment.GetEnvironmentVariable("BEXIO_PAT_TOKENS") ?? "test-pat")
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet();
-        AccessTokenSeconds = int.TryParse(config["BexioApi:AccessTokenSeconds"], out var seconds) ? seconds : 3600;
-        RateLimit = int.TryParse(config["BexioApi:RateLimit"], out var limit) ? limit : 1000;
     }
 
     #region Helpers
@@ -166,16 +162,15 @@ public class BexioStore
         }
     }
 
-    /// <summary>The revoke endpoint forgets one refresh (or access) token of the client.</summary>
+    /// <summary>The revoke endpoint forgets one refresh token of the client.</summary>
     public IResult Revoke(IFormCollection form)
     {
-        var token = form["token"].FirstOrDefault() ?? form["refresh_token"].ToString();
+        var token = form["refresh_token"].ToString();
         lock (_sync)
         {
             if (RefreshTokens.TryGetValue(token, out var known) && known.ClientId != form["client_id"].ToString())
                 return Json(new JsonObject { ["error"] = "unauthorized_client", ["error_description"] = "Unmatching clients" }, 400);
             RefreshTokens.Remove(token);
-            AccessTokens.Remove(token);
             return Results.Ok();
         }
     }
@@ -250,30 +245,12 @@ public class BexioStore
             return Json(Page(list.Where(item => criteria.All(c => Matches(item, c!))), query));
     }
 
+    /// <summary>A criterion as the client writes it: {field, value, criteria "="}, compared case-insensitively.</summary>
     static bool Matches(JsonObject item, JsonNode criterion)
     {
         var field = Str(criterion["field"]);
-        var actual = Str(item[field == "intonation_code" ? "intern_code" : field!]) ?? "";  // the client's name for intern_code
-        var values = criterion["value"] is JsonArray array ? array.Select(Str).ToList() : new List<string?> { Str(criterion["value"]) };
-        var expected = values.FirstOrDefault() ?? "";
-        bool Equal(string? value) => string.Equals(actual, value, StringComparison.OrdinalIgnoreCase) || Dec(actual) is decimal a && a == Dec(value);
-        int Compare() => Dec(actual) is decimal a && Dec(expected) is decimal e ? a.CompareTo(e) : string.CompareOrdinal(actual, expected);
-        return (Str(criterion["criteria"]) ?? "=") switch
-        {
-            "is_null" => actual == "",
-            "=" or "equal" => Equal(expected),
-            "!=" or "not_equal" => !Equal(expected),
-            "like" => actual.Contains(expected.Trim('%'), StringComparison.OrdinalIgnoreCase),
-            "not_like" => !actual.Contains(expected.Trim('%'), StringComparison.OrdinalIgnoreCase),
-            "in" => values.Any(Equal),
-            "not_in" => !values.Any(Equal),
-            ">" or "greater_than" => Compare() > 0,
-            ">=" or "greater_equal" => Compare() >= 0,
-            "<" or "less_than" => Compare() < 0,
-            "<=" or "less_equal" => Compare() <= 0,
-            "not_null" => actual != "",
-            _ => false
-        };
+        var actual = Str(item[field == "intonation_code" ? "intern_code" : field!]);  // the client's name for intern_code
+        return Str(criterion["criteria"]) == "=" && string.Equals(actual, Str(criterion["value"]), StringComparison.OrdinalIgnoreCase);
     }
 
     #endregion
@@ -400,7 +377,7 @@ public class BexioStore
 
     public IResult Cancel(int id) => OnInvoice(id, invoice =>
     {
-        if (Status(invoice) is not (8 or 31) || Dec(invoice["total_received_payments"]) > 0)
+        if (Status(invoice) != 8 || Dec(invoice["total_received_payments"]) > 0)
             return Invalid("Only issued invoices without payments can be cancelled.");
         invoice["kb_item_status_id"] = 19;
         invoice["updated_at"] = Now();
@@ -450,14 +427,11 @@ public class BexioStore
 
     public IResult ListPayments(int id) => OnInvoice(id, _ => Json(new JsonArray(Payments.Where(p => Int(p["kb_invoice_id"]) == id).Select(p => (JsonNode?)p.DeepClone()).ToArray())));
 
-    public IResult GetPayment(int id, int paymentId) => OnInvoice(id, _ =>
-        Payments.FirstOrDefault(p => Int(p["id"]) == paymentId && Int(p["kb_invoice_id"]) == id) is { } payment ? Json(payment) : NotFound());
-
     public IResult CreatePayment(int id, JsonNode? body) => OnInvoice(id, invoice =>
     {
         if (body is not JsonObject payment)
             return Error(400, "The request body is not valid JSON.");
-        if (Status(invoice) is not (8 or 16 or 31))
+        if (Status(invoice) is not (8 or 16))
             return Invalid("Payments can only be booked on open invoices.");
         if (Dec(payment["value"]) is not > 0 || !DateTime.TryParseExact(Str(payment["date"]), "yyyy-MM-dd", Inv, DateTimeStyles.None, out _))
             return Invalid("value: must be greater than 0", "date: must be a date (yyyy-MM-dd)");
@@ -473,14 +447,6 @@ public class BexioStore
         Payments.Add(payment);
         Recompute(invoice);
         return Json(payment, 201);
-    });
-
-    public IResult DeletePayment(int id, int paymentId) => OnInvoice(id, invoice =>
-    {
-        if (Payments.RemoveAll(p => Int(p["id"]) == paymentId && Int(p["kb_invoice_id"]) == id) == 0)
-            return NotFound();
-        Recompute(invoice);
-        return Success();
     });
 
     public IResult Pdf(int id) => OnInvoice(id, invoice =>

@@ -44,13 +44,10 @@ public class Program
             await next();
         });
 
-        // company data (the damaged "/3.0/2026/..." paths as the client writes them, and the real ones)
+        // company data (the "/3.0/2026/..." paths as the client writes them)
         app.MapGet("/3.0/2026/me", (HttpRequest r) => s.List("user", r.Query));
-        app.MapGet("/3.0/users/me", (HttpRequest r) => s.List("user", r.Query));
         app.MapGet("/3.0/2026/company_profile", (HttpRequest r) => s.List("company_profile", r.Query));
-        app.MapGet("/2.0/company_profile", (HttpRequest r) => s.List("company_profile", r.Query));
         app.MapGet("/3.0/2026/currencies", (HttpRequest r) => s.List("currencies", r.Query));
-        app.MapGet("/3.0/currencies", (HttpRequest r) => s.List("currencies", r.Query));
         app.MapGet("/3.0/taxes", (HttpRequest r) => s.List("taxes", r.Query));
         app.MapGet("/3.0/banking/accounts", (HttpRequest r) => s.List("bank_accounts", r.Query));
         app.MapGet("/2.0/accounts", (HttpRequest r) => s.List("accounts", r.Query));
@@ -62,41 +59,31 @@ public class Program
         // contacts and articles
         app.MapPost("/2.0/contact", async (HttpRequest r) => s.CreateContact(await ReadJson(r)));
         app.MapPost("/2.0/contact/search", async (HttpRequest r) => s.Search(s.Contacts, await ReadJson(r), r.Query));
-        app.MapGet("/2.0/contact/{id:int}", (int id) => s.Get(s.Contacts, id));
         app.MapGet("/3.0/2026/contact/{id:int}", (int id) => s.Get(s.Contacts, id));
         app.MapPost("/2.0/article", async (HttpRequest r) => s.CreateArticle(await ReadJson(r)));
         app.MapPost("/2.0/article/search", async (HttpRequest r) => s.Search(s.Articles, await ReadJson(r), r.Query));
-        app.MapGet("/2.0/article/{id:int}", (int id) => s.Get(s.Articles, id));
 
         // invoices
         const string invoice = "/2.0/kb_invoice/{id:int}";
         app.MapPost("/2.0/kb_invoice", async (HttpRequest r) => s.CreateInvoice(await ReadJson(r)));
-        app.MapPost("/2.0/kb_invoice/search", async (HttpRequest r) => s.Search(s.Invoices, await ReadJson(r), r.Query));
         app.MapGet(invoice, (int id) => s.GetInvoice(id));
         app.MapDelete(invoice, (int id) => s.DeleteInvoice(id));
         app.MapPost(invoice + "/kb_position_custom", async (int id, HttpRequest r) => s.AddCustomPosition(id, await ReadJson(r)));
         app.MapPost(invoice + "/issue", (int id) => s.Issue(id));
         app.MapPost(invoice + "/cancel", (int id) => s.Cancel(id));
-        // a mark_as_sent with a body is the client's send request
-        app.MapPost(invoice + "/mark_as_sent", async (int id, HttpRequest r) => await ReadJson(r) is { } body ? s.Send(id, body) : s.MarkAsSent(id));
+        app.MapPost(invoice + "/mark_as_sent", (int id) => s.MarkAsSent(id));
         app.MapPost(invoice + "/send", async (int id, HttpRequest r) => s.Send(id, await ReadJson(r)));
         app.MapGet(invoice + "/pdf", (int id) => s.Pdf(id));
         app.MapGet(invoice + "/payment", (int id) => s.ListPayments(id));
         app.MapPost(invoice + "/payment", async (int id, HttpRequest r) => s.CreatePayment(id, await ReadJson(r)));
-        app.MapGet(invoice + "/payment/{paymentId:int}", (int id, int paymentId) => s.GetPayment(id, paymentId));
-        app.MapDelete(invoice + "/payment/{paymentId:int}", (int id, int paymentId) => s.DeletePayment(id, paymentId));
 
         // OAuth sign-in (no login page: authorize answers at once with a code)
         const string oauth = "/realms/bexio/protocol/openid-connect";
         app.MapGet(oauth + "/auth", (HttpRequest r) =>
         {
-            string redirectUri = r.Query["redirect_uri"].ToString(), clientId = r.Query["client_id"].ToString();
-            if (string.IsNullOrEmpty(redirectUri) || string.IsNullOrEmpty(clientId))
-                return Results.Json(new { error = "invalid_request", error_description = "client_id and redirect_uri are required" }, statusCode: 400);
-            var answer = r.Query["response_type"] == "code"
-                ? new Dictionary<string, string?> { ["code"] = s.CreateCode(clientId, redirectUri, r.Query["scope"].ToString()), ["state"] = r.Query["state"], ["session_state"] = BexioStore.Random(12) }
-                : new Dictionary<string, string?> { ["error"] = "unsupported_response_type", ["error_description"] = "Only response_type=code is supported", ["state"] = r.Query["state"] };
-            return Results.Redirect(QueryHelpers.AddQueryString(redirectUri, answer));
+            var redirectUri = r.Query["redirect_uri"].ToString();
+            var code = s.CreateCode(r.Query["client_id"].ToString(), redirectUri, r.Query["scope"].ToString());
+            return Results.Redirect(QueryHelpers.AddQueryString(redirectUri, new Dictionary<string, string?> { ["code"] = code, ["state"] = r.Query["state"], ["session_state"] = BexioStore.Random(12) }));
         });
         app.MapPost(oauth + "/token", async (HttpRequest r) => s.Token(await r.ReadFormAsync()));
         app.MapPost(oauth + "/revoke", async (HttpRequest r) => s.Revoke(await r.ReadFormAsync()));

@@ -16,7 +16,7 @@ public class Program
         builder.Host.UseDefaultServiceProvider(options => options.ValidateScopes = false);
 
         var services = builder.Services;
-        var pluginHost = new PluginHost(builder.Configuration);
+        var pluginHost = new PluginHost();
         services.AddNopStandIn(builder.Configuration, builder.Environment.ContentRootPath);
         //as nopCommerce, whose models are not annotated: a non-nullable string is not implicitly required
         services.AddControllersWithViews(options =>
@@ -41,12 +41,10 @@ public class Program
             pluginHost.StartAsync(scope.ServiceProvider).GetAwaiter().GetResult();
         }
 
-        app.UseStaticFiles();
         app.UseRouting();
         pluginHost.Configure(app);
         app.MapGet("/", () => Results.Redirect("/Admin"));
         app.MapAreaControllerRoute("admin", "Admin", "Admin/{controller=Home}/{action=Index}/{id?}");
-        app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
         app.Run();
     }
 }

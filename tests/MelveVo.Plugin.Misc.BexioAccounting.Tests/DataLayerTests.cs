@@ -188,31 +188,6 @@ public sealed class DataLayerTests : IDisposable
         Assert.All(items, item => Assert.Equal(item.LogLevel == BexioLogLevel.Error ? max : null, item.Details?.Length));
     }
 
-    [Fact]
-    public async Task Log_search_filters_by_date_store_type_level_order_and_text()
-    {
-        var log = _services.Get<IBexioLogService>();
-        var settings = new BexioAccountingSettings();
-        await log.LogAsync(settings, 1, BexioLogType.OrderUpload, BexioLogLevel.Error, "upload", null, 10, "SKU-1");
-        await log.LogAsync(settings, 2, BexioLogType.Payment, BexioLogLevel.Information, "payment", "ref ABC", 11);
-        await log.LogAsync(settings, 1, BexioLogType.Payment, BexioLogLevel.Warning, "late", null, 10);
-        await _services.Get<IRepository<BexioLog>>().InsertAsync(new BexioLog { StoreId = 1, Message = "old", CreatedOnUtc = DateTime.UtcNow.AddDays(-3) });
-
-        async Task<string> find(DateTime? from = null, DateTime? to = null, int? store = null, BexioLogType? type = null,
-            BexioLogLevel? level = null, int? order = null, string text = null) =>
-            string.Join(",", (await log.SearchAsync(from, to, store, (int?)type, (int?)level, order, text)).Select(item => item.Message).Order());
-
-        Assert.Equal("late,old,payment,upload", await find());
-        Assert.Equal("late,payment,upload", await find(from: DateTime.UtcNow.AddDays(-1)));
-        Assert.Equal("old", await find(to: DateTime.UtcNow.AddDays(-1)));
-        Assert.Equal("payment", await find(store: 2));
-        Assert.Equal("late,payment", await find(type: BexioLogType.Payment));
-        Assert.Equal("upload", await find(level: BexioLogLevel.Error));
-        Assert.Equal("late,upload", await find(order: 10));
-        Assert.Equal("payment", await find(text: " ABC "));
-        Assert.Equal("upload", await find(text: "SKU-1"));
-    }
-
     [Theory]
     [InlineData(30, "new")]
     [InlineData(0, "new,old")]

@@ -7,7 +7,6 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Payments;
 using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Orders;
@@ -44,8 +43,8 @@ public class ExportTests : IDisposable
         Assert.Null((await Service.TestConnectionAsync(0)).Message);
     }
 
-    /// <summary>Places an order of 2 × 54.05 CHF incl. 8.1 % VAT (108.10) through the host, paid or not</summary>
-    private async Task<Order> PlaceOrderAsync(bool paid = true)
+    /// <summary>Places an order of 2 × 54.05 CHF incl. 8.1 % VAT (108.10) through the host and marks it paid</summary>
+    private async Task<Order> PlaceOrderAsync()
     {
         var customer = new Customer { CustomerGuid = Guid.NewGuid(), Email = "anna@example.ch", FirstName = "Anna", LastName = "Meier", Active = true, CreatedOnUtc = DateTime.UtcNow };
         await _env.Get<IRepository<Customer>>().InsertAsync(customer);
@@ -56,8 +55,7 @@ public class ExportTests : IDisposable
         var order = await Processing.PlaceOrderAsync(
             new Order { CustomerId = customer.Id, BillingAddressId = address.Id, PaymentMethodSystemName = "Payments.CheckMoneyOrder" },
             [new OrderItem { ProductId = product.Id, Quantity = 2, UnitPriceInclTax = 54.05m, UnitPriceExclTax = 50m, PriceInclTax = 108.10m, PriceExclTax = 100m }]);
-        if (paid)
-            await Processing.MarkOrderAsPaidAsync(order);
+        await Processing.MarkOrderAsPaidAsync(order);
         return order;
     }
 
@@ -158,21 +156,5 @@ public class ExportTests : IDisposable
             Assert.Contains(BexioServer.Store.SentMails, mail => (int)mail["kb_invoice_id"]! == record.InvoiceId && (string)mail["recipient_email"] == "anna@example.ch");
         else
             Assert.True(_env.Get<IRepository<QueuedEmail>>().Table.ToList().Single() is { To: "anna@example.ch" } email && File.Exists(email.AttachmentFilePath) && email.AttachmentFileName.EndsWith(".pdf"));
-    }
-
-    [Fact]
-    public async Task Invoice_paid_in_bexio_marks_the_order_paid_on_refresh()
-    {
-        await ConfigureAsync(s => s.ExportTrigger = ExportTrigger.OrderPlaced);
-        var order = await PlaceOrderAsync(paid: false);
-        await RunAsync();
-        var record = await Sync.GetByOrderIdAsync(order.Id);
-        BexioServer.Store.CreatePayment(record.InvoiceId, new JsonObject { ["date"] = DateTime.Today.ToString("yyyy-MM-dd"), ["value"] = "108.10", ["bank_account_id"] = 1 });
-
-        var (_, message) = await Service.RefreshStatusManuallyAsync(order.Id);
-
-        Assert.Null(message);
-        Assert.Equal(PaymentStatus.Paid, (await _env.Get<IOrderService>().GetOrderByIdAsync(order.Id)).PaymentStatus);
-        Assert.Equal(BexioPaymentStatus.Paid, (await Sync.GetByOrderIdAsync(order.Id)).PaymentStatus);
     }
 }

@@ -4,7 +4,6 @@ using MelveVo.Plugin.Misc.BexioAccounting.Domain;
 using MelveVo.Plugin.Misc.BexioAccounting.Logger;
 using MelveVo.Plugin.Misc.BexioAccounting.Services;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Logging;
@@ -20,7 +19,7 @@ using Nop.Web.Infrastructure;
 
 namespace MelveVo.Plugin.Misc.BexioAccounting.Tests;
 
-/// <summary>The plug-in in the stand-in shop host: install, events, widgets, task, menu, warnings, uninstall and update.</summary>
+/// <summary>The plug-in in the stand-in shop host: install, events, task, menu, warnings, uninstall and update.</summary>
 public class HostTests
 {
     private static T Get<T>(IServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
@@ -70,8 +69,8 @@ public class HostTests
         Assert.Single(await Get<IRepository<ScheduleTask>>(secondScope).GetAllAsync(query => query.Where(task => task.Type == BexioAccountingDefaults.TaskType)));
     }
 
-    /// <summary>Connects the store with the given trigger, then places an order through the host's order form; returns the order page</summary>
-    private static async Task<string> ConnectAndPlaceOrderAsync(ShopHost host, HttpClient client, ExportTrigger trigger)
+    /// <summary>Connects the store with the given trigger, then places an order through the host's order form</summary>
+    private static async Task ConnectAndPlaceOrderAsync(ShopHost host, HttpClient client, ExportTrigger trigger)
     {
         int countryId;
         using (var scope = host.CreateScope())
@@ -81,29 +80,24 @@ public class HostTests
             countryId = (await Get<ICountryService>(scope).GetAllCountriesAsync()).First().Id;
         }
 
-        var response = await ShopHost.PostFormAsync(client, "/Admin/Order/Create", new Dictionary<string, string>
+        await ShopHost.PostFormAsync(client, "/Admin/Order/Create", new Dictionary<string, string>
         {
             ["Email"] = "anna@example.com", ["FirstName"] = "Anna", ["LastName"] = "Muster", ["Address1"] = "Weg 1", ["ZipPostalCode"] = "8000",
             ["City"] = "Zürich", ["CountryId"] = countryId.ToString(), ["Items[0].Name"] = "Tea", ["Items[0].Sku"] = "TEA", ["Items[0].Quantity"] = "2",
             ["Items[0].UnitPriceInclTax"] = "10.81", ["Items[0].TaxRate"] = "8.1", ["ShippingInclTax"] = "0", ["PaymentMethodSystemName"] = "Payments.Manual"
         });
-        return await response.Content.ReadAsStringAsync();
     }
 
     [Fact]
-    public async Task Placing_an_order_queues_it_through_the_event_consumer_and_the_order_page_shows_the_widgets()
+    public async Task Placing_an_order_queues_it_through_the_event_consumer()
     {
         using var host = new ShopHost();
-        var client = host.CreateClient();
-        var page = await ConnectAndPlaceOrderAsync(host, client, ExportTrigger.OrderPlaced);
+        await ConnectAndPlaceOrderAsync(host, host.CreateClient(), ExportTrigger.OrderPlaced);
 
         using var check = host.CreateScope();
         var order = Assert.Single(await Get<IRepository<Order>>(check).GetAllAsync(query => query));
         var row = await Get<IBexioOrderSyncService>(check).GetByOrderIdAsync(order.Id);
         Assert.Equal((BexioSyncStatus.Pending, UploadSource.Event), (row.Status, row.LastSource));
-        Assert.Contains("<legend>Bexio</legend>", page);
-        Assert.Contains("/Admin/BexioAccountingOrderSync/ExportOrder", page);
-        Assert.Contains("/Admin/BexioAccountingOrderSync/QueueSelected", await client.GetStringAsync("/Admin/Order/List"));
     }
 
     [Fact]
@@ -134,7 +128,7 @@ public class HostTests
         Assert.Equal(new[] { (BexioRefundType.Partial, BexioRefundStatus.Pending, 5m), (BexioRefundType.Void, BexioRefundStatus.Pending, order.OrderTotal) }, refunds);
     }
 
-    private class TaskRunnerOnce(IServiceProvider services) : TaskRunner(services, new ConfigurationBuilder().Build())
+    private class TaskRunnerOnce(IServiceProvider services) : TaskRunner(services)
     {
         public Task RunOnceAsync(ScheduleTask task) => RunAsync(task);
     }

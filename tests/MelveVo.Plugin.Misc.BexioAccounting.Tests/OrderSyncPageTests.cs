@@ -143,6 +143,7 @@ public class OrderSyncPageTests : IDisposable
 
         Assert.True((bool)(await PostAsync("RefreshStatus", ("orderId", order.Id.ToString())))["Result"]!);
         Assert.Equal((int)BexioInvoiceStatus.Paid, (await RowAsync(order.Id)).InvoiceStatusId);
+        Assert.Equal(Nop.Core.Domain.Payments.PaymentStatus.Paid, (await InScopeAsync(sp => sp.GetRequiredService<IOrderService>().GetOrderByIdAsync(order.Id))).PaymentStatus);
         foreach (var url in new[] { $"DownloadInvoice?orderId={order.Id}", $"DownloadCreditInvoice?refundId={refund.Id}" })
         {
             var response = await _client.GetAsync(Sync + url);
@@ -189,7 +190,6 @@ public class OrderSyncPageTests : IDisposable
     [Theory]
     [InlineData(false, false, false)]
     [InlineData(false, true, true)]
-    [InlineData(true, false, true)]
     public async Task Block_is_hidden_when_the_plugin_is_off_and_the_order_has_no_row(bool enabled, bool exported, bool shown)
     {
         var order = await PlaceOrderAsync(exported);

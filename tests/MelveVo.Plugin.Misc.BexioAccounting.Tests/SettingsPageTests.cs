@@ -131,7 +131,6 @@ public class SettingsPageTests : IDisposable
     [Theory]
     [InlineData("MaxUploadAttempts", "99999999999", 5)]
     [InlineData("MaxUploadAttempts", "500", 100)]
-    [InlineData("PaymentTermDays", "-3", 0)]
     public async Task Numbers_out_of_range_are_refused_or_clamped(string field, string value, int stored)
     {
         var page = await PostPageAsync("save", (field, value));

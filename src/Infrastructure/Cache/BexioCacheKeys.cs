@@ -5,7 +5,6 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Infrastructure.Cache;
 public static class BexioCacheKeys
 {
     public const string BexioPrefix = "MelveVo.BexioAccounting.Bexio.";
-    public const string Prefix = BexioPrefix;
 
     /// <summary>All Bexio taxes (global)</summary>
     public static CacheKey TaxesCacheKey => new(

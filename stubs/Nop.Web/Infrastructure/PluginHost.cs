@@ -15,10 +15,9 @@ namespace Nop.Web.Infrastructure;
 /// <summary>The one plug-in the host runs: its descriptor, assembly and startups.</summary>
 public class PluginHost
 {
-    public PluginHost(IConfiguration configuration)
+    public PluginHost()
     {
-        var folder = configuration["Plugins:Path"] ?? AppContext.BaseDirectory;
-        Descriptor = JsonConvert.DeserializeObject<PluginDescriptor>(File.ReadAllText(Path.Combine(folder, "plugin.json")));
+        Descriptor = JsonConvert.DeserializeObject<PluginDescriptor>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "plugin.json")));
         //already referenced by the host: load it by name, not a second copy from the file
         Assembly = Assembly.Load(Path.GetFileNameWithoutExtension(Descriptor.FileName));
         Descriptor.PluginType = Assembly.GetTypes().First(type => typeof(IPlugin).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract);

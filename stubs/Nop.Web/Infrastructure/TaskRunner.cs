@@ -6,8 +6,8 @@ using Nop.Services.ScheduleTasks;
 
 namespace Nop.Web.Infrastructure;
 
-/// <summary>Each enabled task runs every ScheduleTask.Seconds (config Scheduler:Seconds overrides it) in a new scope.</summary>
-public class TaskRunner(IServiceProvider serviceProvider, IConfiguration configuration) : BackgroundService
+/// <summary>Each enabled task runs every ScheduleTask.Seconds in a new scope.</summary>
+public class TaskRunner(IServiceProvider serviceProvider) : BackgroundService
 {
     private readonly Dictionary<int, DateTime> _lastRuns = new();
 
@@ -24,8 +24,7 @@ public class TaskRunner(IServiceProvider serviceProvider, IConfiguration configu
 
             foreach (var task in tasks)
             {
-                var seconds = configuration.GetValue<int?>("Scheduler:Seconds") ?? task.Seconds;
-                if (DateTime.UtcNow - _lastRuns.GetValueOrDefault(task.Id, started) < TimeSpan.FromSeconds(seconds))
+                if (DateTime.UtcNow - _lastRuns.GetValueOrDefault(task.Id, started) < TimeSpan.FromSeconds(task.Seconds))
                     continue;
 
                 _lastRuns[task.Id] = DateTime.UtcNow;

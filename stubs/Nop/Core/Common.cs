@@ -23,19 +23,13 @@ namespace Nop.Core
 
     public interface IWebHelper
     {
-        string GetStoreLocation(bool? useSsl = null);
+        string GetStoreLocation();
     }
 
     public static class CommonHelper
     {
-        public static string EnsureMaximumLength(string str, int maxLength, string postfix = null)
-        {
-            if (string.IsNullOrEmpty(str) || str.Length <= maxLength)
-                return str;
-
-            var result = str[..(maxLength - (postfix?.Length ?? 0))];
-            return string.IsNullOrEmpty(postfix) ? result : result + postfix;
-        }
+        public static string EnsureMaximumLength(string str, int maxLength) =>
+            string.IsNullOrEmpty(str) || str.Length <= maxLength ? str : str[..maxLength];
     }
 
     public static class MimeTypes
@@ -47,40 +41,28 @@ namespace Nop.Core
 
     public class NopException : Exception
     {
-        public NopException() { }
         public NopException(string message) : base(message) { }
         public NopException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public interface IPagedList<T> : IList<T>
     {
-        int PageIndex { get; }
-        int PageSize { get; }
         int TotalCount { get; }
-        int TotalPages { get; }
-        bool HasPreviousPage { get; }
         bool HasNextPage { get; }
     }
 
-    [Serializable]
     public class PagedList<T> : List<T>, IPagedList<T>
     {
         public PagedList(IList<T> source, int pageIndex, int pageSize, int? totalCount = null)
         {
             pageSize = Math.Max(pageSize, 1);
             TotalCount = totalCount ?? source.Count;
-            TotalPages = TotalCount / pageSize + (TotalCount % pageSize > 0 ? 1 : 0);
-            PageSize = pageSize;
-            PageIndex = pageIndex;
+            HasNextPage = (pageIndex + 1L) * pageSize < TotalCount;
             AddRange(totalCount != null ? source : source.Skip(pageIndex * pageSize).Take(pageSize));
         }
 
-        public int PageIndex { get; }
-        public int PageSize { get; }
         public int TotalCount { get; }
-        public int TotalPages { get; }
-        public bool HasPreviousPage => PageIndex > 0;
-        public bool HasNextPage => PageIndex + 1 < TotalPages;
+        public bool HasNextPage { get; }
     }
 }
 
@@ -94,23 +76,14 @@ namespace Nop.Core.Infrastructure
 {
     public interface IEngine
     {
-        T Resolve<T>(IServiceScope scope = null) where T : class;
-        object Resolve(Type type, IServiceScope scope = null);
+        T Resolve<T>() where T : class;
     }
 
-    /// <summary>Engine over the host's service provider: resolves from the scope given, else the current request, else the root.</summary>
-    public class NopEngine : IEngine
+    /// <summary>Engine over the host's service provider: resolves from the current request, else the root.</summary>
+    public class NopEngine(IServiceProvider serviceProvider) : IEngine
     {
-        public NopEngine(IServiceProvider serviceProvider) => ServiceProvider = serviceProvider;
-
-        public IServiceProvider ServiceProvider { get; }
-
-        public T Resolve<T>(IServiceScope scope = null) where T : class => (T)Resolve(typeof(T), scope);
-
-        public object Resolve(Type type, IServiceScope scope = null) =>
-            (scope?.ServiceProvider
-             ?? ServiceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices
-             ?? ServiceProvider).GetService(type);
+        public T Resolve<T>() where T : class =>
+            (serviceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? serviceProvider).GetService<T>();
     }
 
     public static class EngineContext
@@ -129,7 +102,7 @@ namespace Nop.Core.Infrastructure
         bool DirectoryExists(string path);
         bool FileExists(string filePath);
         string GetFileName(string path);
-        string[] GetFiles(string directoryPath, string searchPattern = "", bool topDirectoryOnly = true);
+        string[] GetFiles(string directoryPath, string searchPattern, bool topDirectoryOnly);
         DateTime GetLastWriteTimeUtc(string path);
         string MapPath(string path);
         Task<byte[]> ReadAllBytesAsync(string filePath);

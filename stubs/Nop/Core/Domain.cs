@@ -13,7 +13,6 @@ namespace Nop.Core.Domain.Orders
 {
     public partial class Order : BaseEntity
     {
-        public Guid OrderGuid { get; set; }
         public int StoreId { get; set; }
         public int CustomerId { get; set; }
         public int BillingAddressId { get; set; }
@@ -67,7 +66,6 @@ namespace Nop.Core.Domain.Orders
 
     public partial class OrderItem : BaseEntity
     {
-        public Guid OrderItemGuid { get; set; }
         public int OrderId { get; set; }
         public int ProductId { get; set; }
         public int Quantity { get; set; }
@@ -90,10 +88,7 @@ namespace Nop.Core.Domain.Orders
 
     public partial class GiftCard : BaseEntity
     {
-        public decimal Amount { get; set; }
-        public bool IsGiftCardActivated { get; set; }
         public string GiftCardCouponCode { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     public partial class GiftCardUsageHistory : BaseEntity
@@ -101,7 +96,6 @@ namespace Nop.Core.Domain.Orders
         public int GiftCardId { get; set; }
         public int UsedWithOrderId { get; set; }
         public decimal UsedValue { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     public partial class OrderPlacedEvent
@@ -143,7 +137,6 @@ namespace Nop.Core.Domain.Shipping
     public partial class Shipment : BaseEntity
     {
         public int OrderId { get; set; }
-        public string TrackingNumber { get; set; }
         public DateTime? ShippedDateUtc { get; set; }
         public DateTime? DeliveryDateUtc { get; set; }
         public DateTime CreatedOnUtc { get; set; }
@@ -185,8 +178,6 @@ namespace Nop.Core.Domain.Common
         public string KeyGroup { get; set; }
         public string Key { get; set; }
         public string Value { get; set; }
-        public int StoreId { get; set; }
-        public DateTime? CreatedOrUpdatedDateUTC { get; set; }
     }
 }
 
@@ -206,12 +197,8 @@ namespace Nop.Core.Domain.Customers
 
     public partial class RewardPointsHistory : BaseEntity
     {
-        public int CustomerId { get; set; }
-        public int StoreId { get; set; }
         public int Points { get; set; }
         public decimal UsedAmount { get; set; }
-        public string Message { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 }
 
@@ -219,7 +206,6 @@ namespace Nop.Core.Domain.Vendors
 {
     public partial class Vendor : BaseEntity
     {
-        public string Name { get; set; }
     }
 }
 
@@ -243,25 +229,17 @@ namespace Nop.Core.Domain.Directory
 {
     public partial class Currency : BaseEntity
     {
-        public string Name { get; set; }
         public string CurrencyCode { get; set; }
-        public decimal Rate { get; set; }
-        public bool Published { get; set; }
         public int RoundingTypeId { get; set; }
         public RoundingType RoundingType { get => (RoundingType)RoundingTypeId; set => RoundingTypeId = (int)value; }
     }
 
-    public enum RoundingType
-    {
-        Rounding001 = 0, Rounding005Up = 10, Rounding005Down = 20, Rounding01Up = 30, Rounding01Down = 40,
-        Rounding05 = 50, Rounding1 = 60, Rounding1Up = 70
-    }
+    public enum RoundingType { Rounding001 = 0 }
 
     public partial class Country : BaseEntity
     {
         public string Name { get; set; }
         public string TwoLetterIsoCode { get; set; }
-        public string ThreeLetterIsoCode { get; set; }
         public bool Published { get; set; }
         public int DisplayOrder { get; set; }
     }
@@ -278,9 +256,7 @@ namespace Nop.Core.Domain.Localization
 
     public partial class Language : BaseEntity
     {
-        public string Name { get; set; }
         public string LanguageCulture { get; set; }
-        public string UniqueSeoCode { get; set; }
         public bool Published { get; set; }
         public int DisplayOrder { get; set; }
     }
@@ -310,21 +286,17 @@ namespace Nop.Core.Domain.Messages
         public string FromName { get; set; }
         public string To { get; set; }
         public string ToName { get; set; }
-        public string Bcc { get; set; }
         public string Subject { get; set; }
         public string Body { get; set; }
         public string AttachmentFilePath { get; set; }
         public string AttachmentFileName { get; set; }
         public int EmailAccountId { get; set; }
-        public int SentTries { get; set; }
-        public DateTime? SentOnUtc { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
 
     public partial class MessageTemplate : BaseEntity, ILocalizedEntity
     {
         public string Name { get; set; }
-        public string BccEmailAddresses { get; set; }
         public string Subject { get; set; }
         public string Body { get; set; }
         public bool IsActive { get; set; }
@@ -336,11 +308,6 @@ namespace Nop.Core.Domain.Messages
     {
         public string Email { get; set; }
         public string DisplayName { get; set; }
-        public string Host { get; set; }
-        public int Port { get; set; }
-        public string Username { get; set; }
-        public string Password { get; set; }
-        public bool EnableSsl { get; set; }
     }
 
     public class EmailAccountSettings : ISettings
@@ -355,8 +322,6 @@ namespace Nop.Core.Domain.Stores
     {
         public string Name { get; set; }
         public string Url { get; set; }
-        public bool SslEnabled { get; set; }
-        public int DisplayOrder { get; set; }
     }
 }
 
@@ -364,7 +329,7 @@ namespace Nop.Core.Domain.Tax
 {
     public enum TaxBasedOn { BillingAddress = 1, ShippingAddress = 2, DefaultAddress = 3 }
 
-    public enum TaxDisplayType { IncludingTax = 0, ExcludingTax = 10 }
+    public enum TaxDisplayType { IncludingTax = 0 }
 
     public class TaxSettings : ISettings
     {
@@ -401,7 +366,6 @@ namespace Nop.Core.Domain.ScheduleTasks
         public string Name { get; set; }
         public int Seconds { get; set; }
         public string Type { get; set; }
-        public DateTime? LastEnabledUtc { get; set; }
         public bool Enabled { get; set; }
         public bool StopOnError { get; set; }
         public DateTime? LastStartUtc { get; set; }

@@ -8,7 +8,7 @@ using Nop.Core.Caching;
 namespace Nop.Data;
 
 /// <summary>
-/// Entity repository. An entity with a bool Deleted property is soft-deleted (nopCommerce's ISoftDeletedEntity).
+/// Entity repository. includeDeleted: false leaves out the rows whose bool Deleted property is set (nopCommerce's ISoftDeletedEntity).
 /// Entity events are not published by the stand-in (publishEvent is accepted and ignored).
 /// </summary>
 public partial class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : BaseEntity
@@ -36,23 +36,8 @@ public partial class EntityRepository<TEntity> : IRepository<TEntity> where TEnt
         return query.Where(Expression.Lambda<Func<TEntity, bool>>(Expression.Not(Expression.Property(entity, _deletedProperty)), entity));
     }
 
-    public virtual async Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true, bool useShortTermCache = false)
-    {
-        if (!id.HasValue || id == 0)
-            return null;
-
-        async Task<TEntity> getEntityAsync() => await AddDeletedFilter(Table, includeDeleted).FirstOrDefaultAsync(entity => entity.Id == id.Value);
-
-        if (getCacheKey == null)
-            return await getEntityAsync();
-
-        var defaultKey = new CacheKey($"Nop.{typeof(TEntity).Name.ToLowerInvariant()}.byid.{{0}}", $"Nop.{typeof(TEntity).Name.ToLowerInvariant()}.");
-        var cacheKey = getCacheKey(_staticCacheManager) ?? (useShortTermCache
-            ? _staticCacheManager.PrepareKeyForShortTermCache(defaultKey, id)
-            : _staticCacheManager.PrepareKeyForDefaultCache(defaultKey, id));
-
-        return await _staticCacheManager.GetAsync(cacheKey, getEntityAsync);
-    }
+    public virtual async Task<TEntity> GetByIdAsync(int? id) =>
+        id is > 0 ? await Table.FirstOrDefaultAsync(entity => entity.Id == id.Value) : null;
 
     public virtual async Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
         Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true)
@@ -66,10 +51,7 @@ public partial class EntityRepository<TEntity> : IRepository<TEntity> where TEnt
         if (getCacheKey == null)
             return await getAllAsync();
 
-        var cacheKey = getCacheKey(_staticCacheManager) ?? _staticCacheManager.PrepareKeyForDefaultCache(
-            new CacheKey($"Nop.{typeof(TEntity).Name.ToLowerInvariant()}.all.", $"Nop.{typeof(TEntity).Name.ToLowerInvariant()}."));
-
-        return await _staticCacheManager.GetAsync(cacheKey, getAllAsync);
+        return await _staticCacheManager.GetAsync(getCacheKey(_staticCacheManager), getAllAsync);
     }
 
     public virtual async Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
@@ -88,14 +70,6 @@ public partial class EntityRepository<TEntity> : IRepository<TEntity> where TEnt
         entity.Id = await dataConnection.InsertWithInt32IdentityAsync(entity);
     }
 
-    public virtual async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
-    {
-        ArgumentNullException.ThrowIfNull(entities);
-
-        foreach (var entity in entities)
-            await InsertAsync(entity, publishEvent);
-    }
-
     public virtual async Task UpdateAsync(TEntity entity, bool publishEvent = true)
     {
         ArgumentNullException.ThrowIfNull(entity);
@@ -104,24 +78,9 @@ public partial class EntityRepository<TEntity> : IRepository<TEntity> where TEnt
         await dataConnection.UpdateAsync(entity);
     }
 
-    public virtual async Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true)
-    {
-        ArgumentNullException.ThrowIfNull(entities);
-
-        foreach (var entity in entities)
-            await UpdateAsync(entity, publishEvent);
-    }
-
     public virtual async Task DeleteAsync(TEntity entity, bool publishEvent = true)
     {
         ArgumentNullException.ThrowIfNull(entity);
-
-        if (_deletedProperty != null)
-        {
-            _deletedProperty.SetValue(entity, true);
-            await UpdateAsync(entity, publishEvent);
-            return;
-        }
 
         await using var dataConnection = _dataProvider.CreateDataConnection();
         await dataConnection.DeleteAsync(entity);

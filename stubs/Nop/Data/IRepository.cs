@@ -9,7 +9,7 @@ public partial interface IRepository<TEntity> where TEntity : BaseEntity
 {
     IQueryable<TEntity> Table { get; }
 
-    Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true, bool useShortTermCache = false);
+    Task<TEntity> GetByIdAsync(int? id);
 
     Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
         Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true);
@@ -19,11 +19,7 @@ public partial interface IRepository<TEntity> where TEntity : BaseEntity
 
     Task InsertAsync(TEntity entity, bool publishEvent = true);
 
-    Task InsertAsync(IList<TEntity> entities, bool publishEvent = true);
-
     Task UpdateAsync(TEntity entity, bool publishEvent = true);
-
-    Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true);
 
     Task DeleteAsync(TEntity entity, bool publishEvent = true);
 

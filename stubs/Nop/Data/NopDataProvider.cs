@@ -16,13 +16,6 @@ public partial class DataSettings
     public string ConnectionString => new SqliteConnectionStringBuilder { DataSource = Path.GetFullPath(DataFilePath) }.ToString();
 }
 
-public partial class NopDataConnection : DataConnection
-{
-    public NopDataConnection(DataOptions options) : base(options)
-    {
-    }
-}
-
 public partial class NopDataProvider
 {
     private readonly DataOptions _options;
@@ -38,7 +31,7 @@ public partial class NopDataProvider
 
     public DataSettings DataSettings { get; }
 
-    public virtual NopDataConnection CreateDataConnection() => new(_options);
+    public virtual DataConnection CreateDataConnection() => new(_options);
 
     /// <summary>A query over the entity's table (the context opens a connection per query, as nopCommerce's does)</summary>
     public virtual ITable<TEntity> GetTable<TEntity>() where TEntity : BaseEntity => new DataContext(_options).GetTable<TEntity>();

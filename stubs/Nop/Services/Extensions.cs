@@ -8,20 +8,16 @@ namespace Nop.Services
     public static class EnumSelectListExtensions
     {
         /// <summary>One item per enum value: Text = localized enum name (the enum name without an engine), Value = int value.</summary>
-        public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true,
-            int[] valuesToExclude = null, bool useLocalization = true) where TEnum : struct
+        public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true) where TEnum : struct
         {
             if (!typeof(TEnum).IsEnum)
                 throw new ArgumentException("An Enumeration type is required.", nameof(enumObj));
 
-            var localizationService = useLocalization ? EngineContext.Current?.Resolve<ILocalizationService>() : null;
+            var localizationService = EngineContext.Current?.Resolve<ILocalizationService>();
             var values = new List<object>();
             foreach (var value in Enum.GetValues(typeof(TEnum)).Cast<TEnum>())
             {
                 var id = Convert.ToInt32(value);
-                if (valuesToExclude?.Contains(id) == true)
-                    continue;
-
                 var name = localizationService != null ? await localizationService.GetLocalizedEnumAsync(value) : value.ToString();
                 values.Add(new { ID = id, Name = name });
             }
@@ -35,9 +31,8 @@ namespace Nop.Services.Extensions
 {
     public static class SelectListExtensions
     {
-        public static Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true,
-            int[] valuesToExclude = null, bool useLocalization = true) where TEnum : struct =>
-            EnumSelectListExtensions.ToSelectListAsync(enumObj, markCurrentAsSelected, valuesToExclude, useLocalization);
+        public static Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true) where TEnum : struct =>
+            EnumSelectListExtensions.ToSelectListAsync(enumObj, markCurrentAsSelected);
     }
 }
 
@@ -45,8 +40,7 @@ namespace Nop.Web.Framework.Extensions
 {
     public static class SelectListExtensions
     {
-        public static Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true,
-            int[] valuesToExclude = null, bool useLocalization = true) where TEnum : struct =>
-            Nop.Services.EnumSelectListExtensions.ToSelectListAsync(enumObj, markCurrentAsSelected, valuesToExclude, useLocalization);
+        public static Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true) where TEnum : struct =>
+            Nop.Services.EnumSelectListExtensions.ToSelectListAsync(enumObj, markCurrentAsSelected);
     }
 }

@@ -18,11 +18,11 @@ namespace Nop.Services.Localization
     public interface ILocalizationService
     {
         Task<string> GetResourceAsync(string resourceKey);
-        Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct;
+        Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct;
         Task<TPropType> GetLocalizedAsync<TEntity, TPropType>(TEntity entity, Expression<Func<TEntity, TPropType>> keySelector, int? languageId = null)
             where TEntity : BaseEntity, ILocalizedEntity;
-        Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
-        Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+        Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources);
+        Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
     }
 
     public interface ILanguageService
@@ -45,7 +45,7 @@ namespace Nop.Services.Messages
         void SuccessNotification(string message, bool encode = true);
         void WarningNotification(string message, bool encode = true);
         void ErrorNotification(string message, bool encode = true);
-        Task ErrorNotificationAsync(Exception exception, bool logException = true);
+        Task ErrorNotificationAsync(Exception exception);
 
         // Not stock: the plug-in passes a third int argument (always 0); it changes nothing here.
         void WarningNotification(string message, bool encode, int timeout) => WarningNotification(message, encode);
@@ -88,8 +88,6 @@ namespace Nop.Services.Messages
 
         public string Key { get; }
         public object Value { get; }
-
-        public override string ToString() => $"{Key}: {Value}";
     }
 }
 
@@ -102,12 +100,12 @@ namespace Nop.Services.Orders
         Task<IPagedList<Order>> SearchOrdersAsync(int storeId = 0, DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
             List<int> osIds = null, List<int> psIds = null, List<int> ssIds = null,
             int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false);
-        Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null);
+        Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId);
         Task InsertOrderNoteAsync(OrderNote orderNote);
-        Task<IList<OrderItem>> GetOrderItemsAsync(int orderId, bool? isNotReturnable = null, bool? isShipEnabled = null, int vendorId = 0);
+        Task<IList<OrderItem>> GetOrderItemsAsync(int orderId);
         SortedDictionary<decimal, decimal> ParseTaxRates(Order order, string taxRatesStr);
 
-        // For the stand-in host's order actions
+        // For the stand-in's order processing
         Task InsertOrderAsync(Order order);
         Task UpdateOrderAsync(Order order);
         Task InsertOrderItemAsync(OrderItem orderItem);
@@ -123,11 +121,8 @@ namespace Nop.Services.Orders
         Task<Shipment> ShipAsync(Order order);
         Task DeliverAsync(Order order);
         Task CompleteOrderAsync(Order order);
-        bool CanCancelOrder(Order order);
-        Task CancelOrderAsync(Order order, bool notifyCustomer = false);
-        bool CanRefund(Order order);
+        Task CancelOrderAsync(Order order);
         Task RefundAsync(Order order);
-        bool CanPartiallyRefund(Order order, decimal amountToRefund);
         Task PartiallyRefundAsync(Order order, decimal amountToRefund);
     }
 
@@ -156,8 +151,8 @@ namespace Nop.Services.Common
 
     public interface IGenericAttributeService
     {
-        Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
-        Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
+        Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType defaultValue = default);
+        Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value);
     }
 
     public interface IMiscPlugin : Nop.Services.Plugins.IPlugin { }
@@ -180,7 +175,7 @@ namespace Nop.Services.Directory
 {
     public interface ICountryService
     {
-        Task<IList<Country>> GetAllCountriesAsync(int languageId = 0, bool showHidden = false);
+        Task<IList<Country>> GetAllCountriesAsync(bool showHidden = false);
         Task<Country> GetCountryByIdAsync(int countryId);
     }
 
@@ -240,8 +235,8 @@ namespace Nop.Services.Payments
 
     public interface IPaymentPluginManager
     {
-        Task<IList<IPaymentMethod>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0);
-        Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0);
+        Task<IList<IPaymentMethod>> LoadAllPluginsAsync();
+        Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName);
     }
 }
 
@@ -260,7 +255,7 @@ namespace Nop.Services.Shipping
 {
     public interface IShipmentService
     {
-        Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null, bool? readyForPickup = null, bool? delivered = null);
+        Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null);
     }
 }
 

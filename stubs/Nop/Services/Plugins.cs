@@ -28,21 +28,17 @@ namespace Nop.Services.Plugins
         public string FriendlyName { get; set; }
         public string SystemName { get; set; }
         public string Version { get; set; }
-        public IList<string> SupportedVersions { get; set; } = new List<string>();
         public string Author { get; set; }
-        public int DisplayOrder { get; set; }
         public string FileName { get; set; }
         public string Description { get; set; }
         public bool Installed { get; set; }
         public Type PluginType { get; set; }
     }
 
-    public enum LoadPluginsMode { All = 0, InstalledOnly = 10, NotInstalledOnly = 20 }
-
     public interface IPluginService
     {
-        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly)
-            where TPlugin : class, IPlugin;
+        /// <summary>The installed plug-in's descriptor (null when it is not installed)</summary>
+        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName) where TPlugin : class, IPlugin;
     }
 }
 
@@ -50,7 +46,6 @@ namespace Nop.Services.Cms
 {
     public interface IWidgetPlugin : Nop.Services.Plugins.IPlugin
     {
-        bool HideInWidgetList { get; }
         Task<IList<string>> GetWidgetZonesAsync();
         Type GetWidgetViewComponent(string widgetZone);
     }
@@ -68,9 +63,6 @@ namespace Nop.Services.ScheduleTasks
         Task<ScheduleTask> GetTaskByTypeAsync(string type);
         Task InsertTaskAsync(ScheduleTask task);
         Task DeleteTaskAsync(ScheduleTask task);
-        // For the stand-in host's scheduler
-        Task<IList<ScheduleTask>> GetAllTasksAsync(bool showHidden = false);
-        Task UpdateTaskAsync(ScheduleTask task);
     }
 }
 

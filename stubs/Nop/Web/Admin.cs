@@ -26,7 +26,7 @@ namespace Nop.Web.Areas.Admin.Models.Common
         public bool DontEncode { get; set; }
     }
 
-    public enum SystemWarningLevel { Pass, Recommendation, CopyrightRemovalKey, Warning, Fail }
+    public enum SystemWarningLevel { Warning, Fail }
 }
 
 namespace Nop.Web.Areas.Admin.Models.Orders

@@ -108,27 +108,20 @@ namespace Nop.Web.Framework.Models
 
         public int Page => Start / Length + 1;
         public int PageSize => Length;
-        public string AvailablePageSizes { get; set; }
-        public string Draw { get; set; }
         public int Start { get; set; }
         public int Length { get; set; }
 
-        /// <summary>Admin grid defaults (nopCommerce's AdminAreaSettings: 15, "7, 15, 20, 50, 100").</summary>
-        public void SetGridPageSize() => SetGridPageSize(15, "7, 15, 20, 50, 100");
-
-        public void SetGridPageSize(int pageSize, string availablePageSizes = null)
+        /// <summary>Admin grid default page size (nopCommerce's AdminAreaSettings: 15).</summary>
+        public void SetGridPageSize()
         {
             Start = 0;
-            Length = pageSize;
-            AvailablePageSizes = availablePageSizes;
+            Length = 15;
         }
     }
 
     public abstract partial record BasePagedListModel<T> : BaseNopModel where T : BaseNopModel
     {
         public IEnumerable<T> Data { get; set; }
-        public string Draw { get; set; }
-        public int RecordsFiltered { get; set; }
         public int RecordsTotal { get; set; }
     }
 }
@@ -150,9 +143,7 @@ namespace Nop.Web.Framework.Models.Extensions
                     data.Add(model);
 
             listModel.Data = data;
-            listModel.Draw = searchModel?.Draw;
             listModel.RecordsTotal = objectList?.TotalCount ?? 0;
-            listModel.RecordsFiltered = objectList?.TotalCount ?? 0;
             return listModel;
         }
     }

@@ -33,18 +33,15 @@ public partial class CacheKey
 
 public partial interface ICacheKeyService
 {
-    CacheKey PrepareKey(CacheKey cacheKey, params object[] cacheKeyParameters);
     CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
-    CacheKey PrepareKeyForShortTermCache(CacheKey cacheKey, params object[] cacheKeyParameters);
 }
 
-public partial interface IStaticCacheManager : IDisposable, ICacheKeyService
+public partial interface IStaticCacheManager : ICacheKeyService
 {
     Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
-    Task<T> GetAsync<T>(CacheKey key, Func<T> acquire);
     Task<T> GetAsync<T>(CacheKey key, T defaultValue = default);
     Task SetAsync<T>(CacheKey key, T data);
     Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
-    Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
+    Task RemoveByPrefixAsync(string prefix);
     Task ClearAsync();
 }

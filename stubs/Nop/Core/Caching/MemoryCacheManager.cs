@@ -1,38 +1,19 @@
 // Stand-in for nopCommerce: Nop.Core.Caching.MemoryCacheManager, an in-process cache with expiry and prefix removal.
 using System.Collections.Concurrent;
-using System.Globalization;
 
 namespace Nop.Core.Caching;
 
 public partial class MemoryCacheManager : IStaticCacheManager
 {
-    private const int ShortTermCacheTime = 3;
-
     private readonly ConcurrentDictionary<string, (object Value, DateTime ExpiresOnUtc, List<string> Prefixes)> _items = new();
 
-    protected virtual object CreateCacheKeyParameters(object parameter) => parameter switch
-    {
-        null => "null",
-        IEnumerable<int> ids => string.Join(",", ids),
-        BaseEntity entity => entity.Id,
-        decimal value => value.ToString(CultureInfo.InvariantCulture),
-        _ => parameter
-    };
-
-    public virtual CacheKey PrepareKey(CacheKey cacheKey, params object[] cacheKeyParameters) =>
-        cacheKey.Create(CreateCacheKeyParameters, cacheKeyParameters);
+    protected virtual CacheKey PrepareKey(CacheKey cacheKey, params object[] cacheKeyParameters) =>
+        cacheKey.Create(parameter => parameter ?? "null", cacheKeyParameters);
 
     public virtual CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters)
     {
         var key = PrepareKey(cacheKey, cacheKeyParameters);
         key.CacheTime = 60;
-        return key;
-    }
-
-    public virtual CacheKey PrepareKeyForShortTermCache(CacheKey cacheKey, params object[] cacheKeyParameters)
-    {
-        var key = PrepareKey(cacheKey, cacheKeyParameters);
-        key.CacheTime = ShortTermCacheTime;
         return key;
     }
 
@@ -63,8 +44,6 @@ public partial class MemoryCacheManager : IStaticCacheManager
         return value;
     }
 
-    public virtual Task<T> GetAsync<T>(CacheKey key, Func<T> acquire) => GetAsync(key, () => Task.FromResult(acquire()));
-
     public virtual Task<T> GetAsync<T>(CacheKey key, T defaultValue = default) =>
         Task.FromResult(TryGet<T>(key, out var value) ? value : defaultValue);
 
@@ -82,11 +61,8 @@ public partial class MemoryCacheManager : IStaticCacheManager
         return Task.CompletedTask;
     }
 
-    public virtual Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
+    public virtual Task RemoveByPrefixAsync(string prefix)
     {
-        if (prefixParameters?.Any() == true)
-            prefix = string.Format(prefix, prefixParameters.Select(CreateCacheKeyParameters).ToArray());
-
         foreach (var item in _items.Where(item => item.Key.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase)
                      || item.Value.Prefixes.Any(itemPrefix => itemPrefix.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase))))
             _items.TryRemove(item.Key, out _);
@@ -98,9 +74,5 @@ public partial class MemoryCacheManager : IStaticCacheManager
     {
         _items.Clear();
         return Task.CompletedTask;
-    }
-
-    public virtual void Dispose()
-    {
     }
 }

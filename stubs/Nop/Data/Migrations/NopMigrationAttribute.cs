@@ -6,20 +6,15 @@ namespace Nop.Data.Migrations;
 
 public enum MigrationProcessType
 {
-    NoMatter,
-    Installation,
-    Update
+    NoMatter
 }
 
 public partial class NopMigrationAttribute : MigrationAttribute
 {
     public const string DateFormat = "yyyy/MM/dd HH:mm:ss:fffffff";
 
-    public NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess = MigrationProcessType.NoMatter)
+    public NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess)
         : base(DateTime.ParseExact(dateTime, DateFormat, CultureInfo.InvariantCulture).Ticks, description)
     {
-        TargetMigrationProcess = targetMigrationProcess;
     }
-
-    public MigrationProcessType TargetMigrationProcess { get; }
 }

@@ -10,8 +10,6 @@ public partial interface ISettingService
 {
     Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new();
 
-    Task<ISettings> LoadSettingAsync(Type type, int storeId = 0);
-
     Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
 
     Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true)

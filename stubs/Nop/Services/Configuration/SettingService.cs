@@ -74,7 +74,7 @@ public partial class SettingService : ISettingService
     public virtual async Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new() =>
         (T)await LoadSettingAsync(typeof(T), storeId);
 
-    public virtual async Task<ISettings> LoadSettingAsync(Type type, int storeId = 0)
+    protected virtual async Task<ISettings> LoadSettingAsync(Type type, int storeId)
     {
         var settings = Activator.CreateInstance(type);
         foreach (var property in type.GetProperties())

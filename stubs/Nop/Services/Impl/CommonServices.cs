@@ -53,7 +53,7 @@ namespace Nop.Services.Common
         public virtual async Task<Address> GetAddressByIdAsync(int addressId) => await _addressRepository.GetByIdAsync(addressId);
     }
 
-    /// <summary>GenericAttribute rows keyed by entity id, key group (the entity type name), key and store; values as invariant strings</summary>
+    /// <summary>GenericAttribute rows keyed by entity id, key group (the entity type name) and key; values as invariant strings</summary>
     public partial class GenericAttributeService : IGenericAttributeService
     {
         private readonly IRepository<GenericAttribute> _genericAttributeRepository;
@@ -63,19 +63,19 @@ namespace Nop.Services.Common
             _genericAttributeRepository = genericAttributeRepository;
         }
 
-        protected virtual async Task<GenericAttribute> GetAttributeAsync(BaseEntity entity, string key, int storeId)
+        protected virtual async Task<GenericAttribute> GetAttributeAsync(BaseEntity entity, string key)
         {
             var keyGroup = entity.GetType().Name;
             return (await _genericAttributeRepository.GetAllAsync(query => query.Where(attribute =>
-                    attribute.EntityId == entity.Id && attribute.KeyGroup == keyGroup && attribute.StoreId == storeId)))
+                    attribute.EntityId == entity.Id && attribute.KeyGroup == keyGroup)))
                 .FirstOrDefault(attribute => attribute.Key.Equals(key, StringComparison.InvariantCultureIgnoreCase));
         }
 
-        public virtual async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default)
+        public virtual async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType defaultValue = default)
         {
             ArgumentNullException.ThrowIfNull(entity);
 
-            var attribute = await GetAttributeAsync(entity, key, storeId);
+            var attribute = await GetAttributeAsync(entity, key);
             if (string.IsNullOrEmpty(attribute?.Value))
                 return defaultValue;
 
@@ -84,26 +84,21 @@ namespace Nop.Services.Common
         }
 
         /// <summary>An empty value deletes the attribute (as nopCommerce)</summary>
-        public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
+        public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value)
         {
             ArgumentNullException.ThrowIfNull(entity);
 
             var valueStr = value == null ? null : TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
-            var attribute = await GetAttributeAsync(entity, key, storeId);
+            var attribute = await GetAttributeAsync(entity, key);
             if (attribute != null && string.IsNullOrWhiteSpace(valueStr))
                 await _genericAttributeRepository.DeleteAsync(attribute);
             else if (attribute != null)
             {
                 attribute.Value = valueStr;
-                attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
                 await _genericAttributeRepository.UpdateAsync(attribute);
             }
             else if (!string.IsNullOrWhiteSpace(valueStr))
-                await _genericAttributeRepository.InsertAsync(new GenericAttribute
-                {
-                    EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = valueStr, StoreId = storeId,
-                    CreatedOrUpdatedDateUTC = DateTime.UtcNow
-                });
+                await _genericAttributeRepository.InsertAsync(new GenericAttribute { EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = valueStr });
         }
     }
 }
@@ -119,7 +114,7 @@ namespace Nop.Services.Directory
             _countryRepository = countryRepository;
         }
 
-        public virtual async Task<IList<Country>> GetAllCountriesAsync(int languageId = 0, bool showHidden = false) =>
+        public virtual async Task<IList<Country>> GetAllCountriesAsync(bool showHidden = false) =>
             await _countryRepository.GetAllAsync(query => query.Where(country => showHidden || country.Published)
                 .OrderBy(country => country.DisplayOrder).ThenBy(country => country.Name));
 
@@ -209,12 +204,12 @@ namespace Nop.Services.Payments
         public static readonly (string SystemName, string FriendlyName)[] PaymentMethods =
             [("Payments.CashOnDelivery", "Cash On Delivery (COD)"), ("Payments.Manual", "Credit Card")];
 
-        public virtual Task<IList<IPaymentMethod>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0) =>
+        public virtual Task<IList<IPaymentMethod>> LoadAllPluginsAsync() =>
             Task.FromResult<IList<IPaymentMethod>>(PaymentMethods
                 .Select(method => (IPaymentMethod)new StandInPaymentMethod(method.SystemName, method.FriendlyName)).ToList());
 
-        public virtual async Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0) =>
-            (await LoadAllPluginsAsync(customer, storeId))
+        public virtual async Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName) =>
+            (await LoadAllPluginsAsync())
             .FirstOrDefault(method => method.PluginDescriptor.SystemName.Equals(systemName, StringComparison.InvariantCultureIgnoreCase));
     }
 }
@@ -238,8 +233,7 @@ namespace Nop.Services.Plugins
             _settingService = settingService;
         }
 
-        public virtual async Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
-            LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin
+        public virtual async Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName) where TPlugin : class, IPlugin
         {
             var descriptor = _pluginDescriptors.FirstOrDefault(item => item.SystemName.Equals(systemName, StringComparison.InvariantCultureIgnoreCase)
                 && (item.PluginType == null || typeof(TPlugin).IsAssignableFrom(item.PluginType)));
@@ -247,12 +241,7 @@ namespace Nop.Services.Plugins
                 return null;
 
             descriptor.Installed = await _settingService.GetSettingByKeyAsync(InstalledSettingKeyPrefix + descriptor.SystemName, descriptor.Installed);
-            return loadMode switch
-            {
-                LoadPluginsMode.InstalledOnly when !descriptor.Installed => null,
-                LoadPluginsMode.NotInstalledOnly when descriptor.Installed => null,
-                _ => descriptor
-            };
+            return descriptor.Installed ? descriptor : null;
         }
     }
 }
@@ -272,18 +261,7 @@ namespace Nop.Services.ScheduleTasks
             string.IsNullOrWhiteSpace(type) ? null
                 : (await _taskRepository.GetAllAsync(query => query.Where(task => task.Type == type).OrderByDescending(task => task.Id))).FirstOrDefault();
 
-        public virtual async Task<IList<ScheduleTask>> GetAllTasksAsync(bool showHidden = false) =>
-            await _taskRepository.GetAllAsync(query => query.Where(task => showHidden || task.Enabled).OrderByDescending(task => task.Seconds));
-
-        public virtual async Task InsertTaskAsync(ScheduleTask task)
-        {
-            if (task.Enabled && !task.LastEnabledUtc.HasValue)
-                task.LastEnabledUtc = DateTime.UtcNow;
-
-            await _taskRepository.InsertAsync(task, false);
-        }
-
-        public virtual async Task UpdateTaskAsync(ScheduleTask task) => await _taskRepository.UpdateAsync(task, false);
+        public virtual async Task InsertTaskAsync(ScheduleTask task) => await _taskRepository.InsertAsync(task, false);
 
         public virtual async Task DeleteTaskAsync(ScheduleTask task) => await _taskRepository.DeleteAsync(task, false);
     }

@@ -20,7 +20,7 @@ namespace Nop.Services.Stores
         }
 
         public virtual async Task<IList<Store>> GetAllStoresAsync() =>
-            await _storeRepository.GetAllAsync(query => query.OrderBy(store => store.DisplayOrder).ThenBy(store => store.Id));
+            await _storeRepository.GetAllAsync(query => query.OrderBy(store => store.Id));
 
         public virtual async Task<Store> GetStoreByIdAsync(int storeId) => await _storeRepository.GetByIdAsync(storeId);
     }
@@ -110,11 +110,11 @@ namespace Nop.Services.Common
         }
 
         /// <summary>The request's scheme, host and path base; without a request the current store's Url. Ends with a slash.</summary>
-        public virtual string GetStoreLocation(bool? useSsl = null)
+        public virtual string GetStoreLocation()
         {
             string location;
             if (_httpContextAccessor.HttpContext?.Request is { Host.HasValue: true } request)
-                location = $"{(useSsl is { } ssl ? (ssl ? "https" : "http") : request.Scheme)}://{request.Host}{request.PathBase}";
+                location = $"{request.Scheme}://{request.Host}{request.PathBase}";
             else
                 location = _storeContext.GetCurrentStoreAsync().GetAwaiter().GetResult()?.Url ?? string.Empty;
 
@@ -168,9 +168,8 @@ namespace Nop.Core.Infrastructure
 
         public virtual string GetFileName(string path) => Path.GetFileName(path);
 
-        public virtual string[] GetFiles(string directoryPath, string searchPattern = "", bool topDirectoryOnly = true) =>
-            Directory.GetFiles(directoryPath, string.IsNullOrEmpty(searchPattern) ? "*.*" : searchPattern,
-                topDirectoryOnly ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories);
+        public virtual string[] GetFiles(string directoryPath, string searchPattern, bool topDirectoryOnly) =>
+            Directory.GetFiles(directoryPath, searchPattern, topDirectoryOnly ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories);
 
         public virtual DateTime GetLastWriteTimeUtc(string path) => File.GetLastWriteTimeUtc(path);
 

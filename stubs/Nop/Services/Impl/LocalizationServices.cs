@@ -105,12 +105,12 @@ public partial class LocalizationService : ILocalizationService
     }
 
     /// <summary>The resource "Enums.{enum type}.{member}", else the member name</summary>
-    public virtual async Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct
+    public virtual async Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct
     {
         if (!typeof(TEnum).IsEnum)
             throw new ArgumentException("T must be an enumerated type");
 
-        var result = await GetResourceAsync($"Enums.{typeof(TEnum)}.{enumValue}", languageId ?? await GetWorkingLanguageIdAsync(), true);
+        var result = await GetResourceAsync($"Enums.{typeof(TEnum)}.{enumValue}", await GetWorkingLanguageIdAsync(), true);
         return string.IsNullOrEmpty(result) ? enumValue.ToString() : result;
     }
 
@@ -136,11 +136,10 @@ public partial class LocalizationService : ILocalizationService
         return keySelector.Compile()(entity);
     }
 
-    /// <summary>Adds or updates the resources for the language, or for every language when none is given</summary>
-    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
+    /// <summary>Adds or updates the resources for every language</summary>
+    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources)
     {
-        var languageIds = languageId.HasValue ? [languageId.Value]
-            : (await _languageService.GetAllLanguagesAsync(showHidden: true)).Select(language => language.Id).ToList();
+        var languageIds = (await _languageService.GetAllLanguagesAsync(showHidden: true)).Select(language => language.Id).ToList();
 
         var existing = (await _lsrRepository.GetAllAsync(query => query.Where(lsr => languageIds.Contains(lsr.LanguageId))))
             .GroupBy(lsr => (lsr.LanguageId, lsr.ResourceName.ToLowerInvariant())).ToDictionary(group => group.Key, group => group.First());
@@ -166,11 +165,11 @@ public partial class LocalizationService : ILocalizationService
         await _staticCacheManager.RemoveByPrefixAsync("Nop.lsr.");
     }
 
-    /// <summary>Deletes the resources whose name starts with the prefix, for the language or for every language</summary>
-    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
+    /// <summary>Deletes the resources whose name starts with the prefix, for every language</summary>
+    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix)
     {
         var prefix = resourceNamePrefix.ToLowerInvariant();
-        await _lsrRepository.DeleteAsync(lsr => (!languageId.HasValue || lsr.LanguageId == languageId.Value) && lsr.ResourceName.ToLower().StartsWith(prefix));
+        await _lsrRepository.DeleteAsync(lsr => lsr.ResourceName.ToLower().StartsWith(prefix));
         await _staticCacheManager.RemoveByPrefixAsync("Nop.lsr.");
     }
 }

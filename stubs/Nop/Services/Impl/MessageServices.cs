@@ -4,7 +4,6 @@ using System.Net;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Newtonsoft.Json;
-using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
@@ -51,12 +50,10 @@ public partial class EmailAccountService : IEmailAccountService
 /// <summary>Tokens (%Key% in templates) from the entities, with nopCommerce's names</summary>
 public partial class MessageTokenProvider : IMessageTokenProvider
 {
-    private readonly IRepository<Address> _addressRepository;
     private readonly IRepository<Customer> _customerRepository;
 
-    public MessageTokenProvider(IRepository<Address> addressRepository, IRepository<Customer> customerRepository)
+    public MessageTokenProvider(IRepository<Customer> customerRepository)
     {
-        _addressRepository = addressRepository;
         _customerRepository = customerRepository;
     }
 
@@ -70,26 +67,12 @@ public partial class MessageTokenProvider : IMessageTokenProvider
         return Task.CompletedTask;
     }
 
-    public virtual async Task AddOrderTokensAsync(IList<Token> tokens, Order order, int languageId, int vendorId = 0)
+    public virtual Task AddOrderTokensAsync(IList<Token> tokens, Order order, int languageId, int vendorId = 0)
     {
-        var billingAddress = await _addressRepository.GetByIdAsync(order.BillingAddressId) ?? new Address();
-        var customer = await _customerRepository.GetByIdAsync(order.CustomerId);
-
-        tokens.Add(new Token("Order.OrderId", order.Id));
         tokens.Add(new Token("Order.OrderNumber", order.CustomOrderNumber));
-        tokens.Add(new Token("Order.CustomerFullName", FullName(billingAddress.FirstName, billingAddress.LastName)));
-        tokens.Add(new Token("Order.CustomerEmail", billingAddress.Email ?? customer?.Email));
-        tokens.Add(new Token("Order.BillingFirstName", billingAddress.FirstName));
-        tokens.Add(new Token("Order.BillingLastName", billingAddress.LastName));
-        tokens.Add(new Token("Order.BillingEmail", billingAddress.Email));
-        tokens.Add(new Token("Order.BillingCompany", billingAddress.Company));
-        tokens.Add(new Token("Order.BillingAddress1", billingAddress.Address1));
-        tokens.Add(new Token("Order.BillingCity", billingAddress.City));
-        tokens.Add(new Token("Order.BillingZipPostalCode", billingAddress.ZipPostalCode));
-        tokens.Add(new Token("Order.PaymentMethod", order.PaymentMethodSystemName));
-        tokens.Add(new Token("Order.ShippingMethod", order.ShippingMethod));
         tokens.Add(new Token("Order.CreatedOn", order.CreatedOnUtc.ToString("d", CultureInfo.InvariantCulture)));
         tokens.Add(new Token("Order.OrderTotal", $"{(order.OrderTotal * order.CurrencyRate).ToString("N2", CultureInfo.InvariantCulture)} {order.CustomerCurrencyCode}".Trim()));
+        return Task.CompletedTask;
     }
 
     public virtual async Task AddCustomerTokensAsync(IList<Token> tokens, int customerId)
@@ -134,7 +117,6 @@ public partial class WorkflowMessageService : IWorkflowMessageService
             FromName = emailAccount.DisplayName,
             To = toEmailAddress,
             ToName = toName,
-            Bcc = messageTemplate.BccEmailAddresses,
             Subject = ReplaceTokens(subject, tokens, false),
             Body = ReplaceTokens(body, tokens, true),
             AttachmentFilePath = attachmentFilePath,
@@ -198,13 +180,12 @@ public partial class NotificationService : INotificationService
 
     public virtual void ErrorNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Error, message, encode);
 
-    public virtual async Task ErrorNotificationAsync(Exception exception, bool logException = true)
+    public virtual async Task ErrorNotificationAsync(Exception exception)
     {
         if (exception == null)
             return;
 
-        if (logException)
-            await _logger.ErrorAsync(exception.Message, exception);
+        await _logger.ErrorAsync(exception.Message, exception);
 
         ErrorNotification(exception.Message);
     }

@@ -89,7 +89,6 @@ public static class NopStandIn
         services.AddScoped(LoadSettings<EmailAccountSettings>);
         services.AddScoped(LoadSettings<WidgetSettings>);
         services.AddScoped(LoadSettings<CurrencySettings>);
-        services.AddScoped(LoadSettings<TaxSettings>);
 
         return services;
     }
@@ -113,7 +112,7 @@ public static class NopStandIn
 
     /// <summary>
     /// The sample shop, when there is no store yet: store "Demo Shop", the admin (admin@example.com), languages English and German,
-    /// currencies CHF (primary) and EUR, countries CH, DE, AT, FR and the default email account
+    /// the primary currency CHF, countries CH, DE, AT, FR and the default email account
     /// </summary>
     public static async Task SeedAsync(IServiceProvider serviceProvider)
     {
@@ -126,19 +125,18 @@ public static class NopStandIn
         if (serviceProvider.GetRequiredService<IRepository<Store>>().Table.Any())
             return;
 
-        await insertAsync(new Store { Name = "Demo Shop", Url = "http://127.0.0.1:5000/", DisplayOrder = 1 });
+        await insertAsync(new Store { Name = "Demo Shop", Url = "http://127.0.0.1:5000/" });
         await insertAsync(new Customer
         {
             CustomerGuid = Guid.NewGuid(), Username = WebWorkContext.AdminEmail, Email = WebWorkContext.AdminEmail,
             FirstName = "John", LastName = "Smith", Active = true, CreatedOnUtc = DateTime.UtcNow
         });
-        await insertAsync(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 });
-        await insertAsync(new Language { Name = "Deutsch", LanguageCulture = "de-CH", UniqueSeoCode = "de", Published = true, DisplayOrder = 2 });
-        var chf = await insertAsync(new Currency { Name = "Swiss franc", CurrencyCode = "CHF", Rate = 1m, Published = true, RoundingType = RoundingType.Rounding001 });
-        await insertAsync(new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1.06m, Published = true, RoundingType = RoundingType.Rounding001 });
-        foreach (var (name, two, three, order) in new[] { ("Switzerland", "CH", "CHE", 1), ("Germany", "DE", "DEU", 2), ("Austria", "AT", "AUT", 3), ("France", "FR", "FRA", 4) })
-            await insertAsync(new Country { Name = name, TwoLetterIsoCode = two, ThreeLetterIsoCode = three, Published = true, DisplayOrder = order });
-        var emailAccount = await insertAsync(new EmailAccount { Email = "shop@example.com", DisplayName = "Demo Shop", Host = "127.0.0.1", Port = 25 });
+        await insertAsync(new Language { LanguageCulture = "en-US", Published = true, DisplayOrder = 1 });
+        await insertAsync(new Language { LanguageCulture = "de-CH", Published = true, DisplayOrder = 2 });
+        var chf = await insertAsync(new Currency { CurrencyCode = "CHF", RoundingType = RoundingType.Rounding001 });
+        foreach (var (name, two, order) in new[] { ("Switzerland", "CH", 1), ("Germany", "DE", 2), ("Austria", "AT", 3), ("France", "FR", 4) })
+            await insertAsync(new Country { Name = name, TwoLetterIsoCode = two, Published = true, DisplayOrder = order });
+        var emailAccount = await insertAsync(new EmailAccount { Email = "shop@example.com", DisplayName = "Demo Shop" });
 
         var settingService = serviceProvider.GetRequiredService<ISettingService>();
         await settingService.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = chf.Id });

@@ -23,12 +23,9 @@ namespace Nop.Services.Shipping
             _shipmentRepository = shipmentRepository;
         }
 
-        /// <summary>readyForPickup is not kept by the stand-in's shipments and filters nothing</summary>
-        public virtual async Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null, bool? readyForPickup = null, bool? delivered = null) =>
+        public virtual async Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null) =>
             await _shipmentRepository.GetAllAsync(query => query
-                .Where(shipment => shipment.OrderId == orderId
-                    && (shipped == null || shipment.ShippedDateUtc.HasValue == shipped.Value)
-                    && (delivered == null || shipment.DeliveryDateUtc.HasValue == delivered.Value))
+                .Where(shipment => shipment.OrderId == orderId && (shipped == null || shipment.ShippedDateUtc.HasValue == shipped.Value))
                 .OrderBy(shipment => shipment.CreatedOnUtc).ThenBy(shipment => shipment.Id));
     }
 }
@@ -59,17 +56,15 @@ namespace Nop.Services.Orders
         private readonly IRepository<Order> _orderRepository;
         private readonly IRepository<OrderItem> _orderItemRepository;
         private readonly IRepository<OrderNote> _orderNoteRepository;
-        private readonly IRepository<Product> _productRepository;
 
         public OrderService(IRepository<Address> addressRepository, IRepository<Customer> customerRepository, IRepository<Order> orderRepository,
-            IRepository<OrderItem> orderItemRepository, IRepository<OrderNote> orderNoteRepository, IRepository<Product> productRepository)
+            IRepository<OrderItem> orderItemRepository, IRepository<OrderNote> orderNoteRepository)
         {
             _addressRepository = addressRepository;
             _customerRepository = customerRepository;
             _orderRepository = orderRepository;
             _orderItemRepository = orderItemRepository;
             _orderNoteRepository = orderNoteRepository;
-            _productRepository = productRepository;
         }
 
         /// <summary>Fills the stand-in's navigation properties (billing address, customer)</summary>
@@ -116,22 +111,15 @@ namespace Nop.Services.Orders
             return orders;
         }
 
-        public virtual async Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null) =>
+        public virtual async Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId) =>
             await _orderNoteRepository.GetAllAsync(query => query
-                .Where(note => note.OrderId == orderId && (displayToCustomer == null || note.DisplayToCustomer == displayToCustomer.Value))
+                .Where(note => note.OrderId == orderId)
                 .OrderByDescending(note => note.CreatedOnUtc).ThenByDescending(note => note.Id));
 
         public virtual async Task InsertOrderNoteAsync(OrderNote orderNote) => await _orderNoteRepository.InsertAsync(orderNote);
 
-        /// <summary>isNotReturnable and vendorId are not kept by the stand-in's products and filter nothing</summary>
-        public virtual async Task<IList<OrderItem>> GetOrderItemsAsync(int orderId, bool? isNotReturnable = null, bool? isShipEnabled = null, int vendorId = 0)
-        {
-            var products = _productRepository.Table;
-            return await _orderItemRepository.GetAllAsync(query => query
-                .Where(item => item.OrderId == orderId
-                    && (isShipEnabled == null || products.Any(product => product.Id == item.ProductId && product.IsShipEnabled == isShipEnabled.Value)))
-                .OrderBy(item => item.Id));
-        }
+        public virtual async Task<IList<OrderItem>> GetOrderItemsAsync(int orderId) =>
+            await _orderItemRepository.GetAllAsync(query => query.Where(item => item.OrderId == orderId).OrderBy(item => item.Id));
 
         /// <summary>nopCommerce's "rate:amount;" list (invariant culture); at least one rate (0%)</summary>
         public virtual SortedDictionary<decimal, decimal> ParseTaxRates(Order order, string taxRatesStr)
@@ -263,8 +251,6 @@ namespace Nop.Services.Orders
                 order.CustomerCurrencyCode = (await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId))?.CurrencyCode;
             if (order.CurrencyRate == 0)
                 order.CurrencyRate = 1;
-            if (order.OrderGuid == Guid.Empty)
-                order.OrderGuid = Guid.NewGuid();
             if (order.CreatedOnUtc == default)
                 order.CreatedOnUtc = DateTime.UtcNow;
             if (order.OrderStatusId == 0)
@@ -296,8 +282,6 @@ namespace Nop.Services.Orders
             foreach (var item in orderItems)
             {
                 item.OrderId = order.Id;
-                if (item.OrderItemGuid == Guid.Empty)
-                    item.OrderItemGuid = Guid.NewGuid();
                 await _orderService.InsertOrderItemAsync(item);
             }
 
@@ -375,7 +359,7 @@ namespace Nop.Services.Orders
 
         public virtual bool CanCancelOrder(Order order) => order.OrderStatus != OrderStatus.Cancelled;
 
-        public virtual async Task CancelOrderAsync(Order order, bool notifyCustomer = false)
+        public virtual async Task CancelOrderAsync(Order order)
         {
             if (!CanCancelOrder(order))
                 throw new NopException("Cannot do cancel for order.");

@@ -1,5 +1,4 @@
 // Stand-in for nopCommerce: Nop.Services.Logging (ILogger and DefaultLogger writing Log rows).
-using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
 using Nop.Data;
 
@@ -7,11 +6,11 @@ namespace Nop.Services.Logging;
 
 public partial interface ILogger
 {
-    Task InformationAsync(string message, Exception exception = null, Customer customer = null);
+    Task InformationAsync(string message, Exception exception = null);
 
-    Task WarningAsync(string message, Exception exception = null, Customer customer = null);
+    Task WarningAsync(string message, Exception exception = null);
 
-    Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
+    Task ErrorAsync(string message, Exception exception = null);
 }
 
 public partial class DefaultLogger : ILogger
@@ -27,22 +26,18 @@ public partial class DefaultLogger : ILogger
         _logRepository = logRepository;
     }
 
-    protected virtual async Task InsertLogAsync(int logLevelId, string message, Exception exception, Customer customer) =>
+    protected virtual async Task InsertLogAsync(int logLevelId, string message, Exception exception) =>
         await _logRepository.InsertAsync(new Log
         {
             LogLevelId = logLevelId,
             ShortMessage = message,
             FullMessage = exception?.ToString() ?? string.Empty,
-            CustomerId = customer?.Id,
             CreatedOnUtc = DateTime.UtcNow
         }, false);
 
-    public virtual Task InformationAsync(string message, Exception exception = null, Customer customer = null) =>
-        InsertLogAsync(InformationLevel, message, exception, customer);
+    public virtual Task InformationAsync(string message, Exception exception = null) => InsertLogAsync(InformationLevel, message, exception);
 
-    public virtual Task WarningAsync(string message, Exception exception = null, Customer customer = null) =>
-        InsertLogAsync(WarningLevel, message, exception, customer);
+    public virtual Task WarningAsync(string message, Exception exception = null) => InsertLogAsync(WarningLevel, message, exception);
 
-    public virtual Task ErrorAsync(string message, Exception exception = null, Customer customer = null) =>
-        InsertLogAsync(ErrorLevel, message, exception, customer);
+    public virtual Task ErrorAsync(string message, Exception exception = null) => InsertLogAsync(ErrorLevel, message, exception);
 }

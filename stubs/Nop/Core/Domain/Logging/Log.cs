@@ -9,7 +9,5 @@ public partial class Log : BaseEntity
 
     public string FullMessage { get; set; }
 
-    public int? CustomerId { get; set; }
-
     public DateTime CreatedOnUtc { get; set; }
 }
