@@ -187,16 +187,28 @@ public class HostTests
     }
 
     [Fact]
-    public async Task Update_restores_the_texts_and_sets_the_version()
+    public async Task A_start_with_a_newer_plugin_version_updates_it_once()
     {
-        using var host = new ShopHost();
-        using var scope = host.CreateScope();
-        await ChangeSettingsAsync(scope, s => s.Version = 100);
-        await Get<ILocalizationService>(scope).DeleteLocaleResourcesAsync("MelveVo.BexioAccounting.Admin.Menu.Root");
+        const string menuText = "MelveVo.BexioAccounting.Admin.Menu.Root";
+        string folder;
+        using (var host = new ShopHost())
+        {
+            folder = host.Folder;
+            using var scope = host.CreateScope();
+            await ChangeSettingsAsync(scope, s => s.Version = 100);
+            await Get<ISettingService>(scope).SetSettingAsync(Get<PluginHost>(scope).VersionSettingKey, "1.00");
+            await Get<ILocalizationService>(scope).DeleteLocaleResourcesAsync(menuText);
+        }
 
-        await Get<PluginHost>(scope).CreateInstance(scope.ServiceProvider).UpdateAsync("1.00", "1.01");
+        using (var second = new ShopHost(folder))
+        {
+            Assert.Equal((AllTables, true, true, true, true, 600, false), await InstalledPartsAsync(second));
+            using var scope = second.CreateScope();
+            await Get<ILocalizationService>(scope).DeleteLocaleResourcesAsync(menuText);
+        }
 
-        Assert.Equal((AllTables, true, true, true, true, 600, false), await InstalledPartsAsync(host));
+        using var third = new ShopHost(folder);
+        Assert.False((await InstalledPartsAsync(third)).Text);
     }
 
     [Theory]

@@ -63,14 +63,26 @@ public class PluginHost
         manager.ApplicationParts.Add(new PluginViewsPart(Assembly, "/Plugins/" + Descriptor.SystemName));
     }
 
-    /// <summary>At start: installs the plug-in the first time; afterwards, when it is installed, applies its new migrations</summary>
+    /// <summary>
+    /// At start: installs the plug-in the first time; afterwards, when it is installed, applies its new migrations
+    /// and updates it when its plugin.json version differs from the recorded one (none recorded counts as older)
+    /// </summary>
     public async Task StartAsync(IServiceProvider serviceProvider)
     {
-        var installed = await serviceProvider.GetRequiredService<ISettingService>().GetSettingByKeyAsync<bool?>(InstalledSettingKey);
+        var settingService = serviceProvider.GetRequiredService<ISettingService>();
+        var installed = await settingService.GetSettingByKeyAsync<bool?>(InstalledSettingKey);
         if (installed is null)
             await InstallAsync(serviceProvider);
         else if (Descriptor.Installed = installed.Value)
+        {
             ActivatorUtilities.GetServiceOrCreateInstance<MigrationManager>(serviceProvider).ApplyUpMigrations(Assembly);
+            var version = await settingService.GetSettingByKeyAsync(VersionSettingKey, string.Empty);
+            if (version != Descriptor.Version)
+            {
+                await CreateInstance(serviceProvider).UpdateAsync(version, Descriptor.Version);
+                await settingService.SetSettingAsync(VersionSettingKey, Descriptor.Version);
+            }
+        }
     }
 
     public async Task InstallAsync(IServiceProvider serviceProvider)
@@ -87,12 +99,15 @@ public class PluginHost
         await SetInstalledAsync(serviceProvider, false);
     }
 
-    /// <summary>nopCommerce keeps the installed plug-ins in App_Data/plugins.json; the stand-in keeps the flag in the database</summary>
+    /// <summary>nopCommerce keeps the installed plug-ins and their versions in App_Data/plugins.json; the stand-in keeps them in the database</summary>
     private string InstalledSettingKey => PluginService.InstalledSettingKeyPrefix + Descriptor.SystemName;
+
+    public string VersionSettingKey => "PluginsInfo.Version." + Descriptor.SystemName;
 
     private async Task SetInstalledAsync(IServiceProvider serviceProvider, bool installed)
     {
         await serviceProvider.GetRequiredService<ISettingService>().SetSettingAsync(InstalledSettingKey, installed);
+        await serviceProvider.GetRequiredService<ISettingService>().SetSettingAsync(VersionSettingKey, installed ? Descriptor.Version : string.Empty);
         Descriptor.Installed = installed;
     }
 
