@@ -106,8 +106,9 @@ public class PluginHost
 
     private async Task SetInstalledAsync(IServiceProvider serviceProvider, bool installed)
     {
-        await serviceProvider.GetRequiredService<ISettingService>().SetSettingAsync(InstalledSettingKey, installed);
-        await serviceProvider.GetRequiredService<ISettingService>().SetSettingAsync(VersionSettingKey, installed ? Descriptor.Version : string.Empty);
+        var settingService = serviceProvider.GetRequiredService<ISettingService>();
+        await settingService.SetSettingAsync(InstalledSettingKey, installed);
+        await settingService.SetSettingAsync(VersionSettingKey, installed ? Descriptor.Version : string.Empty);
         Descriptor.Installed = installed;
     }
 
