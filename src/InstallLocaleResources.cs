@@ -146,6 +146,7 @@ public static class InstallLocaleResources
             ["Plugins.MelveVo.BexioAccounting.TaxMapping.Validation.MappingRequired"] = "Choose a tax, an account, a VAT type or a note.",
             ["MelveVo.Bexio.Plugin.Misc.BexioAccounting.ApiTest"] = "Connected to {0} (VAT {1}) as {2}.",
             ["MelveVo.Bexio.Plugin.Misc.BexioAccounting.ApiTestFailed"] = "Bexio connection failed: {0}",
+            ["MelveVo.Bexio.Plugin.Misc.BexioAccounting.Processed.NA"] = "n/a",
             ["MelveVo.BexioAccounting.Admin.Menu.Root"] = "Bexio Accounting",
             ["MelveVo.BexioAccounting.Admin.Orders"] = "Orders",
             ["MelveVo.BexioAccounting.Admin.Menu.Configuration"] = "Configuration",

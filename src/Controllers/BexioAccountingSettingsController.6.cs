@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Controllers
                     await _localizationService.GetResourceAsync("MelveVo.Bexio.Plugin.Misc.BexioAccounting.ApiTest"),
                     company.Name,
                     string.IsNullOrWhiteSpace(company.MwstNr)
-                        ? "MelveVo.Bexio.Plugin.Misc.BexioAccounting.Processed.NA"
+                        ? await _localizationService.GetResourceAsync("MelveVo.Bexio.Plugin.Misc.BexioAccounting.Processed.NA")
                         : company.MwstNr,
                     user?.DisplayName));
             else

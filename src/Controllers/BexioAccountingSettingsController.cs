@@ -299,7 +299,8 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             await _bexioAccountingService.ClearCacheAsync();
         }
 
-        await _settingService.SaveSettingAsync(settings, storeScope);
+        if (storeScope == 0)
+            await _settingService.SaveSettingAsync(settings, storeScope);
         if (clearInitialImport)
         {
             await _settingService.SetSettingAsync(
@@ -370,8 +371,10 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             var settings = await _settingService.LoadSettingAsync<LegacySettings>(storeScope);
             var taxes = (await _bexioAccountingService.GetSalesTaxesAsync(settings, storeScope)).Taxes;
 
-            settings.LanguageId = string.Empty;
-            settings.TaxId = string.Empty;
+            if (!languages.Any(language => language.Id.ToString() == settings.LanguageId))
+                settings.LanguageId = string.Empty;
+            if (!taxes.Any(tax => tax.Id.ToString() == settings.TaxId))
+                settings.TaxId = string.Empty;
             await _settingService.SaveSettingAsync(settings, storeScope);
             await _settingService.ClearCacheAsync();
         }

@@ -20,7 +20,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 		IList<BexioRefundSync> orderRefunds,
 		bool cancellation) {
 		if (cancellation) {
-			if (orderRefunds.Any(refund => refund.RefundType == BexioRefundType.Void) ||
+			if (orderRefunds.Any(refund => refund.RefundType == BexioRefundType.Void && refund.Status != BexioRefundStatus.Skipped) ||
 				orderRefunds.Any(refund => refund.RefundType == BexioRefundType.Full && refund.Status != BexioRefundStatus.Skipped)) {
 				return null;
 			}

@@ -178,7 +178,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     protected virtual async Task<string> FormatBexioSendTextAsync(string template, BexioOrderSync record, Order order)
     {
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
-        var customerEmail = (await GetCustomerEmailAsync(order)).Item2 ?? string.Empty;
+        var customerEmail = (await GetCustomerEmailAsync(order)).Item1 ?? string.Empty;
 
         return (template ?? string.Empty)
             .Replace("{{Document.InvoiceNumber}}", record.InvoiceNumber ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
@@ -207,10 +207,11 @@ public partial class BexioAccountingService : IBexioAccountingService
         var subject = await FormatBexioSendTextAsync(string.IsNullOrWhiteSpace(settings.BexioSendSubject)
             ? BexioDocumentTexts.Get(language, BexioDocumentTexts.SendSubject)
             : settings.BexioSendSubject, record, order);
-        var message = await FormatBexioSendTextAsync(string.IsNullOrWhiteSpace(settings.BexioSendMessage)
+        var messageTemplate = string.IsNullOrWhiteSpace(settings.BexioSendMessage)
             ? BexioDocumentTexts.Get(language, BexioDocumentTexts.SendMessage)
-            : settings.BexioSendMessage, record, order);
-        if (!message.Contains("{{Document.InvoiceNumber}}", StringComparison.InvariantCultureIgnoreCase))
+            : settings.BexioSendMessage;
+        var message = await FormatBexioSendTextAsync(messageTemplate, record, order);
+        if (!messageTemplate.Contains("{{Document.InvoiceNumber}}", StringComparison.InvariantCultureIgnoreCase))
             message += $"{Environment.NewLine}{Environment.NewLine}Invoice attached.";
 
         var result = await _bexioHttpClient.SendInvoiceAsync(connection, record.InvoiceId, new BexioSendRequest

@@ -112,6 +112,11 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     {
                         creditInvoice.StatusId = 8;
                     }
+                    else if (issue.IsConnectionProblem)
+                    {
+                        await PostponeRefundAsync(refund, settings, issue.Error, issue.RetryAtUtc);
+                        return (null, true);
+                    }
                 }
 
                 refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditInvoice.DocumentNr, 50);

@@ -1113,7 +1113,7 @@ public class BexioHttpClient
                 .Where(parameter => parameter.Key != "page_size" && parameter.Key != "page")
                 .ToList();
             pageQuery.Add(new KeyValuePair<string, string>("page_size", 500.ToString(CultureInfo.InvariantCulture)));
-            pageQuery.Add(new KeyValuePair<string, string>("page", (page * 500).ToString(CultureInfo.InvariantCulture)));
+            pageQuery.Add(new KeyValuePair<string, string>("page", page.ToString(CultureInfo.InvariantCulture)));
 
             last = await SendAsync<List<TItem>>(connection, HttpMethod.Get, path, pageQuery);
 

@@ -278,7 +278,7 @@ public class BexioInvoiceBuilder(
 	/// <summary>
 	/// Replaces the order placeholders in a configured text template.
 	/// </summary>
-	public virtual async Task<string> FormatTemplateAsync(string template, Order order, Store store, string language, DateTime? deliveryDate, int days = 0)
+	public virtual async Task<string> FormatTemplateAsync(string template, Order order, Store store, string language, DateTime? deliveryDate, int days = 0, string currencyCode = "CHF")
 	{
 		if (string.IsNullOrWhiteSpace(template))
 			return null;
@@ -300,7 +300,7 @@ public class BexioInvoiceBuilder(
 			.Replace("{CustomerName}", (billingAddress?.FirstName + " " + billingAddress?.LastName).Trim(), StringComparison.InvariantCultureIgnoreCase)
 			.Replace("{TransactionId}", order.CaptureTransactionId ?? order.AuthorizationTransactionId ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
 			.Replace("{PaymentDays}", days.ToString(), StringComparison.InvariantCultureIgnoreCase)
-			.Replace("{Currency}", "CHF");
+			.Replace("{Currency}", currencyCode);
 
 		if (result.Contains("{PaymentMethod}", StringComparison.InvariantCultureIgnoreCase))
 			result = result.Replace("{PaymentMethod}", await GetPaymentMethodNameAsync(order), StringComparison.InvariantCultureIgnoreCase);
@@ -760,8 +760,8 @@ public class BexioInvoiceBuilder(
 		if (rounding != 0M)
 			roundingPosition = new BexioPosition
 			{
-				Type = "SortText",
-				Text = BexioDocumentTexts.Get(draft.Language, "Rounding"),
+				Type = "KbPositionDiscount",
+				Text = BexioDocumentTexts.Get(draft.Language, "Discount"),
 				IsPercentual = false,
 				Value = rounding
 			};
@@ -793,9 +793,9 @@ public class BexioInvoiceBuilder(
 		var documentDate = GetDocumentDate(order, settings);
 		var deliveryDate = await GetShippingDateAsync(order, settings, documentDate);
 		var daysValid = IsPaid(order) ? 0 : Math.Max(0, settings.PaymentTermDays);
-		var documentTitle = await FormatTemplateAsync(settings.InvoiceTitle, order, store, language, deliveryDate, daysValid);
-		var header = await FormatTemplateAsync(settings.InvoiceHeader, order, store, language, deliveryDate, daysValid);
-		var footer = await FormatTemplateAsync(settings.InvoiceFooter, order, store, language, deliveryDate, daysValid);
+		var documentTitle = await FormatTemplateAsync(settings.InvoiceTitle, order, store, language, deliveryDate, daysValid, draft.CurrencyCode);
+		var header = await FormatTemplateAsync(settings.InvoiceHeader, order, store, language, deliveryDate, daysValid, draft.CurrencyCode);
+		var footer = await FormatTemplateAsync(settings.InvoiceFooter, order, store, language, deliveryDate, daysValid, draft.CurrencyCode);
 
 		// The order number must be reachable from the document - by text or by the Bexio reference field
 		var orderNumber = order.CustomOrderNumber ?? order.Id.ToString();

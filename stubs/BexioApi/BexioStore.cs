@@ -66,8 +66,9 @@ public class BexioStore
 
     static JsonArray Page(IEnumerable<JsonNode?> items, IQueryCollection query)
     {
-        int Q(string name, string other, int fallback) => int.TryParse(query[name].FirstOrDefault() ?? query[other].FirstOrDefault(), out var v) ? v : fallback;
-        return new JsonArray(items.Skip(Q("offset", "page", 0)).Take(Q("limit", "page_size", 2000)).Select(item => item?.DeepClone()).ToArray());
+        int Q(string name, int fallback) => int.TryParse(query[name].FirstOrDefault(), out var v) ? v : fallback;
+        var size = Q("limit", Q("page_size", 2000)); // page: the page's number from 0
+        return new JsonArray(items.Skip(Q("offset", Q("page", 0) * size)).Take(size).Select(item => item?.DeepClone()).ToArray());
     }
 
     JsonObject? Find(List<JsonObject> list, int id) => list.FirstOrDefault(item => Int(item["id"]) == id);
@@ -310,7 +311,7 @@ public class BexioStore
                 position["tax_value"] = rate.ToString("0.##", Inv);
                 groups[rate] = groups.GetValueOrDefault(rate) + sum;
             }
-            else if (Dec(position["value"]) is decimal value)
+            else if (Str(position["type"]) == "KbPositionDiscount" && Dec(position["value"]) is decimal value)
             {
                 if (Bool(position["is_percentual"]) == true) percent += value; else discount += value;
             }

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.BexioAccounting.Api;
 using MelveVo.Plugin.Misc.BexioAccounting.Domain;
 using MelveVo.Plugin.Misc.BexioAccounting.Services;
@@ -110,6 +111,24 @@ public class BexioHttpClientTests : IClassFixture<PluginServices>
         var article = await _client.CreateArticleAsync(connection, new BexioArticle { ArticleTypeId = 1, InternCode = code, InternName = "Tasse" });
         await _client.CreateArticleAsync(connection, new BexioArticle { ArticleTypeId = 1, InternCode = code + "-2", InternName = "Teller" });
         Assert.Equal(article.Data.Id, Assert.Single((await _client.FindArticlesAsync(connection, code)).Data).Id);
+    }
+
+    [Fact]
+    public async Task A_list_longer_than_a_page_is_read_whole()
+    {
+        var company = BexioServer.Store.Company;
+        var countries = company["countries"]!;
+        var longer = new JsonArray(countries.AsArray().Select(country => country!.DeepClone())
+            .Concat(Enumerable.Range(1, 500).Select(i => (JsonNode)new JsonObject { ["id"] = 10000 + i, ["name"] = $"Land {i}", ["iso_3166_alpha2"] = $"Q{i}" })).ToArray());
+        company["countries"] = longer;
+        try
+        {
+            Assert.Equal(longer.Count, (await _client.GetCountriesAsync(Pat())).Data.Count);
+        }
+        finally
+        {
+            company["countries"] = countries;
+        }
     }
 
     [Fact]

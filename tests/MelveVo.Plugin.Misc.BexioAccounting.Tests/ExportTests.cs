@@ -1,7 +1,11 @@
+using System.Globalization;
+using System.Net;
 using System.Text.Json.Nodes;
 using BexioApi;
+using MelveVo.Plugin.Misc.BexioAccounting.Api;
 using MelveVo.Plugin.Misc.BexioAccounting.Domain;
 using MelveVo.Plugin.Misc.BexioAccounting.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -43,8 +47,8 @@ public class ExportTests : IDisposable
         Assert.Null((await Service.TestConnectionAsync(0)).Message);
     }
 
-    /// <summary>Places an order of 2 × 54.05 CHF incl. 8.1 % VAT (108.10) through the host and marks it paid</summary>
-    private async Task<Order> PlaceOrderAsync()
+    /// <summary>Places an order of 2 × 54.05 CHF incl. 8.1 % VAT (108.10, less an order discount) through the host and marks it paid</summary>
+    private async Task<Order> PlaceOrderAsync(decimal orderDiscount = 0)
     {
         var customer = new Customer { CustomerGuid = Guid.NewGuid(), Email = "anna@example.ch", FirstName = "Anna", LastName = "Meier", Active = true, CreatedOnUtc = DateTime.UtcNow };
         await _env.Get<IRepository<Customer>>().InsertAsync(customer);
@@ -53,7 +57,7 @@ public class ExportTests : IDisposable
         var product = new Product { Name = "Teapot", Sku = "TEA-1", Price = 54.05m, Published = true };
         await _env.Get<IRepository<Product>>().InsertAsync(product);
         var order = await Processing.PlaceOrderAsync(
-            new Order { CustomerId = customer.Id, BillingAddressId = address.Id, PaymentMethodSystemName = "Payments.CheckMoneyOrder" },
+            new Order { CustomerId = customer.Id, BillingAddressId = address.Id, PaymentMethodSystemName = "Payments.CheckMoneyOrder", OrderDiscount = orderDiscount },
             [new OrderItem { ProductId = product.Id, Quantity = 2, UnitPriceInclTax = 54.05m, UnitPriceExclTax = 50m, PriceInclTax = 108.10m, PriceExclTax = 100m }]);
         await Processing.MarkOrderAsPaidAsync(order);
         return order;
@@ -70,24 +74,26 @@ public class ExportTests : IDisposable
     private static JsonObject Invoice(int id) => BexioServer.Store.Invoices.SingleOrDefault(invoice => (int)invoice["id"]! == id);
 
     [Theory]
-    [InlineData(null, 1, null)]
-    [InlineData("service:4", null, 4)]
-    public async Task Paid_order_becomes_an_issued_invoice_with_its_total_and_a_payment_on_the_mapped_account(string mapping, int? bankId, int? serviceId)
+    [InlineData(null, 1, null, 0, "108.10")]
+    [InlineData("service:4", null, 4, 0, "108.10")]
+    [InlineData(null, 1, null, 8.10, "100.00")] // order discount as a document discount
+    public async Task Paid_order_becomes_an_issued_invoice_with_its_total_and_a_payment_on_the_mapped_account(string mapping, int? bankId, int? serviceId,
+        decimal orderDiscount, string total)
     {
-        await ConfigureAsync();
+        await ConfigureAsync(s => s.DiscountMode = DiscountMode.DocumentDiscount);
         if (mapping != null)
             await _env.Get<ISettingService>().SetSettingAsync(BexioAccountingDefaults.PaymentAccountSettingPrefix + "Payments.CheckMoneyOrder", mapping);
-        var order = await PlaceOrderAsync();
+        var order = await PlaceOrderAsync(orderDiscount);
 
         var result = await RunAsync();
 
         Assert.Empty(result.Errors);
         var record = await Sync.GetByOrderIdAsync(order.Id);
-        Assert.Equal((BexioSyncStatus.Uploaded, 1, 108.10m), (record.Status, result.PaymentsCreated, record.InvoiceTotal));
+        Assert.Equal((BexioSyncStatus.Uploaded, 1, decimal.Parse(total, CultureInfo.InvariantCulture)), (record.Status, result.PaymentsCreated, record.InvoiceTotal));
         var invoice = Invoice(record.InvoiceId);
-        Assert.Equal(("108.10", 9), ((string)invoice["total"], BexioStore.Int(invoice["kb_item_status_id"])));
+        Assert.Equal((total, 9), ((string)invoice["total"], BexioStore.Int(invoice["kb_item_status_id"])));
         var payment = BexioServer.Store.Payments.Single(p => (int)p["id"]! == record.PaymentId);
-        Assert.Equal(("108.10", bankId, serviceId), ((string)payment["value"], BexioStore.Int(payment["bank_account_id"]), BexioStore.Int(payment["payment_service_id"])));
+        Assert.Equal((total, bankId, serviceId), ((string)payment["value"], BexioStore.Int(payment["bank_account_id"]), BexioStore.Int(payment["payment_service_id"])));
     }
 
     [Fact]
@@ -137,6 +143,47 @@ public class ExportTests : IDisposable
         var refund = (await Sync.GetRefundsByOrderIdAsync(order.Id)).Single();
         var bexioStatus = Invoice(record.InvoiceId) is { } invoice ? BexioStore.Int(invoice["kb_item_status_id"]) : 0;
         Assert.Equal((refundStatus, syncStatus, invoiceStatus), (refund.Status, record.Status, bexioStatus));
+    }
+
+    /// <summary>Refuses every issue call as Bexio does an expired token (401) and passes the rest to the stand-in</summary>
+    private sealed class IssueRefused() : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            request.RequestUri!.AbsolutePath.EndsWith("/issue")
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized) { Content = new StringContent("{\"message\":\"Token expired.\"}") })
+                : base.SendAsync(request, cancellationToken);
+    }
+
+    [Fact]
+    public async Task Known_credit_invoice_left_a_draft_by_a_connection_problem_is_issued_at_a_later_run()
+    {
+        await ConfigureAsync(s => s.CreatePayments = false);
+        var order = await PlaceOrderAsync();
+        await RunAsync();
+        await Processing.PartiallyRefundAsync(order, 20);
+        await Service.HandleOrderRefundedAsync(order, 20);
+        var connection = new BexioConnection { Mode = ConnectionMode.PersonalAccessToken, AccessToken = BexioServer.Token, CompanyId = "1" };
+        var draft = await _env.Get<BexioHttpClient>().CreateInvoiceAsync(connection, new BexioInvoice
+        {
+            ContactId = (await Sync.GetByOrderIdAsync(order.Id)).ContactId, MwstType = 0, Title = "Gutschrift",
+            Positions = [new BexioPosition { Type = "KbPositionCustom", Amount = 1, UnitPrice = -20m, TaxId = 28, Text = "Erstattung" }]
+        });
+        var refund = (await Sync.GetRefundsByOrderIdAsync(order.Id)).Single();
+        refund.CreditInvoiceId = draft.Data.Id!.Value;
+        await Sync.UpdateRefundAsync(refund);
+
+        var sp = _env.Scope.ServiceProvider;
+        var refusingService = ActivatorUtilities.CreateInstance<BexioAccountingService>(sp, ActivatorUtilities.CreateInstance<BexioHttpClient>(sp, new HttpClient(new IssueRefused())));
+        await refusingService.ExportOrdersPerStoreAsync((await _env.Get<IStoreService>().GetAllStoresAsync()).First(), new BexioRunResult(), true);
+
+        refund = (await Sync.GetRefundsByOrderIdAsync(order.Id)).Single();
+        Assert.Equal((BexioRefundStatus.Pending, 7), (refund.Status, BexioStore.Int(Invoice(refund.CreditInvoiceId)["kb_item_status_id"])));
+        Assert.True(refund.NextAttemptOnUtc > DateTime.UtcNow);
+        refund.NextAttemptOnUtc = DateTime.UtcNow.AddSeconds(-1);
+        await Sync.UpdateRefundAsync(refund);
+        await RunAsync();
+        refund = (await Sync.GetRefundsByOrderIdAsync(order.Id)).Single();
+        Assert.Equal((BexioRefundStatus.Created, 8), (refund.Status, BexioStore.Int(Invoice(refund.CreditInvoiceId)["kb_item_status_id"])));
     }
 
     [Theory]
