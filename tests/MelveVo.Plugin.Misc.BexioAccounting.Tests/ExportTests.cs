@@ -63,10 +63,10 @@ public class ExportTests : IDisposable
         return order;
     }
 
-    private async Task<BexioRunResult> RunAsync()
+    private async Task<BexioRunResult> RunAsync(BexioAccountingService service = null)
     {
         var result = new BexioRunResult();
-        await Service.ExportOrdersPerStoreAsync((await _env.Get<IStoreService>().GetAllStoresAsync()).First(), result, true);
+        await (service ?? Service).ExportOrdersPerStoreAsync((await _env.Get<IStoreService>().GetAllStoresAsync()).First(), result, true);
         return result;
     }
 
@@ -173,8 +173,7 @@ public class ExportTests : IDisposable
         await Sync.UpdateRefundAsync(refund);
 
         var sp = _env.Scope.ServiceProvider;
-        var refusingService = ActivatorUtilities.CreateInstance<BexioAccountingService>(sp, ActivatorUtilities.CreateInstance<BexioHttpClient>(sp, new HttpClient(new IssueRefused())));
-        await refusingService.ExportOrdersPerStoreAsync((await _env.Get<IStoreService>().GetAllStoresAsync()).First(), new BexioRunResult(), true);
+        await RunAsync(ActivatorUtilities.CreateInstance<BexioAccountingService>(sp, ActivatorUtilities.CreateInstance<BexioHttpClient>(sp, new HttpClient(new IssueRefused()))));
 
         refund = (await Sync.GetRefundsByOrderIdAsync(order.Id)).Single();
         Assert.Equal((BexioRefundStatus.Pending, 7), (refund.Status, BexioStore.Int(Invoice(refund.CreditInvoiceId)["kb_item_status_id"])));
