@@ -202,12 +202,6 @@ public static class BexioAccountingDefaults
 
     public const string ManualSyncEnabledAttribute = "ZENDATRABexioAccountingPage.ManualSyncEnabled";
 
-    /// <summary>Placeholders the Bexio send message must hold</summary>
-    public static class DocumentPlaceholders
-    {
-        public const string NopTableUrl = NetworkLinkPlaceholder;
-    }
-
     public const string AdminPageAttributePrefix = "ZENDATRABexioAccountingPage";
 
     #endregion
@@ -215,27 +209,6 @@ public static class BexioAccountingDefaults
     public const string PaymentAccountSettingPrefix = "BexioAccountingSettings.PaymentAccount.";
 
     public const string RefreshTokenStateName = "BexioAccountingSettings.RefreshToken";
-
-    public const string RefreshTokenKey = RefreshTokenStateName;
-
-    public const string PdfCachePath = DocumentsFolder;
-
-    public const int InvoiceStatusDraft = StatusDraft;
-
-    /// <summary>An issued invoice is open (pending)</summary>
-    public const int InvoiceStatusOpen = StatusPending;
-
-    public const string PaymentMethodSettingPrefix = PaymentAccountSettingPrefix;
-
-    public const string PaymentAccountMapPrefix = PaymentAccountSettingPrefix;
-
-    public const string PaymentAccountValuePrefix = BankAccountPrefix;
-
-    public const string PaymentAccountPluginPrefix = BankAccountPrefix;
-
-    public const string PaymentMethodIdentifierPrefix = PaymentServicePrefix;
-
-    public const string PaymentAccountAccessModulePrefix = PaymentServicePrefix;
 
     public const string PaymentMethodPromptResourcePrefix = "Plugins.MelveVo.BexioAccounting.PaymentService.";
 
@@ -245,14 +218,7 @@ public static class BexioAccountingDefaults
 
     public static class Settings
     {
-        public const string PaymentMethodSettingPrefix = PaymentAccountSettingPrefix;
-
         public const string PaymentMethodFormPrefix = "PaymentAccount_";
-    }
-
-    public static class SystemNames
-    {
-        public const string InvoiceReady = InvoiceEmailTemplateName;
     }
 
     /// <summary>Message tokens of the invoice notification</summary>

@@ -78,13 +78,13 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
         #region Utilities
         private async Task InstallMessageTemplateAsync()
         {
-            var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(BexioWorkflowMessageService.INVOICE_TEMPLATE_NAME);
+            var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(BexioAccountingDefaults.InvoiceEmailTemplateName);
             if (templates.Any())
                 return;
 
             var template = new MessageTemplate
             {
-                Name = BexioWorkflowMessageService.INVOICE_TEMPLATE_NAME,
+                Name = BexioAccountingDefaults.InvoiceEmailTemplateName,
                 Subject = "Your invoice from %Store.Name%",
                 Body = "<p>Hello %Customer.FullName%,</p><p>Please find your invoice attached.</p><p>Best regards,<br />%Store.Name%</p>",
                 IsActive = true,
@@ -246,7 +246,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
                 await _settingService.SaveSettingAsync(_widgetSettings);
             }
 
-            var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(BexioWorkflowMessageService.INVOICE_TEMPLATE_NAME);
+            var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(BexioAccountingDefaults.InvoiceEmailTemplateName);
             foreach (var template in templates)
                 await _messageTemplateService.DeleteMessageTemplateAsync(template);
 

@@ -245,7 +245,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         model.SetupWarnings = await PrepareSetupWarningsAsync(settings, isConnected, storeScope, bexioTaxes);
 
         var paymentAccounts = availableBankAccounts
-            .Select(account => new SelectListItem(account.Text, $"{BexioAccountingDefaults.PaymentAccountValuePrefix}{account.Value}"))
+            .Select(account => new SelectListItem(account.Text, $"{BexioAccountingDefaults.BankAccountPrefix}{account.Value}"))
             .ToList();
 
         foreach (var (index, systemName) in BexioAccountingDefaults.PaymentServices)
@@ -254,14 +254,14 @@ public partial class BexioAccountingSettingsController : BaseAdminController
                 .GetResourceAsync($"{BexioAccountingDefaults.PaymentMethodPromptResourcePrefix}{systemName}");
 
             paymentAccounts.Add(new SelectListItem(resource,
-                $"{BexioAccountingDefaults.PaymentMethodIdentifierPrefix}{index}"));
+                $"{BexioAccountingDefaults.PaymentServicePrefix}{index}"));
         }
 
         var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
         foreach (var method in paymentMethods)
         {
             var accountValue = await _settingService.GetSettingByKeyAsync<string>(
-                $"{BexioAccountingDefaults.PaymentMethodSettingPrefix}{method.PluginDescriptor.SystemName}",
+                $"{BexioAccountingDefaults.PaymentAccountSettingPrefix}{method.PluginDescriptor.SystemName}",
                 string.Empty,
                 storeScope,
                 true);

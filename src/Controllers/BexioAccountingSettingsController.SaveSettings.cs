@@ -111,9 +111,9 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         settings.BexioSendMessage = model.BexioSendMessage?.Trim() ?? string.Empty;
 
         if ( !string.IsNullOrEmpty( settings.BexioSendMessage )
-            && !settings.BexioSendMessage.Contains( BexioAccountingDefaults.DocumentPlaceholders.NopTableUrl, StringComparison.InvariantCultureIgnoreCase ) )
+            && !settings.BexioSendMessage.Contains( BexioAccountingDefaults.NetworkLinkPlaceholder, StringComparison.InvariantCultureIgnoreCase ) )
         {
-            settings.BexioSendMessage += BexioAccountingDefaults.DocumentPlaceholders.NopTableUrl;
+            settings.BexioSendMessage += BexioAccountingDefaults.NetworkLinkPlaceholder;
             _notificationService.WarningNotification( await _localizationService.GetResourceAsync( "Plugins.MelveVo.BexioAccounting.Settings.BexioSendMessage.MissingTablePlaceholder" ), true, 0 );
         }
 
@@ -201,7 +201,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
 
         foreach ( var plugin in paymentMethods )
         {
-            var settingKey = $"{BexioAccountingDefaults.Settings.PaymentMethodSettingPrefix}{plugin.PluginDescriptor.SystemName}";
+            var settingKey = $"{BexioAccountingDefaults.PaymentAccountSettingPrefix}{plugin.PluginDescriptor.SystemName}";
             var rawValue = form[$"{BexioAccountingDefaults.Settings.PaymentMethodFormPrefix}{plugin.PluginDescriptor.SystemName}"].ToString()?.Trim() ?? string.Empty;
 
             if ( storeScope <= 0 )

@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             BexioHttpClient.ClearAccessTokens();
             await ClearCacheAsync();
             settings.ConnectionMode = ConnectionMode.OAuth;
-            await _bexioStateService.SetValueAsync(BexioStateKeys.RefreshToken, token.RefreshToken.Trim(), storeScope);
+            await _bexioStateService.SetValueAsync(BexioAccountingDefaults.RefreshTokenStateName, token.RefreshToken.Trim(), storeScope);
             BexioConnection connection = await CreateConnectionAsync(settings, storeScope);
             BexioHttpClient.RememberAccessToken(connection, token);
             BexioResponse<BexioUser> userResponse = await _bexioHttpClient.GetCurrentUserAsync(connection);

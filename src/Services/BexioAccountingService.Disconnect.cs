@@ -71,7 +71,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             await _settingService.SaveSettingAsync(bexioSettings, settings => settings.TokenSavedOnUtc, storeScope, false);
             await _settingService.SaveSettingAsync(bexioSettings, settings => settings.TokenExpiresOnUtc, storeScope, false);
 
-            await _bexioStateService.SetValueAsync(BexioAccountingDefaults.RefreshTokenKey, string.Empty, 0);
+            await _bexioStateService.SetValueAsync(BexioAccountingDefaults.RefreshTokenStateName, string.Empty, 0);
             await SaveProfileAsync(0, null, null, true);
         }
         else
@@ -82,7 +82,7 @@ public partial class BexioAccountingService : IBexioAccountingService
                 await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.TokenSavedOnUtc, storeScope);
                 await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.TokenExpiresOnUtc, storeScope);
 
-                await _bexioStateService.DeleteValueAsync(BexioAccountingDefaults.RefreshTokenKey, storeScope);
+                await _bexioStateService.DeleteValueAsync(BexioAccountingDefaults.RefreshTokenStateName, storeScope);
             }
 
             await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.CompanyId, storeScope);

@@ -70,7 +70,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// <returns>Local PDF path</returns>
     protected virtual string GetPdfPath(BexioConnection connection, int documentId, string fileName)
     {
-        var rootPath = _fileProvider.MapPath(BexioAccountingDefaults.PdfCachePath);
+        var rootPath = _fileProvider.MapPath(BexioAccountingDefaults.DocumentsFolder);
         if (!_fileProvider.DirectoryExists(rootPath))
             _fileProvider.CreateDirectory(rootPath);
 

@@ -201,7 +201,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         /// </summary>
         public virtual void DeleteOldDocumentFiles()
         {
-            var directoryPath = _fileProvider.MapPath(BexioApiDefaults.DocumentFileFolder);
+            var directoryPath = _fileProvider.MapPath(BexioAccountingDefaults.DocumentsFolder);
             if (!_fileProvider.DirectoryExists(directoryPath))
                 return;
             var threshold = DateTime.UtcNow.AddDays(-30);

@@ -14,7 +14,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     {
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
 
-        var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(BexioAccountingDefaults.SystemNames.InvoiceReady, order.StoreId);
+        var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(BexioAccountingDefaults.InvoiceEmailTemplateName, order.StoreId);
         var messageTemplate = templates.FirstOrDefault();
         if (messageTemplate == null)
             return ("Message template not found", true);

@@ -172,7 +172,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         var notSet = ((int?)null, (int?)null);
         var trimmed = value?.Trim() ?? string.Empty;
 
-        const string pluginPrefix = BexioAccountingDefaults.PaymentAccountPluginPrefix;
+        const string pluginPrefix = BexioAccountingDefaults.BankAccountPrefix;
         if (trimmed.StartsWith(pluginPrefix, StringComparison.InvariantCultureIgnoreCase) &&
             int.TryParse(trimmed.Substring(pluginPrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var pluginId) &&
             pluginId > 0)
@@ -180,7 +180,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             return (pluginId, null);
         }
 
-        const string modulePrefix = BexioAccountingDefaults.PaymentAccountAccessModulePrefix;
+        const string modulePrefix = BexioAccountingDefaults.PaymentServicePrefix;
         if (trimmed.StartsWith(modulePrefix, StringComparison.InvariantCultureIgnoreCase) &&
             int.TryParse(trimmed.Substring(modulePrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var moduleId) &&
             moduleId > 0)
@@ -195,7 +195,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     {
         if (!string.IsNullOrWhiteSpace(order.PaymentMethodSystemName))
         {
-            var key = BexioAccountingDefaults.PaymentAccountMapPrefix + order.PaymentMethodSystemName.Trim();
+            var key = BexioAccountingDefaults.PaymentAccountSettingPrefix + order.PaymentMethodSystemName.Trim();
             var account = ParsePaymentAccount(await _settingService.GetSettingByKeyAsync<string>(key, string.Empty, order.StoreId, true));
             if (account.pluginId.HasValue || account.accessModuleId.HasValue)
             {

@@ -56,7 +56,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         record.NextAttemptOnUtc = null;
         record.UncertainSinceUtc = null;
         record.UncertainReference = null;
-        record.InvoiceStatusId = response?.Data?.StatusId ?? BexioAccountingDefaults.InvoiceStatusDraft;
+        record.InvoiceStatusId = response?.Data?.StatusId ?? BexioAccountingDefaults.StatusDraft;
         record.InvoiceTotal = response?.Data?.Total ?? draft.ExpectedTotal;
 
         await _bexioOrderSyncService.UpdateAsync(record);
@@ -69,7 +69,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         {
             var roundingFailed = false;
 
-            if (invoice.StatusId == BexioAccountingDefaults.InvoiceStatusDraft)
+            if (invoice.StatusId == BexioAccountingDefaults.StatusDraft)
             {
                 //correct any rounding difference first, then issue
                 var (corrected, roundingError, _) = await AppendCorrectionAsync(connection, draft.UnitId, draft.RoundingAccountId, invoice,
@@ -106,7 +106,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             }
 
             //a draft is left untouched when issuing is off, the rounding correction failed or the order is cancelled
-            if (settings.IssueInvoices && invoice.StatusId == BexioAccountingDefaults.InvoiceStatusDraft && !roundingFailed &&
+            if (settings.IssueInvoices && invoice.StatusId == BexioAccountingDefaults.StatusDraft && !roundingFailed &&
                 order.OrderStatus != OrderStatus.Cancelled)
             {
                 var issue = await _bexioHttpClient.IssueInvoiceAsync(connection, invoiceId);
@@ -114,13 +114,13 @@ public partial class BexioAccountingService : IBexioAccountingService
 
                 if (issue.IsSuccess)
                 {
-                    invoice.StatusId = BexioAccountingDefaults.InvoiceStatusOpen;
+                    invoice.StatusId = BexioAccountingDefaults.StatusPending;
                     record.IssuedOnUtc = DateTime.UtcNow;
                 }
                 else
                     warnings.Add("The invoice could not be issued: " + issue.Error);
             }
-            else if (invoice.StatusId != BexioAccountingDefaults.InvoiceStatusDraft)
+            else if (invoice.StatusId != BexioAccountingDefaults.StatusDraft)
                 record.IssuedOnUtc ??= DateTime.UtcNow;
 
             record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.DocumentNr, 50);

@@ -210,7 +210,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
     protected async Task<int> GetRefreshTokenStoreAsync(int storeId)
     {
-        if (storeId > 0 && await _bexioStateService.ValueExistsAsync(BexioDefaults.RefreshTokenStateKey, storeId))
+        if (storeId > 0 && await _bexioStateService.ValueExistsAsync(BexioAccountingDefaults.RefreshTokenStateName, storeId))
             return storeId;
 
         return 0;
@@ -218,13 +218,13 @@ public partial class BexioAccountingService : IBexioAccountingService
 
     protected virtual async Task<string> GetRefreshTokenAsync(int storeId)
     {
-        return await _bexioStateService.GetValueAsync<string>(BexioDefaults.RefreshTokenStateKey, storeId, string.Empty, true) ?? string.Empty;
+        return await _bexioStateService.GetValueAsync<string>(BexioAccountingDefaults.RefreshTokenStateName, storeId, string.Empty, true) ?? string.Empty;
     }
 
     protected virtual async Task SaveRefreshTokenAsync(int storeId, string refreshToken)
     {
         var stateStoreId = await GetRefreshTokenStoreAsync(storeId);
-        await _bexioStateService.SetValueAsync(BexioDefaults.RefreshTokenStateKey, refreshToken, stateStoreId);
+        await _bexioStateService.SetValueAsync(BexioAccountingDefaults.RefreshTokenStateName, refreshToken, stateStoreId);
     }
 
     protected virtual async Task<(IList<T> Items, string Error, BexioResponse<List<T>> Response)> GetCachedListAsync<T>(

@@ -43,7 +43,7 @@ public class HostTests
         return ((command.ExecuteScalar() as string) ?? string.Empty,
             await settingService.GetSettingByKeyAsync<int>("BexioAccountingSettings.Version") == 101,
             await Get<ILocalizationService>(scope).GetResourceAsync("MelveVo.BexioAccounting.Admin.Menu.Root") == "Bexio Accounting",
-            (await Get<IMessageTemplateService>(scope).GetMessageTemplatesByNameAsync(BexioAccountingDefaults.SystemNames.InvoiceReady, 1)).Any(),
+            (await Get<IMessageTemplateService>(scope).GetMessageTemplatesByNameAsync(BexioAccountingDefaults.InvoiceEmailTemplateName, 1)).Any(),
             (await settingService.LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames.Contains(PluginLog.SystemName),
             (await Get<IScheduleTaskService>(scope).GetTaskByTypeAsync(BexioAccountingDefaults.TaskType))?.Seconds ?? 0,
             Directory.Exists(Path.Combine(host.Folder, "Plugins", PluginLog.SystemName, "Logs")));

@@ -100,14 +100,14 @@ public class SettingsPageTests : IDisposable
                     : p.PropertyType == typeof(string) ? "Text of " + p.Name : p.PropertyType == typeof(DateTime) ? new DateTime(2024, 5, 6, 7, 8, 9)
                     : Enum.GetValues(p.PropertyType).Cast<object>().Last());
             s.ExcludedPaymentMethods = "Payments.Manual";
-            s.BexioSendMessage = "Hello " + BexioAccountingDefaults.DocumentPlaceholders.NopTableUrl;
+            s.BexioSendMessage = "Hello " + BexioAccountingDefaults.NetworkLinkPlaceholder;
         });
         var before = Newtonsoft.Json.JsonConvert.SerializeObject(await LoadAsync());
 
         await PostPageAsync("save", ("PaymentAccount_Payments.Manual", "service:2"));
 
         Assert.Equal(before, Newtonsoft.Json.JsonConvert.SerializeObject(await LoadAsync()));
-        var stored = await Get<ISettingService>().GetSettingByKeyAsync<string>(BexioAccountingDefaults.PaymentAccountMapPrefix + "Payments.Manual", "", 1, true);
+        var stored = await Get<ISettingService>().GetSettingByKeyAsync<string>(BexioAccountingDefaults.PaymentAccountSettingPrefix + "Payments.Manual", "", 1, true);
         Assert.Equal(((int?)null, (int?)2), BexioAccountingService.ParsePaymentAccount(stored));
         Assert.Contains("<option selected=\"selected\" value=\"service:2\">", await _client.GetStringAsync(Page));
     }
