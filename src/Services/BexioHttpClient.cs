@@ -1322,7 +1322,7 @@ public class BexioHttpClient
         var criteria = new List<BexioSearchCriterion>
         {
             //exakte Übereinstimmung der Artikelnummer
-            new() { Field = "intonation_code", Value = articleNumber?.Trim(), Criteria = "=" }
+            new() { Field = "intern_code", Value = articleNumber?.Trim(), Criteria = "=" }
         };
 
         return SearchAsync<BexioArticle>(connection, BexioEndpoints.Articles, criteria, 25, 0);

@@ -249,8 +249,7 @@ public class BexioStore
     /// <summary>A criterion as the client writes it: {field, value, criteria "="}, compared case-insensitively.</summary>
     static bool Matches(JsonObject item, JsonNode criterion)
     {
-        var field = Str(criterion["field"]);
-        var actual = Str(item[field == "intonation_code" ? "intern_code" : field!]);  // the client's name for intern_code
+        var actual = Str(item[Str(criterion["field"])!]);
         return Str(criterion["criteria"]) == "=" && string.Equals(actual, Str(criterion["value"]), StringComparison.OrdinalIgnoreCase);
     }
 
