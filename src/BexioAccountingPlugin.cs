@@ -204,7 +204,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
                 LogRetentionDays = 30,
                 showDebugInfo = false,
                 SerialNumber = string.Empty,
-                Version = 101
+                Version = PluginLog.ReleaseVersion
             });
 
             await InstallMessageTemplateAsync();
@@ -269,12 +269,12 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
         {
             var settingService = EngineContext.Current.Resolve<ISettingService>();
             var settings = await settingService.LoadSettingAsync<BexioAccountingSettings>();
-            var shouldLogUpdateStart = settings.Version < 101;
+            var shouldLogUpdateStart = settings.Version < PluginLog.ReleaseVersion;
             await InstallLocaleResources.UpdateAsync(shouldLogUpdateStart);
 
             if (shouldLogUpdateStart)
             {
-                settings.Version = 101;
+                settings.Version = PluginLog.ReleaseVersion;
                 await settingService.SaveSettingAsync(settings, setting => setting.Version, clearCache: false);
                 await settingService.ClearCacheAsync();
             }

@@ -60,7 +60,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
                 continue;
 
             var expiresOn = BexioConnection.GetTokenExpiresOnUtc(settings);
-            if (!expiresOn.HasValue || expiresOn.Value > DateTime.UtcNow.AddDays(10) ||
+            if (!expiresOn.HasValue || expiresOn.Value > DateTime.UtcNow.AddDays(BexioAccountingDefaults.TokenWarningDays) ||
                 !handledTokens.Add(BexioConnection.GetHash(settings.AccessToken)))
                 continue;
 

@@ -308,7 +308,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
         var (document, fileName, error) = await _bexioAccountingService.GetInvoicePdfAsync(orderId);
         if (document != null)
         {
-            return File(document, "application/pdf", fileName);
+            return File(document, MimeTypes.ApplicationPdf, fileName);
         }
 
         _notificationService.ErrorNotification(error);
@@ -330,7 +330,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
         var (document, fileName, error) = await _bexioAccountingService.GetCreditInvoicePdfAsync(refundId);
         if (document != null)
         {
-            return File(document, "application/pdf", fileName);
+            return File(document, MimeTypes.ApplicationPdf, fileName);
         }
 
         _notificationService.ErrorNotification(error);

@@ -59,7 +59,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             TokenExpiresOn = settings.ConnectionMode == ConnectionMode.OAuth && tokenExpiresOn.HasValue
                 ? await _dateTimeHelper.ConvertToUserTimeAsync(tokenExpiresOn.Value, DateTimeKind.Utc)
                 : null,
-            TokenExpiresSoon = tokenExpiresOn.HasValue && tokenExpiresOn.Value <= DateTime.UtcNow.AddDays(10),
+            TokenExpiresSoon = tokenExpiresOn.HasValue && tokenExpiresOn.Value <= DateTime.UtcNow.AddDays(BexioAccountingDefaults.TokenWarningDays),
             TokenExpired = tokenExpiresOn.HasValue && tokenExpiresOn.Value <= DateTime.UtcNow,
             ExportTriggerId = (int)settings.ExportTrigger,
             ExportFromDateUtc = settings.ExportFromDateUtc,
@@ -153,7 +153,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
                 .OrderBy(account => account.AccountNo)
                 .ThenBy(account => account.Name)
                 .ToList()
-                .Where(account => account.AccountType.GetValueOrDefault() == 1)
+                .Where(account => account.AccountType.GetValueOrDefault() == BexioAccountingDefaults.AccountTypeEarning)
                 .Select(account => new SelectListItem(account.ListText, account.Id.ToString()))
                 .ToList();
             availableTaxDependentAccounts = accounts

@@ -73,7 +73,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         settings.ShippingDateSource = ToEnum( model.ShippingDateSourceId, ShippingDateSource.ShippedDate );
         settings.TaxMode = ToEnum( model.TaxModeId, TaxMode.Auto );
         settings.DocumentLanguage = ToEnum( model.DocumentLanguageId, DocumentLanguage.German );
-        settings.InvoiceTitle = CommonHelper.EnsureMaximumLength( model.InvoiceTitle?.Trim() ?? string.Empty, 255 );
+        settings.InvoiceTitle = CommonHelper.EnsureMaximumLength( model.InvoiceTitle?.Trim() ?? string.Empty, BexioAccountingDefaults.MaxTitleLength );
         settings.InvoiceHeader = model.InvoiceHeader?.Trim() ?? string.Empty;
         settings.InvoiceFooter = model.InvoiceFooter?.Trim() ?? string.Empty;
         settings.PaymentTermDays = Math.Clamp( model.PaymentTermDays, 0, 365 );

@@ -35,7 +35,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         var tokenExpiresOnUtc = BexioConnection.GetTokenExpiresOnUtc(settings);
         if (settings.ConnectionMode == ConnectionMode.PersonalAccessToken
             && tokenExpiresOnUtc.HasValue
-            && tokenExpiresOnUtc.Value <= DateTime.UtcNow.AddDays(10))
+            && tokenExpiresOnUtc.Value <= DateTime.UtcNow.AddDays(BexioAccountingDefaults.TokenWarningDays))
         {
             await AddWarningAsync(
                 "Bexio token expires on {0} UTC.",
@@ -69,11 +69,11 @@ public partial class BexioAccountingSettingsController : BaseAdminController
                     || BexioAccountingDefaults.DomesticCountries.Contains(companyCountryCode, StringComparer.InvariantCultureIgnoreCase))
                 && settings.StandardTaxId <= 0
                 && taxes.Any()
-                && new BexioCompanyLists { Taxes = taxes }.FindSalesTax(8.1m) is null)
+                && new BexioCompanyLists { Taxes = taxes }.FindSalesTax(BexioAccountingDefaults.StandardRate) is null)
             {
                 await AddWarningAsync("Bexio company country does not have a sales tax rate {0}%.",
                     [
-                        8.1m.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
+                        BexioAccountingDefaults.StandardRate.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
                     ]);
             }
             

@@ -88,9 +88,9 @@ public class BexioAccountingTaxMappingController : BaseAdminController
     {
         string mwstTypeName = mwstTypeId switch
         {
-            0 => "None",
-            1 => "Nu",
-            2 => "Ui",
+            BexioAccountingDefaults.MwstTypeIncluding => "None",
+            BexioAccountingDefaults.MwstTypeExcluding => "Nu",
+            BexioAccountingDefaults.MwstTypeExempt => "Ui",
             _ => "Automatic"
         };
 
@@ -146,7 +146,7 @@ public class BexioAccountingTaxMappingController : BaseAdminController
         model.AvailableCustomerTypes = (await CustomerType.Any.ToSelectListAsync(false)).Select(item => new SelectListItem(item.Text, item.Value)).ToList();
 
         model.AvailableMwstTypes.Add(new SelectListItem(automaticText, "-1"));
-        foreach (int mwstTypeId in new[] { 0, 1, 2 })
+        foreach (int mwstTypeId in new[] { BexioAccountingDefaults.MwstTypeIncluding, BexioAccountingDefaults.MwstTypeExcluding, BexioAccountingDefaults.MwstTypeExempt })
         {
             string mwstTypeName = await GetMwstTypeNameAsync(mwstTypeId);
             model.AvailableMwstTypes.Add(new SelectListItem(mwstTypeName, mwstTypeId.ToString()));
@@ -202,7 +202,7 @@ public class BexioAccountingTaxMappingController : BaseAdminController
         entity.CustomerTypeId = Enum.IsDefined(typeof(CustomerType), model.CustomerTypeId) ? model.CustomerTypeId : 0;
         entity.TaxId = Math.Max(0, model.TaxId);
         entity.AccountId = Math.Max(0, model.AccountId);
-        entity.MwstTypeId = model.MwstTypeId is >= 0 and <= 2 ? model.MwstTypeId : -1;
+        entity.MwstTypeId = model.MwstTypeId is >= BexioAccountingDefaults.MwstTypeIncluding and <= BexioAccountingDefaults.MwstTypeExempt ? model.MwstTypeId : -1;
         entity.TaxNote = CommonHelper.EnsureMaximumLength(model.TaxNote?.Trim() ?? string.Empty, 400);
         entity.DisplayOrder = model.DisplayOrder;
     }

@@ -19,7 +19,7 @@ public class BexioOrderSyncBuilder : NopEntityBuilder<BexioOrderSync>
             .WithColumn(nameof(BexioOrderSync.UncertainReference)).AsString(100).Nullable()
             .WithColumn(nameof(BexioOrderSync.CurrencyCode)).AsString(10).Nullable()
             .WithColumn(nameof(BexioOrderSync.InvoiceNumber)).AsString(100).Nullable()
-            .WithColumn(nameof(BexioOrderSync.NetworkLink)).AsString(500).Nullable()
+            .WithColumn(nameof(BexioOrderSync.NetworkLink)).AsString(BexioAccountingDefaults.MaxNetworkLinkLength).Nullable()
             .WithColumn(nameof(BexioOrderSync.LastError)).AsString(4000).Nullable()
             .WithColumn(nameof(BexioOrderSync.InvoiceTotal)).AsDecimal(18, 4)
             .WithColumn(nameof(BexioOrderSync.InvoiceTaxTotal)).AsDecimal(18, 4);

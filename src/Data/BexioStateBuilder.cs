@@ -9,7 +9,7 @@ public class BexioStateBuilder : NopEntityBuilder<BexioState>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(BexioState.Name)).AsString(200).NotNullable()
+            .WithColumn(nameof(BexioState.Name)).AsString(BexioAccountingDefaults.MaxStateNameLength).NotNullable()
             .WithColumn(nameof(BexioState.Value)).AsString(int.MaxValue).Nullable();
     }
 }

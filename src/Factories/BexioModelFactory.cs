@@ -53,7 +53,7 @@ public class BexioModelFactory
             InvoiceStatus = DescribeStatus(record.InvoiceId, record.InvoiceStatusId),
             InvoiceTotal = record.InvoiceId > 0 ? $"{record.InvoiceTotal:0.00} {record.CurrencyCode}".Trim() : null,
             MwstType = record.InvoiceId > 0 ? await _localizationService.GetResourceAsync("Plugins.MelveVo.BexioAccounting.Fields.MwstType." +
-                (record.MwstTypeId switch { 0 => "None", 1 => "Nu", 2 => "Ui", _ => "Automatic" })) : null,
+                (record.MwstTypeId switch { BexioAccountingDefaults.MwstTypeIncluding => "None", BexioAccountingDefaults.MwstTypeExcluding => "Nu", BexioAccountingDefaults.MwstTypeExempt => "Ui", _ => "Automatic" })) : null,
             PaymentId = record.PaymentId,
             PaymentCreatedOn = await ToUserTimeAsync(record.PaymentCreatedOnUtc),
             LastSource = record.LastSourceId > 0 ? await _localizationService.GetLocalizedEnumAsync(record.LastSource) : null,

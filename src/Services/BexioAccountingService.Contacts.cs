@@ -68,7 +68,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
             var existing = searchResult.Data?
                 .Where(contact => string.Equals((contact.Mail ?? string.Empty).Trim(), email, StringComparison.OrdinalIgnoreCase))
-                .OrderBy(contact => contact.ContactTypeId == 1 ? 0 : 1)
+                .OrderBy(contact => contact.ContactTypeId == BexioAccountingDefaults.ContactTypeCompany ? 0 : 1)
                 .ThenBy(contact => contact.Id)
                 .FirstOrDefault();
 

@@ -204,7 +204,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             var directoryPath = _fileProvider.MapPath(BexioAccountingDefaults.DocumentsFolder);
             if (!_fileProvider.DirectoryExists(directoryPath))
                 return;
-            var threshold = DateTime.UtcNow.AddDays(-30);
+            var threshold = DateTime.UtcNow.AddDays(-BexioAccountingDefaults.DocumentFilesRetentionDays);
             foreach (var filePath in _fileProvider.GetFiles(directoryPath, "*.pdf", true))
                 if (_fileProvider.GetLastWriteTimeUtc(filePath) < threshold)
                     _fileProvider.DeleteFile(filePath);

@@ -119,7 +119,7 @@ public partial class BexioAccountingService : IBexioAccountingService
                                                                     psIds: paymentStatusIds,
                                                                     ssIds: shippingStatusIds,
                                                                     pageIndex: pageIndex,
-                                                                    pageSize: 200,
+                                                                    pageSize: BexioAccountingDefaults.ScanPageSize,
                                                                     getOnlyTotalCount: false);
 
             var records = (await _bexioOrderSyncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray()))
@@ -210,7 +210,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         try
         {
-            var createdFromUtc = DateTime.UtcNow.AddDays(-30);
+            var createdFromUtc = DateTime.UtcNow.AddDays(-BexioAccountingDefaults.UploadRecoveryDays);
             createdFromUtc = settings.ExportFromDateUtc > createdFromUtc
                                  ? settings.ExportFromDateUtc
                                  : createdFromUtc;
@@ -225,7 +225,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             var connection = await CreateConnectionAsync(settings, store.Id);
 
             var now = DateTime.UtcNow;
-            foreach (var record in await _bexioOrderSyncService.GetDueAsync(store.Id, now, 50))
+            foreach (var record in await _bexioOrderSyncService.GetDueAsync(store.Id, now, BexioAccountingDefaults.QueueBatchSize))
             {
                 runResult.Processed++;
 
@@ -269,7 +269,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             // Backfill payments on invoices which were uploaded in an earlier run and failed to be marked as paid afterwards.
             runResult.OrdersMarkedPaid += await RetryMarkOrdersPaidAsync(store.Id, settings, connection);
 
-            foreach (var record in await _bexioOrderSyncService.GetDueDocumentsAsync(store.Id, DateTime.UtcNow, 50))
+            foreach (var record in await _bexioOrderSyncService.GetDueDocumentsAsync(store.Id, DateTime.UtcNow, BexioAccountingDefaults.QueueBatchSize))
             {
                 try
                 {
@@ -291,7 +291,7 @@ public partial class BexioAccountingService : IBexioAccountingService
                 }
             }
 
-            foreach (var refund in await _bexioOrderSyncService.GetDueRefundsAsync(store.Id, DateTime.UtcNow, 50))
+            foreach (var refund in await _bexioOrderSyncService.GetDueRefundsAsync(store.Id, DateTime.UtcNow, BexioAccountingDefaults.QueueBatchSize))
             {
                 try
                 {

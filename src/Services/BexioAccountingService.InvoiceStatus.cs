@@ -83,9 +83,9 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 return 0;
 
             var markedPaid = 0;
-            var borderUtc = DateTime.UtcNow.AddDays(-7);
+            var borderUtc = DateTime.UtcNow.AddDays(-BexioAccountingDefaults.MarkPaidRetryDays);
 
-            var records = await _bexioOrderSyncService.GetPaidNotMarkedAsync(storeId, borderUtc, 20);
+            var records = await _bexioOrderSyncService.GetPaidNotMarkedAsync(storeId, borderUtc, BexioAccountingDefaults.MarkPaidRetryBatchSize);
             foreach (var record in records)
             {
                 if (!await TryMarkOrderPaidAsync(record, settings, connection))
@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             record.InvoiceStatusId = newStatusId;
 
             if (!string.IsNullOrWhiteSpace(invoice.DocumentNr))
-                record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.DocumentNr, 50);
+                record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.DocumentNr, BexioAccountingDefaults.MaxNumberLength);
 
             if (invoice.Total.HasValue)
                 record.InvoiceTotal = invoice.Total.Value;
@@ -136,7 +136,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             if (record.PaymentStatus == BexioPaymentStatus.Paid && oldPaymentStatus != BexioPaymentStatus.Paid)
                 record.PaidOnUtc = record.PaidOnUtc ?? DateTime.UtcNow;
 
-            var issued = oldStatusId == 7 && newStatusId != 7 && newStatusId != 19;
+            var issued = oldStatusId == (int)BexioInvoiceStatus.Draft && newStatusId != (int)BexioInvoiceStatus.Draft && newStatusId != (int)BexioInvoiceStatus.Cancelled;
             if (issued)
             {
                 record.IssuedOnUtc = record.IssuedOnUtc ?? DateTime.UtcNow;
@@ -176,7 +176,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 
         protected virtual async Task MarkInvoiceDeletedAsync(BexioOrderSync record, BexioAccountingSettings settings)
         {
-            record.InvoiceStatusId = -1;
+            record.InvoiceStatusId = (int)BexioInvoiceStatus.MarkedForDeletion;
             record.PaymentStatus = BexioPaymentStatus.None;
             record.StatusCheckedOnUtc = DateTime.UtcNow;
             record.LastError = $"Invoice '{record.InvoiceNumber}' does not exist in Bexio (ID {record.InvoiceId}).";
@@ -191,7 +191,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         protected virtual async Task<string> CheckDocumentStatusAsync(int storeId, BexioAccountingSettings settings,
             BexioConnection connection, BexioRunResult runResult)
         {
-            foreach (var record in await _bexioOrderSyncService.GetDueStatusChecksAsync(storeId, 50))
+            foreach (var record in await _bexioOrderSyncService.GetDueStatusChecksAsync(storeId, BexioAccountingDefaults.StatusCheckBatchSize))
             {
                 if (IsOtherCompany(record.CompanyId, connection))
                 {
@@ -228,7 +228,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     runResult.OrdersMarkedPaid++;
             }
 
-            foreach (var refund in await _bexioOrderSyncService.GetDueCreditStatusChecksAsync(storeId, 25))
+            foreach (var refund in await _bexioOrderSyncService.GetDueCreditStatusChecksAsync(storeId, BexioAccountingDefaults.CreditStatusCheckBatchSize))
             {
                 if (IsOtherCompany(refund.CompanyId, connection))
                 {
@@ -243,7 +243,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                         return response.Error;
 
                     if (response.IsNotFound)
-                        refund.CreditInvoiceStatusId = -1;
+                        refund.CreditInvoiceStatusId = (int)BexioInvoiceStatus.MarkedForDeletion;
 
                     await _bexioOrderSyncService.UpdateRefundAsync(refund);
                     continue;
@@ -252,7 +252,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 refund.CreditInvoiceStatusId = response.Data.StatusId ?? refund.CreditInvoiceStatusId;
 
                 if (!string.IsNullOrWhiteSpace(response.Data.DocumentNr))
-                    refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(response.Data.DocumentNr, 50);
+                    refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(response.Data.DocumentNr, BexioAccountingDefaults.MaxNumberLength);
 
                 await _bexioOrderSyncService.UpdateRefundAsync(refund);
             }

@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             if (record == null || record.Status != BexioSyncStatus.Uploaded || record.InvoiceId <= 0)
                 return (record, "Nothing to resend — the order has not been uploaded to bexio yet.");
 
-            if (record.InvoiceStatusId == 7 || record.InvoiceStatusId == 19 || record.InvoiceStatusId == -1)
+            if (record.InvoiceStatusId == (int)BexioInvoiceStatus.Draft || record.InvoiceStatusId == (int)BexioInvoiceStatus.Cancelled || record.InvoiceStatusId == (int)BexioInvoiceStatus.MarkedForDeletion)
                 return (record, "bexio already has a status for this invoice (" + DescribeInvoiceStatus(record.InvoiceStatusId) + ") — it cannot be resent.");
 
             var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(record.StoreId);

@@ -79,10 +79,10 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             var bexioInvoice = invoiceResponse.Data;
             await ApplyInvoiceStatusAsync(record, bexioInvoice, settings, connection);
 
-            if (bexioInvoice.StatusId == 7)
+            if (bexioInvoice.StatusId == (int)BexioInvoiceStatus.Draft)
                 return (null, false, "Invoice is canceled in Bexio; payment registration skipped.");
 
-            if (bexioInvoice.StatusId == 19)
+            if (bexioInvoice.StatusId == (int)BexioInvoiceStatus.Cancelled)
                 return (null, false, "Invoice is dunned in Bexio; payment registration skipped.");
 
             var openAmount = bexioInvoice.TotalRemainingPayments

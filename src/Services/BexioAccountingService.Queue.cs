@@ -240,7 +240,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         }
 
         var due = await _bexioOrderSyncService.GetDuePaymentsAsync(storeId, DateTime.UtcNow,
-            Math.Max(1, settings.MaxUploadAttempts), 50);
+            Math.Max(1, settings.MaxUploadAttempts), BexioAccountingDefaults.QueueBatchSize);
         foreach (var record in due)
         {
             try

@@ -57,7 +57,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
             refund.CreditInvoiceStatusId = creditResponse.Data.StatusId ?? refund.CreditInvoiceStatusId;
             if (!string.IsNullOrWhiteSpace(creditResponse.Data.DocumentNr))
-                refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditResponse.Data.DocumentNr, 50);
+                refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditResponse.Data.DocumentNr, BexioAccountingDefaults.MaxNumberLength);
 
             await _bexioOrderSyncService.UpdateRefundAsync(refund);
         }

@@ -84,7 +84,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 					osIds: orderStatusIds,
 					psIds: paymentStatusIds,
 					pageIndex: pageIndex,
-					pageSize: 200);
+					pageSize: BexioAccountingDefaults.ScanPageSize);
 				var orderIds = orders.Select(order => order.Id).ToArray();
 				var records = (await _bexioOrderSyncService.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);
 				var refunds = (await _bexioOrderSyncService.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);

@@ -104,13 +104,13 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             if (lookup.IsSuccess && lookup.Data != null)
             {
                 var creditInvoice = lookup.Data;
-                if (creditInvoice.StatusId == 7)
+                if (creditInvoice.StatusId == (int)BexioInvoiceStatus.Draft)
                 {
                     var issue = await _bexioHttpClient.IssueInvoiceAsync(connection, refund.CreditInvoiceId);
                     details.Add(issue.FormatDetails());
                     if (issue.IsSuccess)
                     {
-                        creditInvoice.StatusId = 8;
+                        creditInvoice.StatusId = (int)BexioInvoiceStatus.Pending;
                     }
                     else if (issue.IsConnectionProblem)
                     {
@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     }
                 }
 
-                refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditInvoice.DocumentNr, 50);
+                refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditInvoice.DocumentNr, BexioAccountingDefaults.MaxNumberLength);
                 refund.CreditInvoiceStatusId = creditInvoice.StatusId ?? refund.CreditInvoiceStatusId;
             }
             else if (lookup.IsConnectionProblem)

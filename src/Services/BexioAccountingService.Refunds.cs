@@ -121,7 +121,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         await ApplyInvoiceStatusAsync(invoice, bexioInvoice, settings, connection, false);
         var details = invoiceResponse.FormatDetails();
 
-        if (bexioInvoice.StatusId == 19) // cancelled
+        if (bexioInvoice.StatusId == (int)BexioInvoiceStatus.Cancelled)
         {
             if (refund.RefundType == BexioRefundType.Void)
             {
@@ -162,7 +162,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             }
         }
 
-        if (bexioInvoice.StatusId == 7) // draft
+        if (bexioInvoice.StatusId == (int)BexioInvoiceStatus.Draft)
         {
             if (!fullOrVoid || correction.HasValue)
             {
@@ -191,7 +191,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             }
 
             invoice.Status = BexioSyncStatus.Voided;
-            invoice.InvoiceStatusId = -1;
+            invoice.InvoiceStatusId = (int)BexioInvoiceStatus.MarkedForDeletion;
             invoice.PaymentStatus = BexioPaymentStatus.Cancelled;
             invoice.DocumentStatus = invoice.DocumentStatus == BexioDocumentStatus.Sent
                 ? invoice.DocumentStatus
@@ -214,14 +214,14 @@ public partial class BexioAccountingService : IBexioAccountingService
         var alreadyApplied = bexioInvoice.TotalReceivedPayments ?? decimal.Zero;
 
         if (fullOrVoid && !correction.HasValue && alreadyApplied == decimal.Zero &&
-            bexioInvoice.StatusId is 8 or 31)
+            bexioInvoice.StatusId is (int)BexioInvoiceStatus.Pending or (int)BexioInvoiceStatus.Open)
         {
             var cancelResponse = await _bexioHttpClient.CancelInvoiceAsync(connection, invoice.InvoiceId);
 
             if (cancelResponse.IsSuccess)
             {
                 invoice.Status = BexioSyncStatus.Voided;
-                invoice.InvoiceStatusId = 19;
+                invoice.InvoiceStatusId = (int)BexioInvoiceStatus.Cancelled;
                 invoice.PaymentStatus = BexioPaymentStatus.Cancelled;
                 await _bexioOrderSyncService.UpdateAsync(invoice);
 

@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 return (invoice, null, false);
             }
 
-            if (Math.Abs(difference) > 1.00m)
+            if (Math.Abs(difference) > BexioAccountingDefaults.MaxAdjustment)
                 return (invoice, BexioInvoiceBuilder.GetDifferenceError(expectedTotal, difference, currencyCode), false);
 
             if (zeroTaxId <= 0)

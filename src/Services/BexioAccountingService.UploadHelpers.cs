@@ -233,12 +233,12 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 			var candidates = new List<BexioInvoice>();
 			var complete = false;
 			var newestFirst = true;
-			for (var page = 0; page < 10; page++)
+			for (var page = 0; page < BexioAccountingDefaults.MaxLookupPages; page++)
 			{
 				var parameters = new List<KeyValuePair<string, string>>
 				{
-					new(global::c.a("", 61109), 100.ToString(CultureInfo.InvariantCulture)),
-					new(global::c.a("", 57932), (page * 100).ToString(CultureInfo.InvariantCulture))
+					new(global::c.a("", 61109), BexioAccountingDefaults.LookupPageSize.ToString(CultureInfo.InvariantCulture)),
+					new(global::c.a("", 57932), (page * BexioAccountingDefaults.LookupPageSize).ToString(CultureInfo.InvariantCulture))
 				};
 				if (newestFirst)
 				{
@@ -275,7 +275,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 				candidates.AddRange(items.Where(item => item.Id > 0 &&
 					Math.Abs(item.Total.GetValueOrDefault(expectedTotal) - expectedTotal) <= 1.05m));
 
-				if (items.Count < 100)
+				if (items.Count < BexioAccountingDefaults.LookupPageSize)
 				{
 					complete = true;
 					break;
@@ -293,7 +293,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 			}
 
 			var foreignInvoiceIds = await excludeAsync(candidates.Select(item => item.Id!.Value));
-			if (!complete || foreignInvoiceIds.Count > 30)
+			if (!complete || foreignInvoiceIds.Count > BexioAccountingDefaults.MaxLookupCandidates)
 				return lookup.Incomplete(uncertainSinceUtc);
 
 			foreach (var invoiceId in foreignInvoiceIds)

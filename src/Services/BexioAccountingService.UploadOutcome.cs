@@ -123,7 +123,7 @@ public partial class BexioAccountingService : IBexioAccountingService
             else if (invoice.StatusId != BexioAccountingDefaults.StatusDraft)
                 record.IssuedOnUtc ??= DateTime.UtcNow;
 
-            record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.DocumentNr, 50);
+            record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.DocumentNr, BexioAccountingDefaults.MaxNumberLength);
             record.InvoiceStatusId = invoice.StatusId ?? record.InvoiceStatusId;
             record.MwstTypeId = invoice.MwstType.HasValue ? BexioAccountingDefaults.FromBexioMwstType(invoice.MwstType.Value, invoice.MwstIsNet) : record.MwstTypeId;
             record.InvoiceTotal = invoice.Total ?? record.InvoiceTotal;
@@ -146,8 +146,8 @@ public partial class BexioAccountingService : IBexioAccountingService
         var number = string.IsNullOrWhiteSpace(record.InvoiceNumber) ? $"with status {DescribeInvoiceStatus(record.InvoiceStatusId)}." : record.InvoiceNumber;
         var taxText = draft.MwstType switch
         {
-            1 => "reverse charge",
-            2 => "tax exempt",
+            BexioAccountingDefaults.MwstTypeExcluding => "reverse charge",
+            BexioAccountingDefaults.MwstTypeExempt => "tax exempt",
             _ => "no tax"
         };
 

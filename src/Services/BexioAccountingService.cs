@@ -239,7 +239,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         var keys = new object[] { settings.CompanyId.Trim() }.Concat(keyParameters ?? []).ToArray();
         var key = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, keys);
-        key.CacheTime = 60;
+        key.CacheTime = BexioAccountingDefaults.ListCacheMinutes;
 
         var cached = await _staticCacheManager.GetAsync(key, (List<T>)null);
         if (cached is not null)
@@ -428,7 +428,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         if (!Uri.TryCreate(networkLink?.Trim(), UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
             return string.Empty;
 
-        return CommonHelper.EnsureMaximumLength(uri.AbsoluteUri, 500);
+        return CommonHelper.EnsureMaximumLength(uri.AbsoluteUri, BexioAccountingDefaults.MaxNetworkLinkLength);
     }
 
     public virtual string GetRedirectUri(Store store)

@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         /// When no usable token exists, the returned value is <see langword="null"/>.
         /// </remarks>
         /// <returns>The <see cref="DateTime"/>.</returns>
-        public static DateTime? GetTokenExpiresOnUtc(BexioAccountingSettings settings) => settings is null || string.IsNullOrWhiteSpace(settings.AccessToken) ? null : settings.TokenExpiresOnUtc ?? settings.TokenSavedOnUtc?.AddDays(60);
+        public static DateTime? GetTokenExpiresOnUtc(BexioAccountingSettings settings) => settings is null || string.IsNullOrWhiteSpace(settings.AccessToken) ? null : settings.TokenExpiresOnUtc ?? settings.TokenSavedOnUtc?.AddDays(BexioAccountingDefaults.TokenLifetimeDays);
         #endregion
     }
 }

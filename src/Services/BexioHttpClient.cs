@@ -223,7 +223,7 @@ public class BexioHttpClient
         result.RateLimitReset = ReadHeaderNumber(response, BexioAccountingDefaults.RateLimitResetHeader);
 
         //bei Erschöpfung des Kontingents den Schlüssel für die Rücksetzzeit gesperrt halten
-        if (result.RateLimitRemaining is <= 2 && result.RateLimitReset is int resetSeconds && resetSeconds > 0)
+        if (result.RateLimitRemaining is <= BexioAccountingDefaults.RateLimitRemainingThreshold && result.RateLimitReset is int resetSeconds && resetSeconds > 0)
             DelaySlots(rateLimitKey, TimeSpan.FromSeconds(Math.Min(resetSeconds, BexioAccountingDefaults.MaxRetryDelay.TotalSeconds)));
     }
 
@@ -594,7 +594,7 @@ public class BexioHttpClient
     {
         try
         {
-            return TimeZoneInfo.FindSystemTimeZoneById("Europe/Zurich");
+            return TimeZoneInfo.FindSystemTimeZoneById(BexioAccountingDefaults.TimeZoneId);
         }
         catch
         {
@@ -983,7 +983,7 @@ public class BexioHttpClient
             if (json != null)
                 request.Content = new StringContent(json, Encoding.UTF8, MimeTypes.ApplicationJson);
 
-            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(BexioAccountingDefaults.RequestTimeoutSeconds));
             HttpResponseMessage response = null;
 
             var retry = false;
@@ -1074,7 +1074,7 @@ public class BexioHttpClient
 
             response?.Dispose();
 
-            if (!retry || attempt >= 3 || delay > BexioAccountingDefaults.MaxRetryDelay)
+            if (!retry || attempt >= BexioAccountingDefaults.MaxAttemptsPerRequest || delay > BexioAccountingDefaults.MaxRetryDelay)
             {
                 if (result.StatusCode == (int)HttpStatusCode.TooManyRequests)
                 {
@@ -1107,12 +1107,12 @@ public class BexioHttpClient
         BexioResponse<List<TItem>> last = null;
 
         //höchstens 20 Seiten zu je 500 Einträgen abrufen
-        for (var page = 0; page < 20; page++)
+        for (var page = 0; page < BexioAccountingDefaults.MaxListPages; page++)
         {
             var pageQuery = (query ?? Array.Empty<KeyValuePair<string, string>>())
                 .Where(parameter => parameter.Key != "page_size" && parameter.Key != "page")
                 .ToList();
-            pageQuery.Add(new KeyValuePair<string, string>("page_size", 500.ToString(CultureInfo.InvariantCulture)));
+            pageQuery.Add(new KeyValuePair<string, string>("page_size", BexioAccountingDefaults.ListPageSize.ToString(CultureInfo.InvariantCulture)));
             pageQuery.Add(new KeyValuePair<string, string>("page", page.ToString(CultureInfo.InvariantCulture)));
 
             last = await SendAsync<List<TItem>>(connection, HttpMethod.Get, path, pageQuery);
@@ -1125,7 +1125,7 @@ public class BexioHttpClient
             items.AddRange(batch.Where(item => item != null));
 
             //unvollständige Seite: keine weiteren Daten vorhanden
-            if (batch.Count < 500)
+            if (batch.Count < BexioAccountingDefaults.ListPageSize)
                 break;
         }
 

@@ -60,7 +60,7 @@ public class BexioInvoiceBuilder(
 		public int AccountId { get; set; }
 		public string TaxNote { get; set; }
 
-		public bool IsExempt => MwstType == 2;
+		public bool IsExempt => MwstType == BexioAccountingDefaults.MwstTypeExempt;
 	}
 
 	protected static decimal Round2(decimal value)
@@ -278,7 +278,7 @@ public class BexioInvoiceBuilder(
 	/// <summary>
 	/// Replaces the order placeholders in a configured text template.
 	/// </summary>
-	public virtual async Task<string> FormatTemplateAsync(string template, Order order, Store store, string language, DateTime? deliveryDate, int days = 0, string currencyCode = "CHF")
+	public virtual async Task<string> FormatTemplateAsync(string template, Order order, Store store, string language, DateTime? deliveryDate, int days = 0, string currencyCode = BexioAccountingDefaults.DefaultCurrency)
 	{
 		if (string.IsNullOrWhiteSpace(template))
 			return null;
@@ -345,9 +345,9 @@ public class BexioInvoiceBuilder(
 				return (decision.TaxId, null);
 		}
 
-		var taxId = IsSwissRate(rate, 8.1M) ? settings.StandardTaxId
-			: IsSwissRate(rate, 2.6M) ? settings.ReducedTaxId
-			: IsSwissRate(rate, 3.8M) ? settings.SpecialTaxId
+		var taxId = IsSwissRate(rate, BexioAccountingDefaults.StandardRate) ? settings.StandardTaxId
+			: IsSwissRate(rate, BexioAccountingDefaults.ReducedRate) ? settings.ReducedTaxId
+			: IsSwissRate(rate, BexioAccountingDefaults.SpecialRate) ? settings.SpecialTaxId
 			: 0;
 		if (taxId > 0)
 			return (taxId, null);
@@ -381,19 +381,19 @@ public class BexioInvoiceBuilder(
 		decision.AccountId = mapping?.AccountId ?? 0;
 		decision.TaxNote = string.IsNullOrWhiteSpace(mapping?.TaxNote) ? null : mapping.TaxNote.Trim();
 
-		if (mapping is not null && mapping.MwstTypeId is >= 0 and <= 2)
+		if (mapping is not null && mapping.MwstTypeId is >= BexioAccountingDefaults.MwstTypeIncluding and <= BexioAccountingDefaults.MwstTypeExempt)
 			decision.MwstType = mapping.MwstTypeId;
 		else if (!hasCharge && !isDomestic)
-			decision.MwstType = 2;
+			decision.MwstType = BexioAccountingDefaults.MwstTypeExempt;
 		else
 			decision.MwstType = settings.TaxMode switch
 			{
-				TaxMode.Net => 1,
-				TaxMode.Gross => 0,
-				_ => order.CustomerTaxDisplayType == TaxDisplayType.IncludingTax ? 0 : 1
+				TaxMode.Net => BexioAccountingDefaults.MwstTypeExcluding,
+				TaxMode.Gross => BexioAccountingDefaults.MwstTypeIncluding,
+				_ => order.CustomerTaxDisplayType == TaxDisplayType.IncludingTax ? BexioAccountingDefaults.MwstTypeIncluding : BexioAccountingDefaults.MwstTypeExcluding
 			};
 
-		decision.IsNet = decision.MwstType != 0;
+		decision.IsNet = decision.MwstType != BexioAccountingDefaults.MwstTypeIncluding;
 
 		return decision;
 	}
@@ -518,8 +518,8 @@ public class BexioInvoiceBuilder(
 				{
 					ArticleNumber = articleNumberValue,
 					Name = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(localizedName) ? product.Name : localizedName, 255),
-					Description = Cut(ToPlainText(product.ShortDescription), 2000),
-					ArticleTypeId = product.IsShipEnabled ? 1 : 2,
+					Description = Cut(ToPlainText(product.ShortDescription), BexioAccountingDefaults.MaxTextLength),
+					ArticleTypeId = product.IsShipEnabled ? BexioAccountingDefaults.ArticleTypeGoods : BexioAccountingDefaults.ArticleTypeService,
 					NetPrice = Round6(item.UnitPriceExclTax * draft.CurrencyRate)
 				};
 		}
@@ -640,7 +640,7 @@ public class BexioInvoiceBuilder(
 	/// </summary>
 	public static string GetDifferenceError(decimal orderTotal, decimal difference, string currencyCode)
 	{
-		return $"Die Bexio-Summe weicht von der Order-Summe {orderTotal:0.00} {currencyCode} um {difference:0.00} {currencyCode} ab, die Rundungstoleranz beträgt {1.00M:0.00} {currencyCode}." + " Nicht wiederholen, sondern den Auftrag manuell prüfen.";
+		return $"Die Bexio-Summe weicht von der Order-Summe {orderTotal:0.00} {currencyCode} um {difference:0.00} {currencyCode} ab, die Rundungstoleranz beträgt {BexioAccountingDefaults.MaxAdjustment:0.00} {currencyCode}." + " Nicht wiederholen, sondern den Auftrag manuell prüfen.";
 	}
 
 	/// <summary>
@@ -671,7 +671,7 @@ public class BexioInvoiceBuilder(
 			UnitId = unitId,
 			AccountId = line.AccountId > 0 ? line.AccountId : null,
 			TaxId = taxId,
-			Text = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(line.Text) ? "-" : line.Text.Trim(), 255),
+			Text = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(line.Text) ? "-" : line.Text.Trim(), BexioAccountingDefaults.MaxPositionTextLength),
 			UnitPrice = Round6(unitAmount * currencyRate / amount),
 			DiscountInPercent = 0M
 		};
@@ -688,7 +688,7 @@ public class BexioInvoiceBuilder(
 		draft.Language = await GetDocumentLanguageAsync(order, settings);
 
 		var currency = await GetPrimaryCurrencyAsync();
-		var currencyCode = currency?.CurrencyCode?.Trim().ToUpperInvariant() ?? "CHF";
+		var currencyCode = currency?.CurrencyCode?.Trim().ToUpperInvariant() ?? BexioAccountingDefaults.DefaultCurrency;
 		if (settings.UseOrderCurrency && !string.IsNullOrWhiteSpace(order.CustomerCurrencyCode) && order.CurrencyRate > 0M
 			&& !string.Equals(order.CustomerCurrencyCode.Trim(), currencyCode, StringComparison.InvariantCultureIgnoreCase))
 		{
@@ -711,7 +711,7 @@ public class BexioInvoiceBuilder(
 		}
 
 		draft.CurrencyCode = currencyCode;
-		draft.RoundFactor = bexioCurrency?.RoundFactor > 0 ? bexioCurrency.RoundFactor.Value : currencyCode == "CHF" ? 0.05M : 0.01M;
+		draft.RoundFactor = bexioCurrency?.RoundFactor > 0 ? bexioCurrency.RoundFactor.Value : currencyCode == BexioAccountingDefaults.DefaultCurrency ? BexioAccountingDefaults.DefaultRoundFactor : 0.01M;
 
 		var decision = await DecideTaxAsync(order, settings, lists);
 		draft.MwstType = decision.MwstType;
@@ -766,9 +766,9 @@ public class BexioInvoiceBuilder(
 				Value = rounding
 			};
 
-		if (positions.Count > 300)
+		if (positions.Count > BexioAccountingDefaults.MaxPositions)
 		{
-			draft.Error = $"Die Bestellung enthält {positions.Count} Positionen, die REST-API erlaubt höchstens {300}.";
+			draft.Error = $"Die Bestellung enthält {positions.Count} Positionen, die REST-API erlaubt höchstens {BexioAccountingDefaults.MaxPositions}.";
 			draft.Retryable = false;
 			return draft;
 		}
@@ -781,7 +781,7 @@ public class BexioInvoiceBuilder(
 		}
 
 		var simulatedDifference = draft.ExpectedTotal - SimulateInvoiceTotal(positions, decision, Round2(documentDiscountInclTax * draft.CurrencyRate), draft.RoundFactor);
-		if (Math.Abs(simulatedDifference) > 1.00M)
+		if (Math.Abs(simulatedDifference) > BexioAccountingDefaults.MaxAdjustment)
 		{
 			draft.Error = BexioInvoiceBuilder.GetDifferenceError(draft.ExpectedTotal, simulatedDifference, currencyCode);
 			draft.FailedStep = BexioLogType.Tax;
@@ -819,20 +819,20 @@ public class BexioInvoiceBuilder(
 
 		draft.Invoice = new BexioInvoice
 		{
-			Title = Cut(documentTitle, 255),
+			Title = Cut(documentTitle, BexioAccountingDefaults.MaxTitleLength),
 			UserId = settings.UserId > 0 ? settings.UserId : null,
 			LanguageId = lists.FindLanguageId(language),
 			BankAccountId = settings.InvoiceBankAccountId > 0 ? settings.InvoiceBankAccountId : null,
 			CurrencyId = bexioCurrency?.Id,
 			PaymentTypeId = settings.PaymentTypeId > 0 ? settings.PaymentTypeId : null,
-			Header = Cut(header, 2000),
-			Footer = Cut(footer, 2000),
+			Header = Cut(header, BexioAccountingDefaults.MaxTextLength),
+			Footer = Cut(footer, BexioAccountingDefaults.MaxTextLength),
 			MwstType = BexioAccountingDefaults.ToBexioMwstType(decision.MwstType).Item1,
 			MwstIsNet = decision.IsNet,
 			ShowPositionTaxes = positions.Select(item => item.Position.TaxId).Distinct().Count() > 1,
 			IsValidFrom = BexioHttpClient.FormatDate(documentDate),
 			IsValidTo = BexioHttpClient.FormatDate(validTo),
-			Reference = Cut(orderNumber, 255),
+			Reference = Cut(orderNumber, BexioAccountingDefaults.MaxReferenceLength),
 			Positions = beginningPositions
 		};
 
@@ -876,7 +876,7 @@ public class BexioInvoiceBuilder(
 
 		var contact = new BexioContact
 		{
-			ContactTypeId = useCompany ? 1 : 2,
+			ContactTypeId = useCompany ? BexioAccountingDefaults.ContactTypeCompany : BexioAccountingDefaults.ContactTypePerson,
 			Name1 = useCompany ? Cut(company, 255) : lastName,
 			Name2 = useCompany ? Cut((firstName + " " + lastName).Trim(), 255) : firstName,
 			StreetName = Cut(street, 255),

@@ -13,7 +13,7 @@ public class BexioInvoiceDraft
     public IList<MelveVo.Plugin.Misc.BexioAccounting.Api.BexioPosition> Positions => Invoice?.Positions;
     public decimal CurrencyRate { get; set; } = decimal.One;
     public decimal ExpectedTotal { get; set; }
-    public decimal RoundFactor { get; set; } = 0.05M;
+    public decimal RoundFactor { get; set; } = BexioAccountingDefaults.DefaultRoundFactor;
     public IList<BexioArticleCandidate> ArticleCandidates { get; } = new List<BexioArticleCandidate>();
     public IList<string> Warnings { get; } = new List<string>();
     public string? CurrencyCode { get; set; }

@@ -40,11 +40,8 @@ public class BexioStateService : IBexioStateService
 
         name = name.Trim().ToLowerInvariant();
 
-        if (name.Length > 200)
-        {
-            var maximumLength = 200;
-            throw new ArgumentException($"The name should not exceed {maximumLength} characters.", nameof(name));
-        }
+        if (name.Length > BexioAccountingDefaults.MaxStateNameLength)
+            throw new ArgumentException($"The name should not exceed {BexioAccountingDefaults.MaxStateNameLength} characters.", nameof(name));
 
         return name;
     }
