@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
         /// <summary>Gets a configuration page URL</summary>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}{"Admin/BexioAccountingSettings/Configure"}";
+            return $"{_webHelper.GetStoreLocation()}Admin/BexioAccountingSettings/Configure";
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting;
 
 public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedEvent>
 {
-    private readonly ILocalizationService tr;
+    private readonly ILocalizationService _localizationService;
     private readonly ISettingService _settingService;
     private readonly IStoreService _storeService;
     private readonly TestDataPlugin _vsn;
@@ -21,7 +21,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
     public SystemWarningCreatedEventConsumer(ILocalizationService localizationService,
         ISettingService settingService, IStoreService storeService, TestDataPlugin vsn)
     {
-        tr = localizationService;
+        _localizationService = localizationService;
         _settingService = settingService;
         _storeService = storeService;
         _vsn = vsn;
@@ -65,7 +65,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
                 continue;
 
             var expired = expiresOn.Value <= DateTime.UtcNow;
-            var messageTemplate = await tr.GetResourceAsync(expired
+            var messageTemplate = await _localizationService.GetResourceAsync(expired
                 ? "Plugins.Misc.BexioAccounting.Warning.TokenExpired"
                 : "Plugins.Misc.BexioAccounting.Warning.TokenExpiring");
             var message = string.Format(messageTemplate, expiresOn.Value.ToString("d"));

@@ -80,7 +80,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
     /// </summary>
     private static IList<int> ParseIds(string selectedIds)
     {
-        return (selectedIds ?? string.Empty).Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+        return (selectedIds ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(id => int.TryParse(id, out var result) ? result : 0)
             .Where(id => id > 0)
             .Distinct()
@@ -113,8 +113,8 @@ public class BexioAccountingOrderSyncController : BaseAdminController
         searchModel.AvailablePaymentStatuses.Insert(0, new SelectListItem { Text = all, Value = "-1" });
         searchModel.PaymentStatusId = -1;
 
-        searchModel.MissingFrom = System.DateTime.Today.AddDays(-30);
-        searchModel.MissingTo = System.DateTime.Today;
+        searchModel.MissingFrom = DateTime.Today.AddDays(-30);
+        searchModel.MissingTo = DateTime.Today;
     }
 
     /// <summary>
@@ -429,7 +429,7 @@ public class BexioAccountingOrderSyncController : BaseAdminController
     /// </summary>
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
-    public async Task<IActionResult> QueueMissing(int storeId, System.DateTime? from, System.DateTime? to)
+    public async Task<IActionResult> QueueMissing(int storeId, DateTime? from, DateTime? to)
     {
         if (from == null || to == null || from.Value > to.Value)
         {

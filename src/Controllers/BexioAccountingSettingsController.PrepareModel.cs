@@ -248,13 +248,13 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             .Select(account => new SelectListItem(account.Text, $"{BexioAccountingDefaults.BankAccountPrefix}{account.Value}"))
             .ToList();
 
-        foreach (var (index, systemName) in BexioAccountingDefaults.PaymentServices)
+        foreach (var (id, label) in BexioAccountingDefaults.PaymentServices)
         {
             var resource = await _localizationService
-                .GetResourceAsync($"{BexioAccountingDefaults.PaymentMethodPromptResourcePrefix}{systemName}");
+                .GetResourceAsync($"{BexioAccountingDefaults.PaymentMethodPromptResourcePrefix}{label}");
 
             paymentAccounts.Add(new SelectListItem(resource,
-                $"{BexioAccountingDefaults.PaymentServicePrefix}{index}"));
+                $"{BexioAccountingDefaults.PaymentServicePrefix}{id}"));
         }
 
         var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();

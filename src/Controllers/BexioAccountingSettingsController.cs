@@ -113,14 +113,13 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         (await value.ToSelectListAsync()).ToList();
     private static void AddSelectedAccount(IList<SelectListItem> items, string? selectedValue)
     {
-        var value = selectedValue;
-        if (string.IsNullOrWhiteSpace(value) || value == "0" ||
-            items.Any(item => string.Equals(item.Value, value, StringComparison.InvariantCultureIgnoreCase)))
+        if (string.IsNullOrWhiteSpace(selectedValue) || selectedValue == "0" ||
+            items.Any(item => string.Equals(item.Value, selectedValue, StringComparison.InvariantCultureIgnoreCase)))
         {
             return;
         }
 
-        items.Add(new SelectListItem($"{value} (not loaded)", value));
+        items.Add(new SelectListItem($"{selectedValue} (not loaded)", selectedValue));
     }
 
     private static IList<SelectListItem> CloneWithSelection(IEnumerable<SelectListItem> items, string defaultText)
@@ -273,7 +272,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         settings.ModuleHandle = model.ModuleHandle;
 
         await SaveSettingIfPresentAsync(settings, model.ConnectionModeId_OverrideForStore, x => x.ConnectionMode, storeScope);
-        await SaveSettingIfPresentAsync(settings, form.ContainsKey("ClientId"), model.ClientId_OverrideForStore, x => x.ClientId, model.ClientId, String.Empty.Trim(), storeScope);
+        await SaveSettingIfPresentAsync(settings, form.ContainsKey("ClientId"), model.ClientId_OverrideForStore, x => x.ClientId, model.ClientId, string.Empty, storeScope);
         await SaveSettingIfPresentAsync(settings, form.ContainsKey("ClientSecret"), model.ClientSecret_OverrideForStore, x => x.ClientSecret, model.ClientSecret, string.Empty, storeScope);
         await SaveSettingIfPresentAsync(settings, model.ExternalReference_OverrideForStore, x => x.ExternalReference, storeScope);
         await SaveSettingIfPresentAsync(settings, model.LanguageId_OverrideForStore, x => x.LanguageId, storeScope);
@@ -316,10 +315,10 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         return newCredentials;
     }
 
-    private async Task SaveSettingIfPresentAsync<TSettings, TEnum>(
+    private async Task SaveSettingIfPresentAsync<TSettings, TPropType>(
         TSettings settings,
         bool overrideForStore,
-        System.Linq.Expressions.Expression<Func<TSettings, TEnum>> keySelector,
+        System.Linq.Expressions.Expression<Func<TSettings, TPropType>> keySelector,
         int storeScope) where TSettings : ISettings, new()
     {
         if (storeScope == 0 || overrideForStore)
@@ -332,11 +331,11 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         }
     }
 
-    private async Task SaveSettingIfPresentAsync<TSettings, TEnum>(
+    private async Task SaveSettingIfPresentAsync<TSettings, TPropType>(
         TSettings settings,
         bool fieldPresent,
         bool overrideForStore,
-        System.Linq.Expressions.Expression<Func<TSettings, TEnum>> keySelector,
+        System.Linq.Expressions.Expression<Func<TSettings, TPropType>> keySelector,
         string newValue,
         string emptyValue,
         int storeScope) where TSettings : ISettings, new()
@@ -476,7 +475,7 @@ public partial class BexioAccountingSettingsController : BaseAdminController
         if (!string.IsNullOrWhiteSpace(error))
         {
             _notificationService.ErrorNotification(
-                string.Format((await _localizationService.GetResourceAsync("Plugins.ZENDATRA.BexioAccounting.Account.Error")),
+                string.Format(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.BexioAccounting.Account.Error"),
                     string.IsNullOrWhiteSpace(error_description) ? error : $"{error} - {error_description}"));
             return Done();
         }
@@ -503,11 +502,11 @@ public partial class BexioAccountingSettingsController : BaseAdminController
             var (connected, message) = await _bexioAccountingService.CompleteAuthorizationAsync(storeScope, store, code);
             if (connected)
             {
-                _notificationService.SuccessNotification(string.Format((await _localizationService.GetResourceAsync("Plugins.ZENDATRA.BexioAccounting.Account.Success")), message));
+                _notificationService.SuccessNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.BexioAccounting.Account.Success"), message));
             }
             else
             {
-                _notificationService.ErrorNotification(string.Format((await _localizationService.GetResourceAsync("Plugins.ZENDATRA.BexioAccounting.Account.Error")), message));
+                _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.BexioAccounting.Account.Error"), message));
             }
         }
         catch (Exception exception)

@@ -28,13 +28,13 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         if (!await _permissionService.AuthorizeAsync(BexioAccountingPermissionProvider.ManageBexioAccounting))
             return;
 
-        var extensionsNode = eventMessage.RootMenuItem;
+        var rootNode = eventMessage.RootMenuItem;
 
         // Create parent "Extensions" node if it doesn't exist
-        var companyNode = extensionsNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Extensions");
-        if (companyNode is null)
+        var extensionsNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Extensions");
+        if (extensionsNode is null)
         {
-            companyNode = new AdminMenuItem
+            extensionsNode = new AdminMenuItem
             {
                 Visible = true,
                 SystemName = "Extensions",
@@ -42,7 +42,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
                 IconClass = "far fa-dot-circle",
             };
 
-            extensionsNode.ChildNodes.Add(companyNode);
+            rootNode.ChildNodes.Add(extensionsNode);
         }
 
         // Create plugin-specific menu node
@@ -54,9 +54,9 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
             IconClass = "fa-regular fa-record-vinyl"
         };
 
-        companyNode.ChildNodes.Add(pluginMenuItem);
+        extensionsNode.ChildNodes.Add(pluginMenuItem);
 
-        companyNode.ChildNodes = companyNode.ChildNodes.OrderBy(p => p.Title).ToList();
+        extensionsNode.ChildNodes = extensionsNode.ChildNodes.OrderBy(p => p.Title).ToList();
 
         // Orders page
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem

@@ -15,14 +15,13 @@ public partial class BexioAccountingService : IBexioAccountingService
     {
         if (contactId <= 0) return (null, getString("63394"));
         if (!await IsConnectedAsync(settings, storeId)) return (null, getString("62690"));
-        var http = _bexioHttpClient;
-        var conn = await CreateConnectionAsync(settings, storeId);
-        var resp = await http.GetContactAsync(conn, contactId);
-        return resp.IsSuccess && resp.Data?.Id > 0
-            ? (resp.Data, null)
-            : (null, resp.IsNotFound
+        var connection = await CreateConnectionAsync(settings, storeId);
+        var response = await _bexioHttpClient.GetContactAsync(connection, contactId);
+        return response.IsSuccess && response.Data?.Id > 0
+            ? (response.Data, null)
+            : (null, response.IsNotFound
                 ? $"{getString("57682")}{contactId}{getString("62730")}"
-                : resp.Error ?? getString("61475"));
+                : response.Error ?? getString("61475"));
     }
     private async Task<int> GetCredentialStoreAsync(
         BexioAccountingSettings settings,

@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public partial class BexioAccountingService : IBexioAccountingService
 {
-    public async Task SaveProfileAsync(int storeScope, MelveVo.Plugin.Misc.BexioAccounting.Api.BexioCompanyProfile company, MelveVo.Plugin.Misc.BexioAccounting.Api.BexioUser user, bool ownConnection)
+    public async Task SaveProfileAsync(int storeScope, BexioCompanyProfile company, BexioUser user, bool ownConnection)
     {
         var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
         var connectionStoreId = ownConnection ? storeScope : await GetCredentialStoreAsync(settings, storeScope);

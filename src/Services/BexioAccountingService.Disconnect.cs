@@ -23,34 +23,27 @@ public partial class BexioAccountingService : IBexioAccountingService
     {
         var bexioSettings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
 
-        var currentStoreId = await GetCredentialStoreAsync(bexioSettings, storeScope);
+        var credentialStoreId = await GetCredentialStoreAsync(bexioSettings, storeScope);
 
-        var companyId = await GetSettingStoreAsync(bexioSettings, settings => settings.CompanyId, storeScope);
+        var companyStoreId = await GetSettingStoreAsync(bexioSettings, settings => settings.CompanyId, storeScope);
 
-        if (storeScope > 0 && currentStoreId == 0 && companyId == 0)
+        if (storeScope > 0 && credentialStoreId == 0 && companyStoreId == 0)
             return (false, "No credentials found");
 
         string error = null;
 
-        //whether the credentials settings specify specific stores or not
-        var showForAllStores = storeScope == 0 || currentStoreId == storeScope;
+        //whether the credentials are set for this store scope rather than inherited from all stores
+        var ownCredentials = storeScope == 0 || credentialStoreId == storeScope;
 
         //revoke the refresh token
-        if (showForAllStores && bexioSettings.ConnectionMode == ConnectionMode.OAuth && await HasRefreshTokenAsync(storeScope))
+        if (ownCredentials && bexioSettings.ConnectionMode == ConnectionMode.OAuth && await HasRefreshTokenAsync(storeScope))
         {
             try
             {
-                var bexioHttpClient = _bexioHttpClient;
-
-                var clientId = bexioSettings.ClientId;
-                var clientSecret = bexioSettings.ClientSecret;
                 var refreshToken = BexioHttpClient.GetCurrentRefreshToken(
                     await CreateConnectionAsync(bexioSettings, storeScope));
 
-                var errorString = await bexioHttpClient.RevokeRefreshTokenAsync(clientId, clientSecret, refreshToken);
-                bexioHttpClient = null;
-                clientId = null;
-                clientSecret = null;
+                var errorString = await _bexioHttpClient.RevokeRefreshTokenAsync(bexioSettings.ClientId, bexioSettings.ClientSecret, refreshToken);
 
                 if (!string.IsNullOrEmpty(errorString))
                     error = errorString;
@@ -76,7 +69,7 @@ public partial class BexioAccountingService : IBexioAccountingService
         }
         else
         {
-            if (showForAllStores)
+            if (ownCredentials)
             {
                 await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.AccessToken, storeScope);
                 await _settingService.DeleteSettingAsync(bexioSettings, settings => settings.TokenSavedOnUtc, storeScope);

@@ -158,7 +158,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// </summary>
     /// <param name="order">Order</param>
     /// <returns>Email address</returns>
-    protected virtual async Task<(string, string)> GetCustomerEmailAsync(Order order)
+    protected virtual async Task<(string Email, string Name)> GetCustomerEmailAsync(Order order)
     {
         var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
         var email = billingAddress?.Email;
@@ -178,7 +178,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     protected virtual async Task<string> FormatBexioSendTextAsync(string template, BexioOrderSync record, Order order)
     {
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
-        var customerEmail = (await GetCustomerEmailAsync(order)).Item1 ?? string.Empty;
+        var customerEmail = (await GetCustomerEmailAsync(order)).Email ?? string.Empty;
 
         return (template ?? string.Empty)
             .Replace("{{Document.InvoiceNumber}}", record.InvoiceNumber ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
@@ -199,7 +199,7 @@ public partial class BexioAccountingService : IBexioAccountingService
     /// <returns>Error, retry flag, details, connection problem flag and retry time</returns>
     protected virtual async Task<(string, bool, string, bool, DateTime?)> SendWithBexioAsync(BexioOrderSync record, Order order, BexioAccountingSettings settings, BexioConnection connection)
     {
-        var email = (await GetCustomerEmailAsync(order)).Item1;
+        var email = (await GetCustomerEmailAsync(order)).Email;
         if (string.IsNullOrWhiteSpace(email))
             return ("The customer email address is empty.", false, null, false, null);
 

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.BexioAccounting.Api;
 using MelveVo.Plugin.Misc.BexioAccounting.Domain;
 using Nop.Core;
-using NopImageDownload = Nop.Core.Domain.Media.Download;
+using NopDownload = Nop.Core.Domain.Media.Download;
 using NopOrder = Nop.Core.Domain.Orders.Order;
 using NopShippingStatus = Nop.Core.Domain.Shipping.ShippingStatus;
 
@@ -72,7 +72,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             }
             if (addNote)
             {
-                var download = new NopImageDownload
+                var download = new NopDownload
                 {
                     DownloadGuid = Guid.NewGuid(),
                     UseDownloadUrl = false,
@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 await _bexioOrderSyncService.UpdateAsync(record);
                 messages.Add("PDF attached to order notes");
             }
-            var emailError = (string)null;
+            string emailError = null;
             var emailRetryable = false;
             if (emailMode == InvoiceEmailMode.NopMessageTemplate)
             {

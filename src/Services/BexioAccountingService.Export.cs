@@ -224,8 +224,7 @@ public partial class BexioAccountingService : IBexioAccountingService
 
             var connection = await CreateConnectionAsync(settings, store.Id);
 
-            var now = DateTime.UtcNow;
-            foreach (var record in await _bexioOrderSyncService.GetDueAsync(store.Id, now, BexioAccountingDefaults.QueueBatchSize))
+            foreach (var record in await _bexioOrderSyncService.GetDueAsync(store.Id, DateTime.UtcNow, BexioAccountingDefaults.QueueBatchSize))
             {
                 runResult.Processed++;
 

@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public partial class BexioAccountingService : IBexioAccountingService
 {
-    public async Task<BexioUploadResult> ExportRecordAsync(BexioOrderSync record, Nop.Core.Domain.Orders.Order order = null,
+    public async Task<BexioUploadResult> ExportRecordAsync(BexioOrderSync record, Order order = null,
         BexioAccountingSettings settings = null, UploadSource source = UploadSource.FromPaymentFlow,
         Nop.Core.Domain.Stores.Store store = null, BexioConnection connection = null)
     {
@@ -47,14 +47,14 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         record.LastSource = source;
 
-        var (companyLists, companyListsCacheKey, companyListsFailure) =
+        var (companyLists, companyListsError, companyListsResponse) =
             await GetCompanyListsAsync(settings, order.StoreId, _invoiceBuilder.GetDocumentDate(order, settings));
         if (companyLists is null)
         {
-            if (companyListsFailure?.IsConnectionProblem == true)
-                return await PostponeAsync(record, order, settings, companyListsCacheKey, companyListsFailure.RetryAtUtc);
+            if (companyListsResponse?.IsConnectionProblem == true)
+                return await PostponeAsync(record, order, settings, companyListsError, companyListsResponse.RetryAtUtc);
 
-            return await FailUploadAsync(record, order, settings, companyListsCacheKey, companyListsFailure?.FormatDetails(),
+            return await FailUploadAsync(record, order, settings, companyListsError, companyListsResponse?.FormatDetails(),
                 BexioLogType.Connection, retryable: true);
         }
 

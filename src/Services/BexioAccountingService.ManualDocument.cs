@@ -33,9 +33,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                     return (record, "Nothing to resend — the order has not been uploaded to bexio yet.");
 
                 var connection = await CreateConnectionAsync(settings, record.StoreId);
-                var sendResult = await SendDocumentAsync(record, null, settings, connection, true);
-                var success = sendResult.Item1;
-                var error = sendResult.Item3;
+                var (success, _, error) = await SendDocumentAsync(record, null, settings, connection, true);
 
                 string? message;
                 if (!success || !string.IsNullOrEmpty(error))

@@ -43,8 +43,8 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             if (!string.IsNullOrEmpty(licenseError))
                 return (entry, licenseError);
 
-            var sem = GetStoreLock(entry.StoreId);
-            if (!await sem.WaitAsync(BexioAccountingDefaults.ManualRunWait))
+            var storeLock = GetStoreLock(entry.StoreId);
+            if (!await storeLock.WaitAsync(BexioAccountingDefaults.ManualRunWait))
                 return (entry, "Another upload for this store is in progress — please retry in a moment.");
 
             try
@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
             }
             finally
             {
-                sem.Release();
+                storeLock.Release();
             }
         }
 

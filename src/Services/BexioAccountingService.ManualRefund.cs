@@ -62,15 +62,13 @@ public partial class BexioAccountingService
     private async Task<BexioUploadResult> ProcessInvoiceAsync(BexioOrderSync record, BexioAccountingSettings settings,
         Order order, string blocker, BexioConnection connection, BexioInvoiceDraft draft)
     {
-        var id = record.ContactId > 0 ? record.ContactId : (settings.ContactMode == ContactMode.SingleContact ? settings.SingleContactId : 0);
+        var contactId = record.ContactId > 0 ? record.ContactId : (settings.ContactMode == ContactMode.SingleContact ? settings.SingleContactId : 0);
 
-        if (id <= 0 || string.IsNullOrWhiteSpace(record.UncertainReference))
+        if (contactId <= 0 || string.IsNullOrWhiteSpace(record.UncertainReference))
         {
             return await SkipRecordAsync(record, order, settings, blocker
                 + BexioAccountingDefaults.Localize.GetNoContact);
         }
-
-        var contactId = id;
 
         var lookup = await FindInvoiceByReferenceAsync(connection, contactId, draft?.ExpectedTotal ?? Math.Round(order.OrderTotal, 2),
                 record.UncertainReference, record.UncertainSinceUtc ?? DateTime.UtcNow,

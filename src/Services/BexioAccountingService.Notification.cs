@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public partial class BexioAccountingService : IBexioAccountingService
 {
-    public async Task<(string error, bool emailFallbackApplied)> SendInvoiceReadyNotificationAsync(Order order, BexioOrderSync record, string pdfPath, string fileName)
+    public async Task<(string Error, bool Retryable)> SendInvoiceReadyNotificationAsync(Order order, BexioOrderSync record, string pdfPath, string fileName)
     {
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
 
@@ -50,6 +50,6 @@ public partial class BexioAccountingService : IBexioAccountingService
         await _workflowMessageService.SendNotificationAsync(
             messageTemplate, emailAccount, languageId, tokens, toEmail, toName, pdfPath, fileName);
 
-        return (default, false);
+        return (null, false);
     }
 }

@@ -111,7 +111,6 @@ public partial class BexioAccountingService : IBexioAccountingService
             sync.LastSource = source;
             await _bexioOrderSyncService.UpdateAsync(sync);
             queued++;
-            settings = null;
         }
 
         return (queued, ids.Length - queued);
@@ -164,40 +163,39 @@ public partial class BexioAccountingService : IBexioAccountingService
     }
 
     /// <summary>
-    ///     Parses a payment account mapping with a plugin or access module prefix into its
+    ///     Parses a payment account mapping with a bank account or payment service prefix into its
     ///     explicit kind. A value without a known prefix yields neither.
     /// </summary>
-    public static (int? pluginId, int? accessModuleId) ParsePaymentAccount(string value)
+    public static (int? bankAccountId, int? paymentServiceId) ParsePaymentAccount(string value)
     {
-        var notSet = ((int?)null, (int?)null);
         var trimmed = value?.Trim() ?? string.Empty;
 
-        const string pluginPrefix = BexioAccountingDefaults.BankAccountPrefix;
-        if (trimmed.StartsWith(pluginPrefix, StringComparison.InvariantCultureIgnoreCase) &&
-            int.TryParse(trimmed.Substring(pluginPrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var pluginId) &&
-            pluginId > 0)
+        const string bankAccountPrefix = BexioAccountingDefaults.BankAccountPrefix;
+        if (trimmed.StartsWith(bankAccountPrefix, StringComparison.InvariantCultureIgnoreCase) &&
+            int.TryParse(trimmed.Substring(bankAccountPrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var bankAccountId) &&
+            bankAccountId > 0)
         {
-            return (pluginId, null);
+            return (bankAccountId, null);
         }
 
-        const string modulePrefix = BexioAccountingDefaults.PaymentServicePrefix;
-        if (trimmed.StartsWith(modulePrefix, StringComparison.InvariantCultureIgnoreCase) &&
-            int.TryParse(trimmed.Substring(modulePrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var moduleId) &&
-            moduleId > 0)
+        const string paymentServicePrefix = BexioAccountingDefaults.PaymentServicePrefix;
+        if (trimmed.StartsWith(paymentServicePrefix, StringComparison.InvariantCultureIgnoreCase) &&
+            int.TryParse(trimmed.Substring(paymentServicePrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var paymentServiceId) &&
+            paymentServiceId > 0)
         {
-            return (null, moduleId);
+            return (null, paymentServiceId);
         }
 
-        return notSet;
+        return (null, null);
     }
 
-    protected virtual async Task<(int? pluginId, int? accessModuleId)> GetPaymentAccountAsync(Order order, BexioAccountingSettings settings)
+    protected virtual async Task<(int? bankAccountId, int? paymentServiceId)> GetPaymentAccountAsync(Order order, BexioAccountingSettings settings)
     {
         if (!string.IsNullOrWhiteSpace(order.PaymentMethodSystemName))
         {
             var key = BexioAccountingDefaults.PaymentAccountSettingPrefix + order.PaymentMethodSystemName.Trim();
             var account = ParsePaymentAccount(await _settingService.GetSettingByKeyAsync<string>(key, string.Empty, order.StoreId, true));
-            if (account.pluginId.HasValue || account.accessModuleId.HasValue)
+            if (account.bankAccountId.HasValue || account.paymentServiceId.HasValue)
             {
                 return account;
             }
@@ -246,14 +244,14 @@ public partial class BexioAccountingService : IBexioAccountingService
             try
             {
                 var result = await CreatePaymentAsync(record, null, settings, connection, false);
-                if (result.Item1 == true)
+                if (result.Success == true)
                 {
                     runResult.PaymentsCreated++;
                 }
 
-                if (result.Item2)
+                if (result.TimedOut)
                 {
-                    return result.Item3;
+                    return result.Error;
                 }
             }
             catch (Exception ex)

@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
 			var reference = key switch
 			{
 				_ when key == global::c.a("", 59943) => address?.Company ?? order.BillingAddress?.Company,
-				_ when key == global::c.a("", 58852) => MelveVo.Plugin.Misc.BexioAccounting.Services.BexioInvoiceBuilder.JoinName(address?.FirstName ?? order.BillingAddress?.FirstName, address?.LastName ?? order.BillingAddress?.LastName),
+				_ when key == global::c.a("", 58852) => BexioInvoiceBuilder.JoinName(address?.FirstName ?? order.BillingAddress?.FirstName, address?.LastName ?? order.BillingAddress?.LastName),
 				_ => address?.Email ?? order.BillingAddress?.Email ?? order.Customer?.Email
 			};
 			if (string.IsNullOrWhiteSpace(reference))

@@ -25,22 +25,22 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
         /// <returns>A task that completes when the detection finishes.</returns>
         public async Task SuggestZeroTaxAsync(int storeScope)
         {
-            var set = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
+            var settings = await _settingService.LoadSettingAsync<BexioAccountingSettings>(storeScope);
 
-            if (set.ZeroTaxId <= 0 && await IsConnectedAsync(set, storeScope))
+            if (settings.ZeroTaxId <= 0 && await IsConnectedAsync(settings, storeScope))
             {
-                var (taxes, _) = await GetSalesTaxesAsync(set, storeScope);
-                var t = new BexioCompanyLists { Taxes = taxes }.FindZeroTax();
+                var (taxes, _) = await GetSalesTaxesAsync(settings, storeScope);
+                var zeroTax = new BexioCompanyLists { Taxes = taxes }.FindZeroTax();
 
-                if (t is not null)
+                if (zeroTax is not null)
                 {
-                    var id = await GetSettingStoreAsync(set, s => s.CompanyId, storeScope);
+                    var companyStoreId = await GetSettingStoreAsync(settings, s => s.CompanyId, storeScope);
 
-                    set.ZeroTaxId = t.Id;
-                    await _settingService.SaveSettingAsync<BexioAccountingSettings, int>(set, s => s.ZeroTaxId, id, false);
+                    settings.ZeroTaxId = zeroTax.Id;
+                    await _settingService.SaveSettingAsync(settings, s => s.ZeroTaxId, companyStoreId, false);
                     await _settingService.ClearCacheAsync();
 
-                    await _bexioLogService.LogAsync(set, storeScope, BexioLogType.Sync, BexioLogLevel.Information, $"Detected {t.ListText} sales tax with ID: {t.Id}.");
+                    await _bexioLogService.LogAsync(settings, storeScope, BexioLogType.Sync, BexioLogLevel.Information, $"Detected {zeroTax.ListText} sales tax with ID: {zeroTax.Id}.");
                 }
             }
         }

@@ -1,8 +1,10 @@
+using MelveVo.Plugin.Misc.BexioAccounting.Api;
+
 namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public class BexioArticleCandidate
 {
-    public MelveVo.Plugin.Misc.BexioAccounting.Api.BexioPosition Position { get; set; }
+    public BexioPosition Position { get; set; }
     = null!;
     public string ArticleNumber { get; set; } = null!;
     public string Name { get; set; } = null!;

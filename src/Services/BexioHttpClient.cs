@@ -284,7 +284,7 @@ public class BexioHttpClient
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(MimeTypes.ApplicationJson));
 
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var grantType = form.FirstOrDefault(@field => @field.Key == "grant_type").Value;
+        var grantType = form.FirstOrDefault(parameter => parameter.Key == "grant_type").Value;
 
         try
         {

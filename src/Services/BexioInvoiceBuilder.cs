@@ -755,15 +755,15 @@ public class BexioInvoiceBuilder(
 			}
 		}
 
-		BexioPosition roundingPosition = null;
-		var rounding = Round6((decision.IsNet ? documentDiscountExclTax : documentDiscountInclTax) * draft.CurrencyRate);
-		if (rounding != 0M)
-			roundingPosition = new BexioPosition
+		BexioPosition discountPosition = null;
+		var discountValue = Round6((decision.IsNet ? documentDiscountExclTax : documentDiscountInclTax) * draft.CurrencyRate);
+		if (discountValue != 0M)
+			discountPosition = new BexioPosition
 			{
 				Type = "KbPositionDiscount",
 				Text = BexioDocumentTexts.Get(draft.Language, "Discount"),
 				IsPercentual = false,
-				Value = rounding
+				Value = discountValue
 			};
 
 		if (positions.Count > BexioAccountingDefaults.MaxPositions)
@@ -783,7 +783,7 @@ public class BexioInvoiceBuilder(
 		var simulatedDifference = draft.ExpectedTotal - SimulateInvoiceTotal(positions, decision, Round2(documentDiscountInclTax * draft.CurrencyRate), draft.RoundFactor);
 		if (Math.Abs(simulatedDifference) > BexioAccountingDefaults.MaxAdjustment)
 		{
-			draft.Error = BexioInvoiceBuilder.GetDifferenceError(draft.ExpectedTotal, simulatedDifference, currencyCode);
+			draft.Error = GetDifferenceError(draft.ExpectedTotal, simulatedDifference, currencyCode);
 			draft.FailedStep = BexioLogType.Tax;
 			draft.Retryable = false;
 			return draft;
@@ -813,9 +813,9 @@ public class BexioInvoiceBuilder(
 			footer = string.IsNullOrWhiteSpace(footer) ? taxNote : footer + "\n" + taxNote;
 
 		var validTo = IsPaid(order) ? documentDate : documentDate.AddDays(Math.Max(0, settings.PaymentTermDays));
-		var beginningPositions = positions.Select(item => item.Position).ToList();
-		if (roundingPosition is not null)
-			beginningPositions.Add(roundingPosition);
+		var invoicePositions = positions.Select(item => item.Position).ToList();
+		if (discountPosition is not null)
+			invoicePositions.Add(discountPosition);
 
 		draft.Invoice = new BexioInvoice
 		{
@@ -827,13 +827,13 @@ public class BexioInvoiceBuilder(
 			PaymentTypeId = settings.PaymentTypeId > 0 ? settings.PaymentTypeId : null,
 			Header = Cut(header, BexioAccountingDefaults.MaxTextLength),
 			Footer = Cut(footer, BexioAccountingDefaults.MaxTextLength),
-			MwstType = BexioAccountingDefaults.ToBexioMwstType(decision.MwstType).Item1,
+			MwstType = BexioAccountingDefaults.ToBexioMwstType(decision.MwstType).MwstType,
 			MwstIsNet = decision.IsNet,
 			ShowPositionTaxes = positions.Select(item => item.Position.TaxId).Distinct().Count() > 1,
 			IsValidFrom = BexioHttpClient.FormatDate(documentDate),
 			IsValidTo = BexioHttpClient.FormatDate(validTo),
 			Reference = Cut(orderNumber, BexioAccountingDefaults.MaxReferenceLength),
-			Positions = beginningPositions
+			Positions = invoicePositions
 		};
 
 		return draft;

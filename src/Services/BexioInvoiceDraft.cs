@@ -1,16 +1,17 @@
 using System.Collections.Generic;
+using MelveVo.Plugin.Misc.BexioAccounting.Api;
 using MelveVo.Plugin.Misc.BexioAccounting.Domain;
 
 namespace MelveVo.Plugin.Misc.BexioAccounting.Services;
 
 public class BexioInvoiceDraft
 {
-    public MelveVo.Plugin.Misc.BexioAccounting.Api.BexioInvoice Invoice { get; set; }
+    public BexioInvoice Invoice { get; set; }
     = null!;
     /// <summary>The contact to create in Bexio for this order.</summary>
-    public MelveVo.Plugin.Misc.BexioAccounting.Api.BexioContact Contact { get; set; }
+    public BexioContact Contact { get; set; }
     /// <summary>The invoice positions.</summary>
-    public IList<MelveVo.Plugin.Misc.BexioAccounting.Api.BexioPosition> Positions => Invoice?.Positions;
+    public IList<BexioPosition> Positions => Invoice?.Positions;
     public decimal CurrencyRate { get; set; } = decimal.One;
     public decimal ExpectedTotal { get; set; }
     public decimal RoundFactor { get; set; } = BexioAccountingDefaults.DefaultRoundFactor;
