@@ -5,16 +5,16 @@ namespace MelveVo.Plugin.Misc.BexioAccounting;
 public static class BexioAccountingDefaults
 {
     /// <summary>
-    /// Таск ядра nopCommerce, регистрирующий фоновый экспорт.
+    /// The nopCommerce schedule task type that runs the background export.
     /// </summary>
     public const string TaskType = "MelveVo.Plugin.Misc.BexioAccounting.BexioAccountingTask";
 
     public const string TaskName = "bexio Accounting (export orders)";
 
-    #region API / OAuth (P3)
+    #region API / OAuth
 
     /// <summary>
-    /// Базовый URL API bexio.
+    /// Base URL of the bexio API.
     /// </summary>
     public const string ApiBaseUrl = "https://api.bexio.com/";
 
@@ -70,7 +70,7 @@ public static class BexioAccountingDefaults
 
     #endregion
 
-    #region bexio constants (P4)
+    #region bexio constants
 
     public const string DefaultCurrency = "CHF";
 
@@ -119,7 +119,7 @@ public static class BexioAccountingDefaults
 
     #endregion
 
-    #region P5 mapping / pipeline
+    #region Mapping / pipeline
 
     public const string BankAccountPrefix = "bank:";
 
@@ -163,7 +163,7 @@ public static class BexioAccountingDefaults
 
     #endregion
 
-    #region P6 payment processing / status / uploads
+    #region Payment processing / status / uploads
 
     public static System.TimeSpan[] RetryDelays { get; } =
     {
@@ -180,7 +180,7 @@ public static class BexioAccountingDefaults
 
     #endregion
 
-    #region P8 notification / logging / security / setup defaults
+    #region Notification / logging / security / setup defaults
 
     public const string InvoiceEmailTemplateName = "MelveVo.BexioAccounting.InvoiceCustomerNotification";
 
@@ -190,7 +190,7 @@ public static class BexioAccountingDefaults
 
     #endregion
 
-    #region P9 admin pages (AdminNotesModel attributes)
+    #region Admin pages (generic attributes)
 
     public const string HideOrderBlockAttribute = "ZENDATRABexioAccountingPage.HideOrderBlock";
 
@@ -279,14 +279,14 @@ public static class BexioAccountingDefaults
 
     public static IReadOnlyList<string> DomesticCountries { get; } = new[] { "CH", "Schweiz" };
 
-    /// <summary>Швейцарские налоговые ставки для учёта Mehrwertsteuer.</summary>
+    /// <summary>Swiss VAT (Mehrwertsteuer) rates.</summary>
     public static readonly decimal StandardRate = 8.1m;
 
     public static readonly decimal ReducedRate = 2.6m;
 
     public static readonly decimal SpecialRate = 3.8m;
 
-    /// <summary>Фиксированный перечень швейцарских налоговых ставок для учёта Mehrwertsteuer.</summary>
+    /// <summary>The fixed list of Swiss VAT (Mehrwertsteuer) rates, current and former.</summary>
     public static IReadOnlyList<decimal> SwissRates { get; } = new[]
     {
         StandardRate, ReducedRate, SpecialRate, 0m,

@@ -12,16 +12,16 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
         public DateTime? TokenSavedOnUtc { get; set; }
         public DateTime? TokenExpiresOnUtc { get; set; }
 
-        // OAuth2 for Business (only for CustomOAuth mode; can be empty in LoginTool mode)
+        // OAuth 2 app (only for OAuth mode)
         public string ClientId { get; set; }
         public string ClientSecret { get; set; }
 
-        // Company (from Company-Switch)
+        // Company (from the connected Bexio account)
         public string CompanyId { get; set; }
         public string CompanyName { get; set; }
         public string CompanyVatNumber { get; set; }
 
-        // Fiduciary / Acting-as user (filled only when mode != Independent)
+        // User (from the connected Bexio account)
         public int UserId { get; set; }
         public string UserName { get; set; }
 
@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting
 
         // Contact
         public ContactMode ContactMode { get; set; }
-        public int SingleContactId { get; set; }                  // for Default/SingleContact
+        public int SingleContactId { get; set; }                  // for SingleContact
         public bool UseCompanyAsContact { get; set; }                      // Create and use the contact person within the linked customer's company (company name and contact name are taken from the customer's address)
         public string ContactKey { get; set; }                     // contact lookup key; null = email
         public bool? AllowContactCreation { get; set; }            // null = the connection's default
