@@ -205,10 +205,10 @@ public partial class BexioAccountingService : IBexioAccountingService
 
         var language = await GetOrderDocumentLanguageAsync(order, settings);
         var subject = await FormatBexioSendTextAsync(string.IsNullOrWhiteSpace(settings.BexioSendSubject)
-            ? BexioDocumentTexts.Get(language, BexioDocumentTexts.SendSubject)
+            ? BexioDocumentTexts.Get(language, BexioDocumentTexts.BexioSendSubject)
             : settings.BexioSendSubject, record, order);
         var messageTemplate = string.IsNullOrWhiteSpace(settings.BexioSendMessage)
-            ? BexioDocumentTexts.Get(language, BexioDocumentTexts.SendMessage)
+            ? BexioDocumentTexts.Get(language, BexioDocumentTexts.BexioSendMessage)
             : settings.BexioSendMessage;
         var message = await FormatBexioSendTextAsync(messageTemplate, record, order);
         if (!messageTemplate.Contains("{{Document.InvoiceNumber}}", StringComparison.InvariantCultureIgnoreCase))

@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Misc.BexioAccounting.Services
                 };
                 await _downloadService.InsertDownloadAsync(download);
                 record.OrderNoteId = await AddOrderNoteAsync(order.Id,
-                    BexioDocumentTexts.Format(language, BexioDocumentTexts.InvoiceNoteText, record.InvoiceNumber),
+                    BexioDocumentTexts.Format(language, BexioDocumentTexts.InvoiceNote, record.InvoiceNumber),
                     true, download.Id);
                 await _bexioOrderSyncService.UpdateAsync(record);
                 messages.Add("PDF attached to order notes");

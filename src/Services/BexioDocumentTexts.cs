@@ -34,14 +34,11 @@ public static class BexioDocumentTexts
     /// <summary>Texts used when sending documents from Bexio.</summary>
     public const string BexioSendSubject = "BexioSendSubject";
     public const string BexioSendMessage = "BexioSendMessage";
-    public const string SendSubject = BexioSendSubject;
-    public const string SendMessage = BexioSendMessage;
 
     /// <summary>Keys read by the service.</summary>
     public const string Invoice = "Invoice";
     public const string CreditNote = "CreditNote";
     public const string Difference = "Difference";
-    public const string InvoiceNoteText = InvoiceNote;
 
     /// <summary>Language code of English documents.</summary>
     public const string LanguageEnglish = "en";
