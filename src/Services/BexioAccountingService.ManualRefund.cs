@@ -72,7 +72,7 @@ public partial class BexioAccountingService
 
         var lookup = await FindInvoiceByReferenceAsync(connection, contactId, draft?.ExpectedTotal ?? Math.Round(order.OrderTotal, 2),
                 record.UncertainReference, record.UncertainSinceUtc ?? DateTime.UtcNow,
-                existingIds => FindInvoicesByCandidateIdsAsync(record, existingIds));
+                existingIds => ExcludeOwnedByOtherOrdersAsync(existingIds, record.OrderId));
         if (lookup.StopRun)
             return await PostponeAsync(record, order, settings, lookup.Error, lookup.RetryAtUtc);
 
@@ -90,10 +90,4 @@ public partial class BexioAccountingService
         record.UncertainSinceUtc = null;
         return await SkipRecordAsync(record, order, settings, blocker);
     }
-
-    /// <summary>
-    /// Keeps the candidate invoices that no other order or refund of this shop owns.
-    /// </summary>
-    private Task<IList<int>> FindInvoicesByCandidateIdsAsync(BexioOrderSync record, IEnumerable<int> invoiceIds) =>
-        ExcludeOwnedByOtherOrdersAsync(invoiceIds, record.OrderId);
 }
